@@ -161,16 +161,15 @@ public sealed class FuseLinkHost : System.IDisposable
 
             // 游戏 → 管道
             var stream = client.GetStream();
-            // Reads are at most 1000 bytes, so each read becomes a single segment; the inner loop
-            // only splits if the buffer size grows.
+            // A read is cut into pieces that fit one segment with the 3-byte frame header.
             var buf = new byte[1000];
             while (!_closed && client.Connected && _pipe is { IsDead: false })
             {
                 int n = await stream.ReadAsync(buf, 0, buf.Length).ConfigureAwait(false);
                 if (n <= 0) break;
-                for (int off = 0; off < n; off += 1000)
+                for (int off = 0; off < n; off += LinkFrame.MaxPayload - 3)
                 {
-                    var piece = new byte[Math.Min(1000, n - off)];
+                    var piece = new byte[Math.Min(LinkFrame.MaxPayload - 3, n - off)];
                     Array.Copy(buf, off, piece, 0, piece.Length);
                     _pipe.SendSegment(LinkFrame.Encode(connId, 2, piece));
                 }
