@@ -62,12 +62,12 @@ public sealed class FuseLinkGuest : System.IDisposable
     }
 
     /// <summary>等待打洞完成(房主接受回执之后调用)。返回本机代理端口,失败返回 0。触发 <see cref="Ready"/>。</summary>
-    public async System.Threading.Tasks.Task<int> WaitForReadyAsync(int extraTimeoutMs, CancellationToken ct = default)
+    public async System.Threading.Tasks.Task<int> WaitForReadyAsync(int timeoutMs, CancellationToken ct = default)
     {
         // Only starts a connect if Prepare() did not; otherwise the deadline here just limits how
         // long we wait.
-        _connectTask ??= System.Threading.Tasks.Task.Run(() => ConnectCoreAsync(extraTimeoutMs));
-        long deadline = (long)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds + extraTimeoutMs;
+        _connectTask ??= System.Threading.Tasks.Task.Run(() => ConnectCoreAsync(timeoutMs));
+        long deadline = (long)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds + timeoutMs;
         while ((long)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds < deadline)
         {
             if (IsReady) return ProxyPort;
