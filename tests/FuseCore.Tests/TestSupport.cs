@@ -48,3 +48,16 @@ public sealed class TempDir : IDisposable
         try { Directory.Delete(Path, true); } catch { }
     }
 }
+
+/// <summary>Builds mod jars: a zip holding a fabric.mod.json.</summary>
+public static class TestJars
+{
+    public static string FabricMod(string path, string id, string version, string? dependsJson = null)
+    {
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        using var w = new StreamWriter(zip.CreateEntry("fabric.mod.json").Open());
+        w.Write($"{{\"schemaVersion\":1,\"id\":\"{id}\",\"version\":\"{version}\",\"name\":\"{id}\",\"depends\":{dependsJson ?? "{}"}}}");
+        return path;
+    }
+}
