@@ -1,8 +1,7 @@
 namespace Fuse.Core.Multiplayer;
 
-/// <summary>frp 隧道服务。SakuraFrp 的 frpc 用 "-f 令牌:隧道ID" 启动;Custom 是任意 frpc 加用户自己的参数(如 -c frpc.toml)。</summary>
+/// <summary>frp 隧道服务。SakuraFrp 的 frpc 用 "-f 令牌:隧道ID" 启动,隧道起来后打印 "使用 [地址:端口] 来连接到你的隧道"。</summary>
 public enum TunnelPreset
 {
     SakuraFrp,
-    Custom,
 }
