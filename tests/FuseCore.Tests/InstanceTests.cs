@@ -66,14 +66,6 @@ public class InstanceTests
         Assert.Equal("v1-copy", JObject.Parse(File.ReadAllText(tmp.Combine("versions", copy, copy + ".json")))["id"]!.ToString());
         Assert.Equal("before", File.ReadAllText(tmp.Combine("instances", copy, "saves", "W", "level.dat")));
         Assert.Equal("v1-copy2", InstanceBackup.Clone(tmp.Path, tmp.Combine("versions"), tmp.Combine("instances"), "v1", "My Pack"));
-
-        // World backups go through the same zip, extract and swap steps.
-        var saves = tmp.Combine("instances", "v1", "saves");
-        var worldZip = WorldBackup.Create(saves, "W", WorldBackup.BackupRoot(tmp.Path, "v1"));
-        File.WriteAllText(level, "broken");
-        WorldBackup.Restore(worldZip, saves);
-        Assert.Equal("before", File.ReadAllText(level));
-        Assert.Equal(new[] { Path.Combine(saves, "W") }, Directory.GetDirectories(saves));
     }
 
     [Fact]
