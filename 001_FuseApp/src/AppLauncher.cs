@@ -243,7 +243,7 @@ public static class AppLauncher
     }
 
     /// <summary>粗略识别当前版本的 Mod 加载器名（fabric/forge/neoforge），供冲突检测使用。</summary>
-    private static string DetectLoader(string versionsRoot, string versionId)
+    internal static string DetectLoader(string versionsRoot, string versionId)
     {
         try
         {
