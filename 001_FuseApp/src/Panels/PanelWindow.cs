@@ -132,8 +132,10 @@ namespace Fuse.App.Panels
             window.PreviewDragOver += (_, e) =>
             {
                 // Setting Handled in the preview stops child controls from overriding the drop
-                // effect. Only data carrying a recognisable auth server URL shows the copy cursor.
-                e.Effects = AuthServerDrop.TryGetUrl(e.Data) ? DragDropEffects.Copy : DragDropEffects.None;
+                // effect for an auth server URL. Other data (a pack file dropped on the versions
+                // page) is left to the page.
+                if (!AuthServerDrop.TryGetUrl(e.Data)) return;
+                e.Effects = DragDropEffects.Copy;
                 e.Handled = true;
             };
             window.Drop += async (_, e) =>
