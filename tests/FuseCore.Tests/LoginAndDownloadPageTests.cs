@@ -1,0 +1,109 @@
+using System.Net;
+using System.Text;
+using Fuse.Core.Accounts;
+using Fuse.Core.Sources;
+using Xunit;
+
+namespace FuseCore.Tests;
+
+/// <summary>The Core calls that the login and download pages are the first to make.</summary>
+public class LoginAndDownloadPageTests
+{
+    [Fact]
+    public async Task ExternalSiteProbeFollowsTheApiLocationHeaderAndRefusesOthers()
+    {
+        var http = new HttpClient(new StubHandler(req =>
+        {
+            var url = req.RequestUri!.ToString();
+            if (url == "https://skin.test/")
+            {
+                var root = StubHandler.Text("<html></html>");
+                root.Headers.Add("X-Authlib-Injector-API-Location", "/yggdrasil/api");
+                return root;
+            }
+            if (url == "https://skin.test/yggdrasil/api") return StubHandler.Text("{\"meta\":{\"serverName\":\"Test Skins\"}}");
+            if (url.StartsWith("https://plain.test")) return StubHandler.Text("{}");
+            return StubHandler.NotFound();
+        }));
+
+        // The /api/yggdrasil guess answers 404, the bare site points at its API.
+        var server = await ExternalAuth.ProbeAsync(http, " skin.test/ ", default);
+        Assert.Equal(new ExternalServer("https://skin.test/yggdrasil/api", "Test Skins"), server);
+
+        var notYggdrasil = await Assert.ThrowsAsync<InvalidOperationException>(() => ExternalAuth.ProbeAsync(http, "https://plain.test", default));
+        Assert.Contains("authlib-injector", notYggdrasil.Message);
+        var plainHttp = await Assert.ThrowsAsync<InvalidOperationException>(() => ExternalAuth.ProbeAsync(http, "http://skin.test", default));
+        Assert.Contains("https", plainHttp.Message);
+    }
+
+    [Fact]
+    public async Task LittleSkinDeviceFlowGivesTheCodeThenTheTokenAndProfile()
+    {
+        var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"selectedProfile\":{\"id\":\"abc123\",\"name\":\"Bob\"}}"))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var idToken = "h." + payload + ".s";
+        int polls = 0;
+        string? answer = null;
+        bool refuse = false;
+        var http = new HttpClient(new StubHandler(req =>
+        {
+            var body = req.Content!.ReadAsStringAsync().Result;
+            if (req.RequestUri!.AbsolutePath == "/oauth/device_code")
+                return refuse
+                    ? StubHandler.Text("{\"error\":\"invalid_client\"}", HttpStatusCode.BadRequest)
+                    : StubHandler.Text("{\"device_code\":\"dc\",\"user_code\":\"ABCD\",\"verification_uri\":\"https://open.littleskin.cn/oauth/link\",\"interval\":1}");
+            Assert.Contains("device_code=dc", body);
+            return polls++ == 0
+                ? StubHandler.Text("{\"error\":\"authorization_pending\"}", HttpStatusCode.BadRequest)
+                : StubHandler.Text(answer!, answer!.Contains("error") ? HttpStatusCode.BadRequest : HttpStatusCode.OK);
+        }));
+
+        var device = await LittleSkinOAuth.StartDeviceAsync(http, default);
+        // The poll interval never drops below 3 s; a missing expiry gives 10 minutes.
+        Assert.Equal(("dc", "ABCD", 3, 600), (device.Code, device.UserCode, device.Interval, device.ExpiresIn));
+
+        answer = "{\"access_token\":\"at\",\"refresh_token\":\"rt\",\"id_token\":\"" + idToken + "\"}";
+        var statuses = new List<string>();
+        var token = await LittleSkinOAuth.PollAsync(http, device with { Interval = 0 }, statuses.Add, default);
+        Assert.Equal(new LittleSkinOAuth.OAuthToken("at", "rt", idToken), token);
+        Assert.Single(statuses);
+        Assert.Equal(new LittleSkinOAuth.OAuthProfile("abc123", "Bob"), LittleSkinOAuth.SelectedProfile(token.IdToken));
+        Assert.Null(LittleSkinOAuth.SelectedProfile("not-a-jwt"));
+
+        polls = 0;
+        answer = "{\"error\":\"expired_token\"}";
+        var expired = await Assert.ThrowsAsync<InvalidOperationException>(() => LittleSkinOAuth.PollAsync(http, device with { Interval = 0 }, null, default));
+        Assert.Contains("过期", expired.Message);
+
+        // An app not yet on LittleSkin's device-flow list is told so.
+        refuse = true;
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => LittleSkinOAuth.StartDeviceAsync(http, default));
+        Assert.Contains("invalid_client", refused.Message);
+    }
+
+    [Fact]
+    public async Task VersionListsComeNewestFirstWithReleasesBeforePreviews()
+    {
+        // Mojang: releases only unless asked, the search matches part of the id, newest first, 40 at most.
+        var manifest = Enumerable.Range(0, 45)
+            .Select(i => new MojangVersionEntry("1." + i, "release", new DateTime(2010, 1, 1).AddDays(i).ToString("yyyy-MM-ddTHH:mm:ssZ"), "", ""))
+            .Append(new MojangVersionEntry("24w10a", "snapshot", "2024-03-06T00:00:00Z", "", ""))
+            .ToList();
+        var releases = MojangSource.Filter(manifest, null, "release");
+        Assert.Equal(40, releases.Count);
+        Assert.Equal("1.44", releases[0].Id);
+        Assert.Equal(new[] { "1.44", "1.43", "1.42", "1.41", "1.40", "1.4" }, MojangSource.Filter(manifest, "1.4", "release").Select(v => v.Id));
+        Assert.Equal("24w10a", Assert.Single(MojangSource.Filter(manifest, null, "snapshot")).Id);
+
+        // OptiFine (BMCLAPI lists oldest first): releases newest first, then previews; no patch, no entry.
+        var handler = new StubHandler(_ => StubHandler.Text(
+            "[{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"I5\"},{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"pre1\"}," +
+            "{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"I6\"},{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"pre2\"},{\"type\":\"HD_U\"}]"));
+        var builds = await OptiFineSource.FetchVersionsAsync(new HttpClient(handler), "1.20.1", default);
+        Assert.Equal("https://bmclapi2.bangbang93.com/optifine/1.20.1", handler.Requests[0].RequestUri!.ToString());
+        Assert.Equal(new[] { "I6", "I5", "pre2", "pre1" }, builds.Select(b => b.Patch));
+        // The download page queues Display as the loader version; the executor reads it back as
+        // "OptiFine <mc> <type> <patch>".
+        Assert.Equal(new[] { "OptiFine", "1.20.1", "HD_U", "I6" }, builds[0].Display.Split(' '));
+    }
+}
