@@ -30,6 +30,7 @@ namespace Fuse.App.Panels
         };
 
         private readonly string? _fixedVersionId;
+        private readonly string _panelKind;
         private readonly StackPanel _root = new StackPanel();
         private readonly WrapPanel _versionList = new WrapPanel();
         private readonly TextBox _search = DialogKit.Input();
@@ -53,10 +54,12 @@ namespace Fuse.App.Panels
         public DownloadPanel(string? fixedVersionId)
         {
             _fixedVersionId = string.IsNullOrEmpty(fixedVersionId) ? null : fixedVersionId;
+            // The panel's own kind (PanelWindow.ShowPanel), so its download ring shows what it queued.
+            _panelKind = _fixedVersionId == null ? "download" : "loader-install";
             PendingFixedVersionId = null;
             PendingFixedTitle = null;
 
-            _snapshots = new CheckBox { Style = (Style)Application.Current.Resources["GlassToggle"], Content = "显示快照", Margin = new Thickness(0, 8, 0, 0) };
+            _snapshots = new CheckBox { Style = (Style)Application.Current.Resources["GlassToggle"], VerticalAlignment = VerticalAlignment.Center };
             _loaderHeader = Header("加载器");
             _status = Hint("");
 
@@ -66,7 +69,13 @@ namespace Fuse.App.Panels
                 _search.TextChanged += (_, _) => RenderVersions();
                 _snapshots.Click += (_, _) => RenderVersions();
                 _root.Children.Add(_search);
-                _root.Children.Add(_snapshots);
+                var snapshotRow = new Grid { Margin = new Thickness(2, 8, 0, 0) };
+                snapshotRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                snapshotRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                snapshotRow.Children.Add(new TextBlock { Text = "显示快照", FontSize = 12.5, Foreground = Res("TextSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center });
+                Grid.SetColumn(_snapshots, 1);
+                snapshotRow.Children.Add(_snapshots);
+                _root.Children.Add(snapshotRow);
                 _root.Children.Add(new ScrollViewer
                 {
                     Style = (Style)Application.Current.Resources["ModernScrollViewer"],
@@ -90,6 +99,7 @@ namespace Fuse.App.Panels
             {
                 Content = "安装",
                 Style = (Style)Application.Current.Resources["GreenBigButton"],
+                Height = 38,
                 Margin = new Thickness(0, 12, 0, 0),
             };
             install.Click += (_, _) => Install();
@@ -297,7 +307,7 @@ namespace Fuse.App.Panels
                         ["gameDirectory"] = instanceDir,
                     }.ToString(),
                 });
-                DownloadFocus.Register(vanilla.TaskId, "download");
+                DownloadFocus.Register(vanilla.TaskId, _panelKind);
             }
             if (_loader != "")
             {
@@ -319,7 +329,7 @@ namespace Fuse.App.Panels
                     Kind = _loader + "-install",
                     Meta = meta.ToString(),
                 });
-                DownloadFocus.Register(loaderTask.TaskId, "download");
+                DownloadFocus.Register(loaderTask.TaskId, _panelKind);
             }
             _status.Text = "已加入下载队列:" + finalId;
             Toast.ShowNearOrb("开始安装 " + finalId);

@@ -269,6 +269,7 @@ namespace Fuse.App.Panels
             {
                 Content = text,
                 Style = (Style)Application.Current.Resources["GreenBigButton"],
+                Height = 38,
                 Margin = new Thickness(0, 12, 0, 0),
             };
             button.Click += (_, _) => click();
