@@ -75,9 +75,7 @@ public static class InstalledVersionScanner
             }
             var modsDir = System.IO.Path.Combine(isolated, "mods");
             // Only "*.jar" files are counted.
-            int mods = System.IO.Directory.Exists(modsDir)
-                ? System.IO.Directory.EnumerateFiles(modsDir, "*.jar", System.IO.SearchOption.TopDirectoryOnly).Count(f => !f.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase))
-                : 0;
+            int mods = Fuse.Core.Config.MemoryAdvisor.CountMods(modsDir);
 
             result.Add(new InstalledVersionInfo
             {
