@@ -206,7 +206,7 @@ public static class ArgumentBuilder
         // 老式联服参数：json 参数里没有 quickPlayMultiplayer 时才追加
         if (!string.IsNullOrEmpty(profile.ServerAddress) && !existsQuickPlay)
         {
-            var (host, port) = SplitServer(profile.ServerAddress);
+            var (host, port) = Fuse.Core.Monitoring.PingProbe.Split(profile.ServerAddress);
             raw.Add("--server"); raw.Add(host);
             raw.Add("--port"); raw.Add(port.ToString());
         }
@@ -294,15 +294,5 @@ public static class ArgumentBuilder
             ["quickPlayRealms"] = "",
             ["path"] = p.LoggingConfigFile ?? "",
         };
-    }
-
-    private static (string host, int port) SplitServer(string address)
-    {
-        var idx = address.LastIndexOf(':');
-        // idx > 0 keeps an address starting with ':' whole; "example.org:25570" gives port 25570,
-        // and a missing or non-numeric port falls back to 25565.
-        if (idx > 0 && int.TryParse(address.Substring(idx + 1), out var port))
-            return (address.Substring(0, idx), port);
-        return (address, 25565);
     }
 }
