@@ -61,11 +61,13 @@ public sealed class LoaderCombo<TContext>
         {
             cancellation.ThrowIfCancellationRequested();
             // Inner progress maps into this step's slice: weights 1 and 3, second step at 0.5
-            // gives (1 + 3*0.5)/4 = 0.625.
+            // gives (1 + 3*0.5)/4 = 0.625. The start is taken now: Progress<T> runs the callback
+            // later, possibly after finished has moved on.
+            var start = finished;
             var stepProgress = new Progress<LoaderProgress>(p =>
                 progress?.Report(new LoaderProgress(
                     step.Name,
-                    (finished + step.Weight * p.Progress) / totalWeight,
+                    (start + step.Weight * p.Progress) / totalWeight,
                     p.Message)));
             try
             {
