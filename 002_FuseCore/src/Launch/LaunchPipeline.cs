@@ -37,7 +37,7 @@ namespace Fuse.Core.Launch
                     if (options.AutoRepair != null) await options.AutoRepair(c.Version).ConfigureAwait(false);
                 })
                 .Then(new JavaStep(_http), 3, (c, java) => c.Java = java)
-                .Then("解压natives", 1, (c, _) => Task.Run(() => ExtractNatives(c), ct))
+                .Then("解压本地库", 1, (c, token) => Task.Run(() => ExtractNatives(c), token))
                 .Then("登录", 1, async (c, token) => c.Auth = await AuthProvider.GetAuthAsync(token).ConfigureAwait(false))
                 .Then("生成参数", 1, (c, _) =>
                 {
