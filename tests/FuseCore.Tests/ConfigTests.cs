@@ -219,6 +219,10 @@ public class ConfigTests
         Assert.Equal(("::1", 25570), PingProbe.Split("[::1]:25570"));
         Assert.Equal(("2001:db8::1", 25565), PingProbe.Split("[2001:db8::1]"));
         Assert.Equal(("2001:db8::1", 25565), PingProbe.Split("2001:db8::1"));
+        // The launch's legacy --server/--port pair splits the same way.
+        var game = ArgumentBuilder.BuildGameArgs(new McVersion { MinecraftArguments = "--username ${auth_player_name}" },
+            new LaunchProfile { ServerAddress = "[::1]:25570" }, new RuleEnvironment());
+        Assert.Equal(new[] { "--server", "::1", "--port", "25570" }, game.Skip(2));
 
         var servers = new List<ServerEntry>
         {

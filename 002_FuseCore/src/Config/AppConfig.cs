@@ -30,7 +30,7 @@ public sealed class AppConfig
 
     public int MaxConcurrentTasks { get; set; } = 3;
     public int SmallFileParallelism { get; set; } = 16;
-    public string MicrosoftClientId { get; set; } = "YOUR_MICROSOFT_CLIENT_ID";   // TEMP until MicrosoftAccount compiles (issue 5): MicrosoftAccount.DefaultClientId
+    public string MicrosoftClientId { get; set; } = Fuse.Core.Auth.MicrosoftAccount.DefaultClientId;
 
     // 窗口位置：-1 表示还没摆过，由窗口自己挑默认位置。
     public double WidgetLeft { get; set; } = -1;
