@@ -249,7 +249,7 @@ namespace Fuse.Core.Installer {
             return dest;
         }
 
-        private static IProgress<double> ToScaled(IProgress<double> progress, double offset, double weight) {
+        internal static IProgress<double> ToScaled(IProgress<double> progress, double offset, double weight) {
             // The returned progress maps 0–1 into offset to offset+weight, so 0.5 with (0.8, 0.2)
             // reports 0.9; a null target drops reports.
             return new CallbackProgress(p => progress?.Report(offset + weight * p));

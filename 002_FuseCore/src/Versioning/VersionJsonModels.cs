@@ -93,9 +93,9 @@ public sealed class McLibrary
     public Dictionary<string, McArtifact>? Classifiers { get; set; }
     public List<McRule>? Rules { get; set; }
 
-    // 没有 downloads.artifact 时按 Maven 坐标推 path，
+    // 没有 downloads 时按 Maven 坐标推 path，
     // 避免 Fabric 等只给 url 的库因缺 path 而被丢弃
-    private static string MavenRelativePath(string coord)
+    internal static string MavenRelativePath(string coord)
     {
         var extension = "jar";
         int atIndex = coord.IndexOf('@');
@@ -138,7 +138,7 @@ public sealed class McLibrary
                     lib.Classifiers[p.Name] = (p.Value as JObject)?.ToObject<McArtifact>() ?? new McArtifact();
             }
         }
-        if (lib.Artifact == null && !string.IsNullOrEmpty(lib.Name) && lib.Name.Contains(":"))
+        if (o["downloads"] == null && !string.IsNullOrEmpty(lib.Name) && lib.Name.Contains(":"))
         {
             var path = MavenRelativePath(lib.Name);
             if (path != null)
