@@ -282,6 +282,27 @@ public class InstallerTests
     }
 
     [Fact]
+    public async Task OptiFineInstallTask_RunsPatcherIntoLibrariesAndWritesInheritingVersion()
+    {
+        using var g = new Game();
+        await g.Run(g.VanillaTask());
+        g.Hosts.Add("https://bmclapi2.bangbang93.com/optifine/9.9/HD_U/A1", Zip(("launchwrapper-of.txt", "2.1\n"), ("launchwrapper-of-2.1.jar", "wrapper")));
+        var log = FakeJava(g.Dir.Combine("jdk"));
+
+        await g.Run(new DownloadTaskRecord { Kind = "optifine-install", Name = "OptiFine",
+            Meta = g.Meta(new { GameVersion = "9.9", LoaderVersion = "OptiFine 9.9 HD_U A1", JavaHome = g.Dir.Combine("jdk") }) });
+
+        var args = File.ReadAllLines(log).Single().TrimEnd('|').Split('|');
+        Assert.Equal(new[] { "optifine.Patcher", g.Dir.Combine("versions", "9.9", "9.9.jar") }, args[2..4]);
+        Assert.Equal(g.LibFile("optifine/OptiFine/9.9_HD_U_A1/OptiFine-9.9_HD_U_A1.jar"), args[^1]);
+        Assert.True(File.Exists(g.LibFile("optifine/launchwrapper-of/2.1/launchwrapper-of-2.1.jar")));
+        var v = VersionJsonLoader.Load(g.Versions, "9.9-OptiFine_HD_U_A1");
+        Assert.Equal("net.minecraft.launchwrapper.Launch", v.MainClass);
+        Assert.Contains(v.Libraries, l => l.Name == "optifine:OptiFine:9.9_HD_U_A1");
+        Assert.Contains(v.Arguments!.Game, a => a.Values.Contains("optifine.OptiFineTweaker"));
+    }
+
+    [Fact]
     public async Task Doctor_NamesMissingClientJarAndLibrary_NoneWhenComplete()
     {
         using var g = new Game();
