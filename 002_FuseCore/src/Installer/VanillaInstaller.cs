@@ -10,7 +10,7 @@ namespace Fuse.Core.Installer;
 /// </summary>
 public sealed class VanillaInstaller
 {
-    public const string ResourcesBase = "https://resources.download.minecraft.net/";
+    private const string ResourcesBase = "https://resources.download.minecraft.net/";
 
     private readonly HttpClient _http;
 
