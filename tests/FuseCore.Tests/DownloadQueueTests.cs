@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using Fuse.Core.Download;
-using Xunit;
 
 namespace FuseCore.Tests;
 

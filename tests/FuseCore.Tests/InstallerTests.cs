@@ -5,7 +5,6 @@ using Fuse.Core.Download;
 using Fuse.Core.Installer;
 using Fuse.Core.Versioning;
 using Newtonsoft.Json.Linq;
-using Xunit;
 
 namespace FuseCore.Tests;
 
