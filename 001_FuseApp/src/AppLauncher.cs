@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Fuse.Core.Launch;
+using Fuse.Core.Launching;
 
 namespace Fuse.App;
 
@@ -99,7 +100,7 @@ public static class AppLauncher
                         status("正在修复模组冲突…");
                         var modsPath = System.IO.Path.Combine(gameDirectory, "mods");
                         var outcome = await Fuse.Core.ModConflict.ModConflictFixer.ApplyAsync(
-                            modsPath, gameVersion, "", dlg.Selected,
+                            modsPath, gameVersion, loader, dlg.Selected,
                             AppServices.Http, new System.Progress<string>(msg => status(msg)),
                             System.Threading.CancellationToken.None);
                         // If even one fix failed, the launch is aborted after the user sees the
@@ -126,10 +127,10 @@ public static class AppLauncher
         }
 
         // 取外置登录器的 javaagent 参数（无则为空）
-        var agentArg = await AppServices.PrepareExternalLaunchAsync().ConfigureAwait(false);
+        var agentArg = await AppServices.PrepareExternalLaunchAsync();
 
         // 准备自定义皮肤
-        await AppServices.PrepareSkinAsync(versionId, root).ConfigureAwait(false);
+        await AppServices.PrepareSkinAsync(versionId, root);
 
         var pipeline = new LaunchPipeline(AppServices.Http)
         {

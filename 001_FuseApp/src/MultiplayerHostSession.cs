@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Fuse.Core.Launching;
 using Fuse.Core.Multiplayer;
 using Fuse.Core.Versioning;
 

@@ -11,7 +11,7 @@ namespace Fuse.App;
 /// </summary>
 public static class NoticeDialog
 {
-    public static void Show(string title, string message, string actionLabel, Action? action)
+    public static void Show(string title, string message, string? actionLabel = null, Action? action = null)
     {
         // AllowsTransparency requires WindowStyle.None, so the rounded border is the only chrome.
         var w = new Window

@@ -260,7 +260,7 @@ internal static class ElevationStatus
     {
         try
         {
-            var exe = System.Reflection.Assembly.GetEntryAssembly()?.Location;
+            var exe = Environment.ProcessPath;
             if (string.IsNullOrEmpty(exe)) return false;
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe)
             {

@@ -167,7 +167,7 @@ namespace Fuse.App
         }
 
         /// <summary>下载安装包到临时目录;下载完校验哈希;返回本地路径。</summary>
-        public static async Task<string> DownloadAsync(Manifest m, Action<int>? progress)
+        public static async Task<string> DownloadAsync(Manifest m, Action<int>? progress = null)
         {
             if (!IsValidVersion(m.Version))
                 throw new InvalidOperationException($"清单版本号不合法,拒绝下载:{m.Version}");

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using Fuse.Core.Branding;
 using Fuse.Core.Logging;
 
 namespace Fuse.App.Panels
