@@ -62,12 +62,12 @@ public sealed class FuseLinkGuest : System.IDisposable
     }
 
     /// <summary>等待打洞完成(房主接受回执之后调用)。返回本机代理端口,失败返回 0。触发 <see cref="Ready"/>。</summary>
-    public async System.Threading.Tasks.Task<int> WaitForReadyAsync(int extraTimeoutMs, CancellationToken ct = default)
+    public async System.Threading.Tasks.Task<int> WaitForReadyAsync(int timeoutMs, CancellationToken ct = default)
     {
         // Only starts a connect if Prepare() did not; otherwise the deadline here just limits how
         // long we wait.
-        _connectTask ??= System.Threading.Tasks.Task.Run(() => ConnectCoreAsync(extraTimeoutMs));
-        long deadline = (long)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds + extraTimeoutMs;
+        _connectTask ??= System.Threading.Tasks.Task.Run(() => ConnectCoreAsync(timeoutMs));
+        long deadline = (long)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds + timeoutMs;
         while ((long)(System.DateTime.UtcNow - new System.DateTime(1970, 1, 1)).TotalMilliseconds < deadline)
         {
             if (IsReady) return ProxyPort;
@@ -129,9 +129,9 @@ public sealed class FuseLinkGuest : System.IDisposable
             {
                 int n = await stream.ReadAsync(buf, 0, buf.Length).ConfigureAwait(false);
                 if (n <= 0) break;
-                for (int off = 0; off < n; off += 1000)
+                for (int off = 0; off < n; off += LinkFrame.MaxPayload - 3)
                 {
-                    var piece = new byte[System.Math.Min(1000, n - off)];
+                    var piece = new byte[System.Math.Min(LinkFrame.MaxPayload - 3, n - off)];
                     System.Array.Copy(buf, off, piece, 0, piece.Length);
                     _pipe!.SendSegment(LinkFrame.Encode(connId, 2, piece));
                 }
