@@ -204,7 +204,7 @@ namespace Fuse.App
             if (_guest == null || _selected == null) return;
             if (_p2pJoinButton != null) _p2pJoinButton.IsEnabled = false;
             if (_p2pStatus != null) _p2pStatus.Text = "等待直连建立…(房主粘贴回执后自动连通)";
-            var port = await _guest.WaitForReadyAsync(extraTimeoutMs: 30_000).ConfigureAwait(true);
+            var port = await _guest.WaitForReadyAsync(timeoutMs: 30_000).ConfigureAwait(true);
             // Enabled again even on success, so a failed launch confirmation can be retried.
             if (_p2pJoinButton != null) _p2pJoinButton.IsEnabled = true;
             // A port of zero or less means the direct link wasn't ready within 30 s.
