@@ -15,12 +15,6 @@ namespace Fuse.App
     {
         private const string Prefix = "authlib-injector:yggdrasil-server:";
 
-        /// <summary>
-        /// The API root of the last dropped site. The login page fills its site box with it and
-        /// clears it.
-        /// </summary>
-        public static string? PendingApiRoot { get; set; }
-
         public static bool TryGetUrl(IDataObject data) => TryGetUrl(data, out _);
 
         public static bool TryGetUrl(IDataObject data, out string url)
@@ -43,7 +37,8 @@ namespace Fuse.App
             try
             {
                 var server = await ExternalAuth.ProbeAsync(AppServices.Http, url, CancellationToken.None);
-                PendingApiRoot = server.ApiRoot;
+                // The login page reads and clears this when it is created.
+                LoginPanel.PendingExternalSite = server.ApiRoot;
                 var widget = owner as WidgetWindow ?? AppServices.Widget;
                 if (widget == null) return;
                 // An open login page is closed first so the new one opens with this site filled in.
