@@ -1,4 +1,5 @@
 using Fuse.Core.Auth;
+using Fuse.Core.Config;
 using Newtonsoft.Json;
 
 namespace Fuse.Core.Accounts;
@@ -41,21 +42,8 @@ public sealed class AccountStore
 
     public void Load()
     {
-        lock (_lock)
-        {
-            try
-            {
-                // A missing, unreadable or malformed file gives the defaults; the next save
-                // overwrites it.
-                Data = File.Exists(_path)
-                    ? JsonConvert.DeserializeObject<AccountData>(File.ReadAllText(_path)) ?? new AccountData()
-                    : new AccountData();
-            }
-            catch (Exception ex) when (ex is IOException or JsonException)
-            {
-                Data = new AccountData();
-            }
-        }
+        // A missing, unreadable or malformed file gives the defaults; the next save overwrites it.
+        lock (_lock) Data = JsonFile.Load<AccountData>(_path);
     }
 
     /// <summary>
@@ -132,11 +120,7 @@ public sealed class AccountStore
         lock (_lock)
         {
             change(Data);
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            // Written through a temp file so a crash never leaves half a file.
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, JsonConvert.SerializeObject(Data, Formatting.Indented));
-            File.Move(tmp, _path, overwrite: true);
+            JsonFile.Save(_path, Data);
         }
     }
 }
