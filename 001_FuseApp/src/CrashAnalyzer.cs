@@ -68,7 +68,7 @@ internal static class CrashAnalyzer
     /// Opens with ReadWrite and Delete sharing so a log the game still holds open can be read. Any
     /// failure yields an empty string, which later gives no suspects and an empty excerpt.
     /// </summary>
-    private static string ReadTail(string path, int maxBytes)
+    internal static string ReadTail(string path, int maxBytes)
     {
         try
         {

@@ -514,7 +514,7 @@ namespace Fuse.App.Panels
             string displayName = $"{packName} {packVersion}";
             // This polls the queue once a second off the UI thread. The loop stops when the task
             // disappears from the queue or reaches any final status. The display name is written
-            // only on Succeeded. Changed is marshalled back through the Dispatcher because
+            // only on Completed. Changed is marshalled back through the Dispatcher because
             // subscribers touch the UI.
             _ = Task.Run(async () =>
             {
@@ -523,9 +523,9 @@ namespace Fuse.App.Panels
                     await Task.Delay(1000).ConfigureAwait(false);
                     var current = AppServices.Queue?.GetTasks().FirstOrDefault(t => t.TaskId == task.TaskId);
                     if (current == null) break;
-                    if (current.Status is DownloadTaskStatus.Queued or DownloadTaskStatus.Running)
+                    if (current.Status is DownloadTaskStatus.Queued or DownloadTaskStatus.Downloading or DownloadTaskStatus.Paused)
                         continue;
-                    if (current.Status == DownloadTaskStatus.Succeeded)
+                    if (current.Status == DownloadTaskStatus.Completed)
                     {
                         var profile = AppServices.VersionProfiles.Get(packVersionId);
                         profile.DisplayName = displayName;
@@ -631,16 +631,16 @@ namespace Fuse.App.Panels
             try
             {
                 var root0 = JObject.Parse(System.IO.File.ReadAllText(path));
-                // Only files whose "kind" is "mcdl-manifest" (case-insensitive) are accepted. The
+                // Only files whose "format" is "mcdl-manifest" (case-insensitive) are accepted. The
                 // file extension alone is not enough.
-                if (!string.Equals(root0.Value<string>("kind"), "mcdl-manifest", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(root0.Value<string>("format"), "mcdl-manifest", StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("不是启动器导出的下载清单(.mcdl.json)");
                 var items = (root0["items"] as JArray) ?? throw new InvalidOperationException("清单内容为空");
-                // The manifest must contain an "mc-version" item with a versionId. The loader is
+                // The manifest must contain an "mc-version" item with a name. The loader is
                 // optional, and the mod list may be empty.
                 var vanilla = items.OfType<JObject>().FirstOrDefault(i => i.Value<string>("type") == "mc-version")
                     ?? throw new InvalidOperationException("清单缺少原版版本");
-                var packMcVersion = vanilla.Value<string>("versionId") ?? throw new InvalidOperationException("原版版本缺少版本号");
+                var packMcVersion = vanilla.Value<string>("name") ?? throw new InvalidOperationException("原版版本缺少版本号");
                 var loader = items.OfType<JObject>().FirstOrDefault(i => i.Value<string>("type") == "loader");
                 var mods = items.OfType<JObject>().Where(i => i.Value<string>("type") == "mod").ToList();
 
@@ -652,7 +652,7 @@ namespace Fuse.App.Panels
                     Show(new InfoWindow("请先切换游戏目录", "外部游戏目录不支持清单导入,请先切换到「Fuse 启动器文件夹」。"));
                     return;
                 }
-                string? loaderVersion = loader != null ? loader.Value<string>("loaderVersion") : null;
+                string? loaderVersion = loader != null ? loader.Value<string>("version") : null;
                 // A loader version switches the id to the Fabric naming. For example, 1.20.1 with
                 // loader 0.15.7 gives "1.20.1-fabric-0.15.7". Without one, the id is the plain
                 // game version. Any loader entry is installed as "fabric-install".
@@ -687,8 +687,8 @@ namespace Fuse.App.Panels
                         await System.Threading.Tasks.Task.Delay(1000).ConfigureAwait(false);
                         var current = AppServices.Queue?.GetTasks().FirstOrDefault(t => t.TaskId == vanillaTask.TaskId);
                         if (current == null) break;
-                        if (current.Status is DownloadTaskStatus.Queued or DownloadTaskStatus.Running) continue;
-                        if (current.Status != DownloadTaskStatus.Succeeded)
+                        if (current.Status is DownloadTaskStatus.Queued or DownloadTaskStatus.Downloading or DownloadTaskStatus.Paused) continue;
+                        if (current.Status != DownloadTaskStatus.Completed)
                         {
                             Dispatcher.BeginInvoke(new Action(() => Toast.ShowNearOrb("清单导入中止:原版安装失败")));
                             break;

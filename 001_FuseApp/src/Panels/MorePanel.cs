@@ -316,7 +316,7 @@ namespace Fuse.App.Panels
         {
             // Process.Start on a URL or mailto string relies on the shell to pick the handler. Any
             // failure, such as no handler being registered, is silently ignored.
-            try { Process.Start(url); } catch (Exception) { }
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch (Exception) { }
         }
 
         // 法律信息小节标题 —— 区分「匿名信息与数据」之下的声明条目

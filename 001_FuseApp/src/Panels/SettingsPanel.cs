@@ -717,7 +717,7 @@ namespace Fuse.App.Panels
                     // missing from the manifest skips the base client but still queues the loader.
                     if (officialIds.Contains(gameVersion))
                     {
-                        QueueVanillaInstall(gameVersion, queuedKeys, manifest, ref queued);
+                        QueueVanillaInstall(AppServices.ActiveGameDirectory, gameVersion, queuedKeys, manifest, ref queued);
                     }
                     else if (!hasLoader)
                     {
@@ -725,7 +725,7 @@ namespace Fuse.App.Panels
                         continue;
                     }
                     if (hasLoader)
-                        QueueLoaderInstall(a.Kind, gameVersion, a.LoaderVersion, a.VersionId, queuedKeys, ref queued);
+                        QueueLoaderInstall(AppServices.ActiveGameDirectory, a.Kind, gameVersion, a.LoaderVersion, a.VersionId, queuedKeys, ref queued);
                 }
 
                 if (_repairHint is not null)
@@ -1261,8 +1261,8 @@ namespace Fuse.App.Panels
         /// </summary>
         private void Save() { if (!_loading) AppServices.SaveConfig(); }
 
-        /// <summary>补官方客户端：按游戏版本去重后加入原版安装任务。</summary>
-        private static void QueueVanillaInstall(string gameVersion, HashSet<string> queuedKeys,
+        /// <summary>补官方客户端：按游戏版本去重后加入原版安装任务（装进 gameRoot 这个游戏目录）。</summary>
+        internal static void QueueVanillaInstall(string gameRoot, string gameVersion, HashSet<string> queuedKeys,
             List<Fuse.Core.Sources.MojangVersionEntry> manifest, ref int queued)
         {
             // The key is added before the manifest lookup, so a version missing from the manifest
@@ -1276,11 +1276,11 @@ namespace Fuse.App.Panels
             if (entry is null) return;
             var meta = Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
-                mcVersion = gameVersion,
-                versionsRoot = AppServices.VersionsRoot,
-                librariesRoot = AppServices.LibrariesRoot,
-                assetsRoot = AppServices.AssetsRoot,
-                instanceDir = AppServices.InstanceDirectory(gameVersion),
+                versionId = gameVersion,
+                versionsRoot = System.IO.Path.Combine(gameRoot, "versions"),
+                librariesRoot = System.IO.Path.Combine(gameRoot, "libraries"),
+                assetsRoot = System.IO.Path.Combine(gameRoot, "assets"),
+                gameDirectory = AppServices.InstanceDirectoryIn(gameRoot, gameVersion),
             });
             AppServices.Queue.Enqueue(new Fuse.Core.Download.DownloadTaskRecord
             {
@@ -1293,8 +1293,8 @@ namespace Fuse.App.Panels
             queued++;
         }
 
-        /// <summary>补加载器：按类型、游戏版本与加载器版本去重后加入加载器安装任务。</summary>
-        private static void QueueLoaderInstall(string kind, string gameVersion, string loaderVersion,
+        /// <summary>补加载器：按类型、游戏版本与加载器版本去重后加入加载器安装任务（装进 gameRoot 这个游戏目录）。</summary>
+        internal static void QueueLoaderInstall(string gameRoot, string kind, string gameVersion, string loaderVersion,
             string versionId, HashSet<string> queuedKeys, ref int queued)
         {
             // De-duplication includes the loader version. Two installs of the same loader kind on
@@ -1303,12 +1303,13 @@ namespace Fuse.App.Panels
             if (!queuedKeys.Add(key)) return;
             var meta = Newtonsoft.Json.JsonConvert.SerializeObject(new
             {
+                gameVersion = gameVersion,
                 mcVersion = gameVersion,
                 loaderVersion = loaderVersion,
-                versionsRoot = AppServices.VersionsRoot,
-                librariesRoot = AppServices.LibrariesRoot,
-                assetsRoot = AppServices.AssetsRoot,
-                instanceDir = AppServices.InstanceDirectory(versionId),
+                versionsRoot = System.IO.Path.Combine(gameRoot, "versions"),
+                librariesRoot = System.IO.Path.Combine(gameRoot, "libraries"),
+                assetsRoot = System.IO.Path.Combine(gameRoot, "assets"),
+                gameDirectory = AppServices.InstanceDirectoryIn(gameRoot, versionId),
             });
             // Unlike the vanilla task, this record carries no source URL or hash. Everything the
             // installer needs travels in Meta.

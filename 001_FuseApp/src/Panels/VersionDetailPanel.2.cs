@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Fuse.Core.Config;
 using Fuse.Core.Installer;
+using Fuse.Core.Launching;
 using Fuse.Core.Sources;
 using Newtonsoft.Json.Linq;
 
@@ -113,7 +114,7 @@ namespace Fuse.App.Panels
                 this.Toast("已开始安装新版本 " + newVersion); _packNewVersion = null; RenderTab();
                 // Fire-and-forget: the backfill waits on the queued task off the UI thread, and
                 // its result is not observed here.
-                _ = System.Threading.Tasks.Task.Run(() => BackfillAsync(task, fromDir, newId, newVersion));
+                _ = System.Threading.Tasks.Task.Run(() => new ModpackUpdateJob { owner = this, pack = (meta.Value.slug, newVersion, meta.Value.title), task = task, fromDir = fromDir, newId = newId, newVersion = newVersion }.RunAsync());
             }
             catch (Exception ex) { this.Toast("安装失败:" + ex.Message); }
         }
@@ -374,7 +375,7 @@ namespace Fuse.App.Panels
             try
             {
                 this.Toast("正在获取官方清单…");
-                var entries = await MojangSource.FetchManifestAsync(AppServices.Http);
+                var entries = await MojangSource.FetchManifestAsync(AppServices.Http, System.Threading.CancellationToken.None);
                 // The game version must appear exactly, case-sensitively, in the official
                 // manifest. Otherwise repair cannot start and the method throws.
                 var entry = entries.FirstOrDefault(v => v.Id == _gameVersion) ?? throw new InvalidOperationException("官方清单里没有 " + _gameVersion);

@@ -36,7 +36,7 @@ namespace Fuse.App.Panels
                 if (!dialog.ShowDialog().GetValueOrDefault()) return;
                 // Switching the game version is an alternative to repairing, so it returns without
                 // applying any selected fixes.
-                if (dialog.SwitchGameVersion) { await SwitchGameVersionAsync(report.SuggestedGameVersion); return; }
+                if (dialog.SwitchGameVersion) { await SwitchMinecraftVersionAsync(report.SuggestedGameVersion); return; }
                 // A confirmed dialog with nothing selected is treated like a cancel: no toast, no
                 // fixer call, no re-render.
                 if (dialog.Selected.Count == 0) return;
@@ -45,7 +45,7 @@ namespace Fuse.App.Panels
                 // Progress messages are queued onto the dispatcher so the toast is always updated
                 // on the UI thread, whatever thread the fixer reports from.
                 var progress = new Progress<string>(msg => Dispatcher.BeginInvoke((Action)(() => Toast(msg, _conflictCard))));
-                var outcome = await Fuse.Core.ModConflict.ModConflictFixer.ApplyAsync(ModsDir(), _gameVersion, _loader, dialog.Selected, AppServices.Http, progress);
+                var outcome = await Fuse.Core.ModConflict.ModConflictFixer.ApplyAsync(ModsDir(), _gameVersion, _loader, dialog.Selected, AppServices.Http, progress, System.Threading.CancellationToken.None);
 
                 string resultText = outcome.Applied.Count + " 项已修复";
                 // Partial success is still reported as a result: the applied count comes first,

@@ -56,7 +56,7 @@ namespace Fuse.App.Panels
                             var meta = new JObject {
                                 ["mcVersion"] = mc, ["loaderVersion"] = loaders[0],
                                 ["versionsRoot"] = VRoot(), ["librariesRoot"] = LibsRoot(), ["assetsRoot"] = AssetsRoot(),
-                                ["instancesRoot"] = Path.Combine(AppServices.InstallDirectory, "instances"),
+                                ["instancesRoot"] = Path.Combine(_gameRoot, "instances"),
                             };
                             var task = AppServices.Queue.Enqueue(new DownloadTaskRecord { Name = mc + " + Fabric + OptiFine", Kind = "optifine-assemble", Meta = meta.ToString() });
                             // Registering the task under "version-detail" ties its progress to
@@ -66,24 +66,13 @@ namespace Fuse.App.Panels
                             // poll starts.
                             RenderTab();
                             // This id must match the folder the assemble task creates under
-                            // instances, or the mods directory loaded on completion would point
+                            // instances, or the mods directory shown on completion would point
                             // elsewhere.
                             string derivedId = mc + "-fabric-" + loaders[0];
-                            string modsDir = Path.Combine(AppServices.InstallDirectory, "instances", derivedId, "mods");
-                            // A one-second poll on the UI thread watches the queued task. The
-                            // timer stops only when the task finishes, and the mods folder is
-                            // loaded only on a completed status.
-                            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-                            timer.Tick += delegate
-                            {
-                                if (task.IsFinished)
-                                {
-                                    timer.Stop();
-                                    if (task.Status == DownloadTaskRecord.StatusCompleted) AppServices.LoadModpackRecord(null, modsDir);
-                                    RenderTab();
-                                }
-                            };
-                            timer.Start();
+                            string modsDir = Path.Combine(_gameRoot, "instances", derivedId, "mods");
+                            // A poll on the UI thread watches the queued task and, once it has
+                            // completed, points the user at the mods folder.
+                            WatchOptifineCompletion(task.TaskId, modsDir);
                         }
                         catch (Exception ex)
                         {
@@ -486,7 +475,7 @@ namespace Fuse.App.Panels
                     HorizontalAlignment = HorizontalAlignment.Left, Height = 42 };
                 AutomationProperties.SetName(install, "一键安装配套前置");
                 // The flag is set before redrawing so the redrawn card shows the waiting note.
-                install.Click += delegate { _shaderPrePending = true; InstallShaderPreRequisite(); RenderTab(); };
+                install.Click += delegate { _shaderPrePending = true; _ = ResolveAndEnqueueShaderPrePendingsAsync(); RenderTab(); };
                 sp.Children.Add(install);
             }
             Button recheck = new Button { Content = "重新检测", Style = (Style)Application.Current.Resources["ChipButton"],
@@ -496,46 +485,6 @@ namespace Fuse.App.Panels
             sp.Children.Add(recheck);
             card.Child = sp;
             return card;
-        }
-
-        private async Task InstallShaderPreRequisite()
-        {
-            try
-            {
-                string mc = ResolveMcVersion(_versionId);
-                // An empty loader falls back to fabric, and any loader other than quilt, forge or
-                // neoforge is searched as fabric.
-                string loader = _loader == "" ? "fabric" : _loader;
-                ModrinthSource src = new ModrinthSource(AppServices.Http, new Fuse.Core.Mods.ModrinthFilterPolicy());
-                string loaderKey = loader == "quilt" ? "quilt" : (loader == "forge" ? "forge" : (loader == "neoforge" ? "neoforge" : "fabric"));
-                ModrinthHit hit = null;
-                // A failed search is treated like no match, which falls through to opening the
-                // mods folder.
-                try
-                {
-                    List<ModrinthHit> hits = await src.SearchAsync("sodium shaderpacks", "", "mod", mc, new[] { loaderKey }, 0, CancellationToken.None);
-                    hit = hits.Count > 0 ? hits[0] : null;
-                }
-                catch (Exception) { }
-                string destDir = ModsDir();
-                // The folder is created first so both the explorer fallback and the download have
-                // a target.
-                Directory.CreateDirectory(destDir);
-                // With no search result, the mods folder is opened so the user can add the file by
-                // hand.
-                if (hit == null)
-                {
-                    ContentActions.OpenPathInExplorer(destDir);
-                }
-                else
-                {
-                    ContentActions.InstallModrinth(AppServices.Queue, CancellationToken.None, hit, destDir);
-                }
-            }
-            catch (Exception ex)
-            {
-                ErrorReporter.Report("前置安装失败", ex, null);
-            }
         }
     }
 }

@@ -245,8 +245,7 @@ namespace Fuse.App.Panels
                     int best = 1;
                     void Update(string source, string query)
                     {
-                        var s = NameMatchScore(source, query);
-                        if (s > best) best = s;
+                        ScoreMatch(source, query, ref best);
                     }
                     Update(zhName, zhQ);
                     Update(title, enQ);
@@ -478,6 +477,8 @@ namespace Fuse.App.Panels
                                 var rec = AppServices.Queue.Enqueue(new DownloadTaskRecord { Name = System.IO.Path.GetFileName(it.DestPath), Kind = "file", SourceUrl = it.Url, DestPath = it.DestPath, ExpectedHash = it.ExpectedHash });
                                 DownloadFocus.Register(rec.TaskId, "version-detail");
                                 state.TaskIds.Add(rec.TaskId);
+                                // Recorded for the download-manifest export's mod list.
+                                AppServices.RecordModInstall(InstDir(), it.Url, System.IO.Path.GetFileName(it.DestPath), it.ExpectedHash);
                             }
                         }
                         else

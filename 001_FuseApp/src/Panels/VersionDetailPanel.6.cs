@@ -47,6 +47,8 @@ namespace Fuse.App.Panels
             // OnDownloadTaskChanged treat a failure or cancellation of any other task as
             // non-fatal.
             if (isMain) state.MainTaskIds.Add(record.TaskId);
+            // Mods also go into mods.mcdl.json, the list a download-manifest export reads.
+            if (state.Kind == "mod") AppServices.RecordModInstall(InstDir(), file.DownloadUrl, file.FileName, file.Sha1);
         }
 
         /// <summary>Idempotent terminal reaction per queue task change —
@@ -71,7 +73,7 @@ namespace Fuse.App.Panels
                         continue;
                     }
                     if (task.Status == Core.Download.DownloadTaskStatus.Failed
-                        || task.Status == Core.Download.DownloadTaskStatus.Cancelled)
+                        || task.Status == Core.Download.DownloadTaskStatus.Removed)
                     {
                         // dependency failure never poisons success — only the
                         // main file's failure is a hard failure.
@@ -98,7 +100,7 @@ namespace Fuse.App.Panels
             // is removed and redrawn but leaves no record.
             if (!string.IsNullOrEmpty(state.MainFileName))
                 ContentRecordStore.Record(InstDir(), state.Source, state.ProjectId,
-                    state.MainFileName, state.Kind);
+                    state.MainFileName, state.Kind, null);
             // The state is removed before the button is redrawn, so ApplyDownloadButton sees the
             // project as no longer downloading.
             _itemDownloads.Remove(state.ProjectId);
@@ -164,10 +166,10 @@ namespace Fuse.App.Panels
         private void OnDownloadTaskChanged(
             Core.Download.DownloadTaskRecord record)
         {
-            // Queued and Running changes are dropped before marshalling, so the UI thread only
+            // Queued, Downloading and Paused changes are dropped before marshalling, so the UI thread only
             // handles terminal events.
             if (record.Status != Core.Download.DownloadTaskStatus.Failed
-                && record.Status != Core.Download.DownloadTaskStatus.Cancelled
+                && record.Status != Core.Download.DownloadTaskStatus.Removed
                 && record.Status != Core.Download.DownloadTaskStatus.Completed)
                 return;
             // Queue events can arrive on any thread. _itemDownloads and the buttons are only
@@ -658,7 +660,7 @@ namespace Fuse.App.Panels
         }
 
         /// <summary>Polls the download queue once per second until no
-        /// enqueued task id is Queued/Running any more, then re-renders
+        /// enqueued task id is Queued/Downloading/Paused any more, then re-renders
         /// and reports.</summary>
         private async Task WatchModUpdateTasksAsync(List<string> taskIds)
         {
@@ -669,11 +671,12 @@ namespace Fuse.App.Panels
                 // If the queue service is not available, the watcher stops quietly and the
                 // completion toast never appears.
                 if (tasks == null) return;
-                // The loop exits once none of the ids are Queued or Running. Failed, cancelled or
+                // The loop exits once none of the ids are Queued, Downloading or Paused. Failed, removed or
                 // vanished tasks count as finished, so "更新完成" is shown whatever the outcome.
                 if (!tasks.Any(t => taskIds.Contains(t.TaskId)
                     && (t.Status == Core.Download.DownloadTaskStatus.Queued
-                        || t.Status == Core.Download.DownloadTaskStatus.Running)))
+                        || t.Status == Core.Download.DownloadTaskStatus.Downloading
+                        || t.Status == Core.Download.DownloadTaskStatus.Paused)))
                     break;
             }
             await Dispatcher.InvokeAsync(() =>

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using Fuse.Core.Accounts;
 using Fuse.Core.Config;
 using Fuse.Core.Installer;
+using Fuse.Core.Launching;
 using Fuse.Core.Versioning;
 
 namespace Fuse.App.Panels
@@ -384,9 +385,9 @@ namespace Fuse.App.Panels
             // A launch is refused while this version is already starting or running.
             if (LaunchState.IsBusy(_versionId)) { Toast("这个版本已在启动或运行中"); return; }
             var result = await AppLauncher.LaunchAsync(_versionId, msg => Toast(msg), address);
-            // Success is only announced for LaunchResult.Success; other outcomes rely on the
+            // Success is only announced for LaunchOutcome.Started; other outcomes rely on the
             // messages passed through the callback.
-            if (result == LaunchResult.Success) Toast("已启动，正在连接 " + address);
+            if (result == LaunchOutcome.Started) Toast("已启动，正在连接 " + address);
         }
 
         // ======================== 封装的 UI 辅助 ========================

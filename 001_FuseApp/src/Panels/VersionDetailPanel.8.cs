@@ -145,7 +145,7 @@ public partial class VersionDetailPanel : UserControl
                     VersionExporter.ExportFullZipAsync(
                         _versionId,
                         VRoot(),
-                        AppServices.InstancesRoot,
+                        Path.Combine(_gameRoot, "instances"),
                         LibsRoot(),
                         target,
                         CancellationToken.None)).ConfigureAwait(false);
@@ -366,7 +366,7 @@ public partial class VersionDetailPanel : UserControl
         public string? newVersion;
 
         /// <summary>
-        /// Polls the download queue once a second until the tracked task leaves Queued or Running.
+        /// Polls the download queue once a second until the tracked task leaves Queued, Downloading or Paused.
         /// If the task disappears from the queue, the loop ends without migrating, renaming or
         /// showing any notice.
         /// </summary>
@@ -379,7 +379,8 @@ public partial class VersionDetailPanel : UserControl
                 var rec = AppServices.Queue?.GetTasks()?.FirstOrDefault(MatchesTask);
                 if (rec == null) break;
                 if (rec.Status == Fuse.Core.Download.DownloadTaskStatus.Queued ||
-                    rec.Status == Fuse.Core.Download.DownloadTaskStatus.Running)
+                    rec.Status == Fuse.Core.Download.DownloadTaskStatus.Downloading ||
+                    rec.Status == Fuse.Core.Download.DownloadTaskStatus.Paused)
                     continue;
 
                 if (rec.Status != Fuse.Core.Download.DownloadTaskStatus.Completed)
@@ -519,7 +520,7 @@ public partial class VersionDetailPanel : UserControl
             var snapshot = AppServices.Queue?.GetTasks();
             var rec = snapshot?.FirstOrDefault(t => t.TaskId == taskId);
             if (rec == null) return;
-            if (rec.Status == DownloadTaskStatus.Running || rec.Status == DownloadTaskStatus.Queued) return;
+            if (rec.Status == DownloadTaskStatus.Downloading || rec.Status == DownloadTaskStatus.Queued || rec.Status == DownloadTaskStatus.Paused) return;
             timer.Stop();
 
             // Failed or cancelled downloads end silently, and only a completed OptiFine download
@@ -533,7 +534,7 @@ public partial class VersionDetailPanel : UserControl
                 "下载它的 jar，放进下面这个目录即可。" + Environment.NewLine + Environment.NewLine +
                 modsDir,
                 "打开下载页",
-                () => Process.Start("https://www.curseforge.com/minecraft/mc-mods/optifabric"));
+                () => Process.Start(new ProcessStartInfo("https://www.curseforge.com/minecraft/mc-mods/optifabric") { UseShellExecute = true }));
         };
         timer.Start();
     }

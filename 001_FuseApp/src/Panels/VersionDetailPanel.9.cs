@@ -56,6 +56,7 @@ namespace Fuse.App.Panels
                             DestPath = Path.Combine(modsDir, file.FileName),
                             ExpectedHash = (string.IsNullOrEmpty(file.Sha1) ? null : file.Sha1)
                         }).TaskId, "version-detail");
+                        AppServices.RecordModInstall(this.InstDir(), file.Url, file.FileName, file.Sha1);
                         enqueued++;
                     }
                     // Stop at the first pair that resolves; queuing a fallback too would place two
@@ -67,24 +68,14 @@ namespace Fuse.App.Panels
                 // downloads run.
                 if (enqueued == 0)
                 {
-                    await this.Dispatcher.InvokeAsync(delegate
-                    {
-                        this.Toast("该版本暂无适配的光影前置，建议改用 Fabric / Forge 实例", null);
-                        this._shaderPrePending = false;
-                        this.RenderTab();
-                    });
+                    await this.Dispatcher.InvokeAsync(this.CancelShaderPrerequisite);
                 }
             }
             catch (global::System.Exception ex)
             {
                 // Any failure, including a throw part way through queuing, clears the pending flag
                 // so the tab can offer the action again.
-                await this.Dispatcher.InvokeAsync(delegate
-                {
-                    this._shaderPrePending = false;
-                    this.Toast("前置下载失败:" + ex.Message, null);
-                    this.RenderTab();
-                });
+                await this.Dispatcher.InvokeAsync(() => this.OnShaderPrerequisiteFailed(ex));
             }
         }
 
@@ -118,18 +109,23 @@ namespace Fuse.App.Panels
                     // exists, so repeating a switch does not download the game again.
                     if (!global::System.IO.File.Exists(global::System.IO.Path.Combine(this.VRoot(), prepareInstanceId, prepareInstanceId + ".json")))
                     {
+                        // The version json's URL and sha1 come from the official manifest.
+                        MojangVersionEntry entry = (await MojangSource.FetchManifestAsync(AppServices.Http, CancellationToken.None)).FirstOrDefault(v => v.Id == targetVersion)
+                            ?? throw new global::System.InvalidOperationException("官方清单里没有 " + targetVersion);
                         global::System.String meta = global::Newtonsoft.Json.JsonConvert.SerializeObject(new
                         {
                             versionId = targetVersion,
                             versionsRoot = this.VRoot(),
                             librariesRoot = this.LibsRoot(),
                             assetsRoot = this.AssetsRoot(),
-                            instanceDir = preparedInstanceDir
+                            gameDirectory = preparedInstanceDir
                         });
                         DownloadTaskRecord downloadTaskRecord = AppServices.Queue.Enqueue(new DownloadTaskRecord
                         {
                             Name = "Minecraft " + targetVersion + "（切换版本）",
                             Kind = "vanilla-install",
+                            SourceUrl = entry.Url,
+                            ExpectedHash = entry.Sha1,
                             Meta = meta
                         });
                         await WaitForInstallAsync(downloadTaskRecord.TaskId, "原版 " + targetVersion);
@@ -138,13 +134,13 @@ namespace Fuse.App.Panels
                     // the vanilla wait because it layers onto that version.
                     global::System.String meta2 = global::Newtonsoft.Json.JsonConvert.SerializeObject(new
                     {
-                        gameVersionId = targetVersion,
-                        sharedVersionId = targetVersion,
+                        gameVersion = targetVersion,
+                        mcVersion = targetVersion,
                         loaderVersion = fabricVersion,
                         versionsRoot = this.VRoot(),
                         librariesRoot = this.LibsRoot(),
                         assetsRoot = this.AssetsRoot(),
-                        instanceDir = preparedInstanceDir
+                        gameDirectory = preparedInstanceDir
                     });
                     DownloadTaskRecord downloadTaskRecord2 = AppServices.Queue.Enqueue(new DownloadTaskRecord
                     {
@@ -214,7 +210,7 @@ namespace Fuse.App.Panels
                 {
                     break;
                 }
-                bool failed = downloadTaskRecord.Status == DownloadTaskStatus.Failed || downloadTaskRecord.Status == DownloadTaskStatus.Cancelled;
+                bool failed = downloadTaskRecord.Status == DownloadTaskStatus.Failed || downloadTaskRecord.Status == DownloadTaskStatus.Removed;
                 if (failed)
                 {
                     throw new global::System.InvalidOperationException(label + " 安装失败：" + (downloadTaskRecord.ErrorMessage ?? "未知错误"));

@@ -382,12 +382,6 @@ namespace Fuse.App.Panels
                 Text = _javaExpanded ? "▴" : "▾", FontSize = 12, Foreground = T2, VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(_javaChevron, 1); javaGrid.Children.Add(_javaChevron);
-            javaGrid.MouseLeftButtonUp += delegate
-            {
-                _javaExpanded = !_javaExpanded;
-                _javaOptions.Visibility = _javaExpanded ? Visibility.Visible : Visibility.Collapsed;
-                _javaChevron.Text = _javaExpanded ? "▴" : "▾";
-            };
             _content.Children.Add(WrapCard(javaGrid));
             _javaOptions = new StackPanel { Visibility = Visibility.Collapsed };
             _content.Children.Add(_javaOptions);
@@ -427,17 +421,20 @@ namespace Fuse.App.Panels
             // 自动模式时在数值前标"自动"，让人知道内存怎么来的
             memValue.Text = profileOwnsHeap && AppServices.Config.AutoHeap ? ("自动 · " + heap + " MB") : (heap + " MB");
             StackPanel hintHost = new StackPanel { Margin = new Thickness(14, 0, 14, 12) };  // 模组数 / 推荐内存提示
-            slider.ValueChanged += delegate(object sender, RoutedPropertyChangedEventArgs<double> e)
+            BasicTabControls controls = new BasicTabControls
             {
-                // Once the user drags the slider, the label drops the "自动" prefix and shows the
-                // chosen value.
-                memValue.Text = (long)e.NewValue + " MB";
-                RefreshMemoryAdvice(modCount, advisedHeap, false);
+                owner = this, box = box, nameHint = nameHint, hintHost = hintHost,
+                advisedHeap = advisedHeap, modCount = modCount, memValue = memValue, slider = slider
             };
+            // Clicking the Java row expands it and fills its options.
+            javaGrid.MouseLeftButtonUp += controls.ToggleJava;
+            // Once the user drags the slider, the label drops the "自动" prefix and the chosen
+            // value is saved to this version's profile.
+            slider.ValueChanged += controls.OnMemoryChanged;
             memPanel.Children.Add(slider);
             // The mod count and advised heap are computed once at build. Mods added later are not
             // reflected until the tab is rebuilt.
-            RefreshMemoryAdvice(modCount, advisedHeap, true);
+            controls.RenderMemoryHint();
             memPanel.Children.Add(hintHost);
             _content.Children.Add(WrapCard(memPanel));
 
@@ -550,7 +547,7 @@ namespace Fuse.App.Panels
 
         // ── 整合包更新 ──────────────────────
         /// <summary>读本实例的整合包身份（fusePackSlug/...）；不是整合包版本返回 null</summary>
-        private (string slug, string versionId, string title)? ReadPackMeta()
+        private (string slug, string curVer, string title)? ReadPackMeta()
         {
             try
             {

@@ -23,7 +23,7 @@ public static class InstanceMigrator
     }
 
     /// <summary>Copies every file under src to the same place under dst, overwriting; a missing src copies nothing.</summary>
-    internal static int CopyTree(string src, string dst)
+    public static int CopyTree(string src, string dst)
     {
         if (!Directory.Exists(src)) return 0;
         var copied = 0;
