@@ -166,8 +166,8 @@ namespace Fuse.App.Panels
         private void OnDownloadTaskChanged(
             Core.Download.DownloadTaskRecord record)
         {
-            // Queued, Downloading and Paused changes are dropped before marshalling, so the UI thread only
-            // handles terminal events.
+            // Queued, Downloading and Paused changes are dropped before marshalling, so the UI
+            // thread only handles terminal events.
             if (record.Status != Core.Download.DownloadTaskStatus.Failed
                 && record.Status != Core.Download.DownloadTaskStatus.Removed
                 && record.Status != Core.Download.DownloadTaskStatus.Completed)
@@ -671,8 +671,9 @@ namespace Fuse.App.Panels
                 // If the queue service is not available, the watcher stops quietly and the
                 // completion toast never appears.
                 if (tasks == null) return;
-                // The loop exits once none of the ids are Queued, Downloading or Paused. Failed, removed or
-                // vanished tasks count as finished, so "更新完成" is shown whatever the outcome.
+                // The loop exits once none of the ids are Queued, Downloading or Paused. Failed,
+                // removed or vanished tasks count as finished, so "更新完成" is shown whatever the
+                // outcome.
                 if (!tasks.Any(t => taskIds.Contains(t.TaskId)
                     && (t.Status == Core.Download.DownloadTaskStatus.Queued
                         || t.Status == Core.Download.DownloadTaskStatus.Downloading

@@ -366,9 +366,9 @@ public partial class VersionDetailPanel : UserControl
         public string? newVersion;
 
         /// <summary>
-        /// Polls the download queue once a second until the tracked task leaves Queued, Downloading or Paused.
-        /// If the task disappears from the queue, the loop ends without migrating, renaming or
-        /// showing any notice.
+        /// Polls the download queue once a second until the tracked task leaves Queued, Downloading
+        /// or Paused. If the task disappears from the queue, the loop ends without migrating,
+        /// renaming or showing any notice.
         /// </summary>
         internal async Task RunAsync()
         {
