@@ -192,8 +192,7 @@ namespace Fuse.App.Panels
             var outcome = await AppLauncher.LaunchAsync(_versionId, msg => Toast(msg, _multiplayerCard));
             if (outcome == LaunchOutcome.Failed && _mpSession == session)
             {
-                cts.Cancel();
-                session.CloseByUser();
+                StopHosting();
                 ApplyMpState(new MultiplayerHostState("Closed", "游戏没有启动，联机已取消", null, null, null));
             }
         }
@@ -202,6 +201,9 @@ namespace Fuse.App.Panels
         {
             _mpCts?.Cancel();
             _mpSession?.CloseByUser();
+            // Dropped at once, so a late event from its worker thread no longer reaches the card.
+            _mpSession?.Dispose();
+            _mpSession = null;
             _tunnel?.Stop();
             // CloseByUser raises no event, so the card is reset here.
             ApplyMpState(MultiplayerHostState.Idle);
