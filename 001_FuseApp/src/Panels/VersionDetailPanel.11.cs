@@ -180,8 +180,14 @@ namespace Fuse.App.Panels
             _mpSession?.Dispose();
             _mpHadSuccess = false;
             var session = new MultiplayerHostSession(_versionId, _gameRoot);
-            // Both events come from worker threads.
-            session.StateChanged += s => Dispatcher.BeginInvoke(new Action(() => { if (_mpSession == session) ApplyMpState(s); }));
+            // Both events come from worker threads. Once the session closes (the game has exited or
+            // never opened to LAN) the tunnel has nothing left to forward.
+            session.StateChanged += s => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (_mpSession != session) return;
+                if (s.Phase == "Closed") _tunnel?.Stop();
+                ApplyMpState(s);
+            }));
             session.P2pStatus += msg => Dispatcher.BeginInvoke(new Action(() => { if (_mpSession == session && _p2pStatus != null) _p2pStatus.Text = msg; }));
             var cts = new CancellationTokenSource();
             _mpSession = session; _mpCts = cts;
@@ -224,15 +230,15 @@ namespace Fuse.App.Panels
             _mpInvitePanel.Visibility = invite == null ? Visibility.Collapsed : Visibility.Visible;
             if (invite != null) _mpHadSuccess = true;
             _mpRetryPanel.Visibility = state.Phase == "Closed" ? Visibility.Visible : Visibility.Collapsed;
-            if (state.Phase == "Closed")
+            // Without a single reachable address the other channels are the way forward.
+            if (state.Phase == "Closed" && !_mpHadSuccess) _mpExpandAdvanced?.Invoke();
+            else if (state.Phase == "Ready" && state.Address == null)
             {
-                // The game has exited (or never opened to LAN): the tunnel has nothing left to
-                // forward.
-                _tunnel?.Stop();
-                // Without a single reachable address the other channels are the way forward.
-                if (!_mpHadSuccess) _mpExpandAdvanced?.Invoke();
+                // No channel found: a tunnel that is already up becomes the address, otherwise
+                // the other channels are shown.
+                if (_tunnel?.PublicAddress != null) _mpSession?.SetTunnelAddress(_tunnel.PublicAddress);
+                else _mpExpandAdvanced?.Invoke();
             }
-            else if (state.Phase == "Ready" && state.Address == null) _mpExpandAdvanced?.Invoke();
         }
 
         /// <summary>启动 frpc；它打印出公网地址后交给房主会话当邀请地址。</summary>
