@@ -20,7 +20,7 @@ namespace Fuse.Core.ModConflict
         /// </summary>
         public static async Task<ModFixOutcome> ApplyAsync(
             string modsDir, string gameVersion, string loader, IEnumerable<ModFixAction> actions,
-            HttpClient http, IProgress<string> progress, CancellationToken ct = default)
+            HttpClient http, IProgress<string> progress, CancellationToken ct)
         {
             List<string> applied = new List<string>();
             List<string> failed = new List<string>();
