@@ -151,7 +151,7 @@ public class ModConflictTests
         using var http = new HttpClient(handler);
 
         var report = ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric");
-        var outcome = await ModConflictFixer.ApplyAsync(mods, "1.20.1", "fabric", report.Actions, http, null!);
+        var outcome = await ModConflictFixer.ApplyAsync(mods, "1.20.1", "fabric", report.Actions, http, null!, CancellationToken.None);
 
         Assert.Equal(new[] { "dep-1.1.0.jar", "dup-1.0.jar.disabled", "dup-2.0.jar", "lib-1.0.jar.disabled", "lib-2.1.0.jar", "needy.jar" }, Files(mods));
         Assert.Equal("dep jar", File.ReadAllText(Path.Combine(mods, "dep-1.1.0.jar")));
