@@ -253,7 +253,7 @@ namespace Fuse.App
                         Path.Combine(dir, "versions"),
                         Path.Combine(dir, "instances"),
                         Path.Combine(dir, "libraries"),
-                        includeUnmanaged: !managed));
+                        externalLayout: !managed));
                 }
                 catch (Exception) { /* 单个目录坏了不影响列表 */ }
             }
