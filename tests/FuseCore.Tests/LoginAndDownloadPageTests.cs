@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using Fuse.Core.Accounts;
+using Fuse.Core.Download;
 using Fuse.Core.Sources;
 using Xunit;
 
@@ -105,5 +106,66 @@ public class LoginAndDownloadPageTests
         // The download page queues Display as the loader version; the executor reads it back as
         // "OptiFine <mc> <type> <patch>".
         Assert.Equal(new[] { "OptiFine", "1.20.1", "HD_U", "I6" }, builds[0].Display.Split(' '));
+    }
+
+    /// <summary>Reports half its work, then fails while Fail is set, else runs until cancelled.</summary>
+    private sealed class HalfwayExecutor : IDownloadTaskExecutor
+    {
+        public volatile bool Fail = true;
+
+        public async Task ExecuteAsync(DownloadTaskRecord record, IProgress<double> progress, CancellationToken cancellation)
+        {
+            progress.Report(0.5);
+            if (Fail) throw new IOException("boom");
+            await Task.Delay(Timeout.Infinite, cancellation);
+        }
+    }
+
+    private static DownloadTaskRecord WaitFor(DownloadQueue queue, string id, DownloadTaskStatus status)
+    {
+        for (int i = 0; i < 250; i++)
+        {
+            var r = queue.GetTasks().FirstOrDefault(t => t.TaskId == id);
+            if (r?.Status == status) return r;
+            Thread.Sleep(20);
+        }
+        throw new TimeoutException("task never reached " + status);
+    }
+
+    /// <summary>The download page's task buttons: pause, resume, retry and remove (no other caller uses them).</summary>
+    [Fact]
+    public void TaskButtonsMoveTheTaskThroughItsStatesAndThePausedTaskSurvivesARestart()
+    {
+        using var dir = new TempDir();
+        var path = dir.Combine("tasks.json");
+        var executor = new HalfwayExecutor();
+        var queue = new DownloadQueue(new DownloadTaskStore(path), executor, 1);
+        var seen = new List<DownloadTaskStatus>();
+        queue.TaskChanged += r => { lock (seen) seen.Add(r.Status); };
+        var id = queue.Enqueue(new DownloadTaskRecord { Name = "1.20.1", Kind = "vanilla-install" }).TaskId;
+
+        Assert.Equal("boom", WaitFor(queue, id, DownloadTaskStatus.Failed).ErrorMessage);
+        // Resume only takes a paused task and pause only a running one: a failed task stays failed.
+        queue.Resume(id);
+        queue.Pause(id);
+        Assert.Equal(DownloadTaskStatus.Failed, queue.GetTasks().Single().Status);
+
+        executor.Fail = false;
+        queue.Retry(id);
+        WaitFor(queue, id, DownloadTaskStatus.Downloading);
+        queue.Pause(id);
+        Assert.Equal(0.5, WaitFor(queue, id, DownloadTaskStatus.Paused).Progress);
+        // A restart finds the paused task where it was.
+        Assert.Equal(DownloadTaskStatus.Paused, new DownloadTaskStore(path).RestoreOnStartup().Single().Status);
+
+        queue.Resume(id);
+        WaitFor(queue, id, DownloadTaskStatus.Downloading);
+        Assert.True(queue.Remove(id));
+        Assert.False(queue.Remove(id));
+        Thread.Sleep(100);
+        // The cancelled run does not write the removed task back.
+        Assert.Empty(queue.GetTasks());
+        Assert.Empty(new DownloadTaskStore(path).GetAll());
+        lock (seen) Assert.Equal(DownloadTaskStatus.Removed, seen.Last());
     }
 }
