@@ -108,13 +108,14 @@ public class LoginAndDownloadPageTests
         Assert.Equal(new[] { "OptiFine", "1.20.1", "HD_U", "I6" }, builds[0].Display.Split(' '));
     }
 
-    /// <summary>Reports half its work, then fails while Fail is set, else runs until cancelled.</summary>
+    /// <summary>Reports half its work a moment after it starts, then fails while Fail is set, else runs until cancelled.</summary>
     private sealed class HalfwayExecutor : IDownloadTaskExecutor
     {
         public volatile bool Fail = true;
 
         public async Task ExecuteAsync(DownloadTaskRecord record, IProgress<double> progress, CancellationToken cancellation)
         {
+            await Task.Delay(100);
             progress.Report(0.5);
             if (Fail) throw new IOException("boom");
             await Task.Delay(Timeout.Infinite, cancellation);
@@ -160,10 +161,11 @@ public class LoginAndDownloadPageTests
 
         queue.Resume(id);
         WaitFor(queue, id, DownloadTaskStatus.Downloading);
+        // Removed before its first progress report: neither that report nor the cancelled run
+        // writes the task back.
         Assert.True(queue.Remove(id));
         Assert.False(queue.Remove(id));
-        Thread.Sleep(100);
-        // The cancelled run does not write the removed task back.
+        Thread.Sleep(300);
         Assert.Empty(queue.GetTasks());
         Assert.Empty(new DownloadTaskStore(path).GetAll());
         lock (seen) Assert.Equal(DownloadTaskStatus.Removed, seen.Last());

@@ -206,13 +206,11 @@ namespace Fuse.Core.Download
                 if ((now - lastNotify).TotalMilliseconds < 250)
                     return;
                 lastNotify = now;
-                _store.Upsert(record);
-                OnChanged(record);
+                WriteBack(record);
             });
             record.Status = DownloadTaskStatus.Downloading;
             record.ErrorMessage = null;
-            _store.Upsert(record);
-            OnChanged(record);
+            WriteBack(record);
             try
             {
                 await _executor.ExecuteAsync(record, progress, cts.Token).ConfigureAwait(false);
@@ -242,21 +240,34 @@ namespace Fuse.Core.Download
                     // the final record is not written back. Removing the mark here also keeps
                     // _removed from growing.
                     removed = _removed.Remove(record.TaskId);
+                    // Every other outcome (completed, paused, failed) is persisted here, so this
+                    // write is authoritative and overrides any throttled progress write. It is made
+                    // under the same lock as Remove's tombstone, so a Remove cannot come between.
+                    if (!removed)
+                        _store.Upsert(record);
                 }
                 // Disposed only after the entry has left _running, so Pause cannot find this
                 // source afterwards; the ObjectDisposedException catch in Pause covers the narrow
                 // overlap.
                 cts.Dispose();
-                // Every other outcome (completed, paused, failed) is persisted here, so this write
-                // is authoritative and overrides any throttled progress write.
                 if (!removed)
-                {
-                    _store.Upsert(record);
                     OnChanged(record);
-                }
                 // Signals that a slot has freed, so the pump looks for the next Queued task.
                 _signal.Release();
             }
+        }
+
+        /// <summary>A running task's record is written back only while Remove has not tombstoned it;
+        /// otherwise a progress report after Remove would bring the task back.</summary>
+        private void WriteBack(DownloadTaskRecord record)
+        {
+            lock (_lock)
+            {
+                if (_removed.Contains(record.TaskId))
+                    return;
+                _store.Upsert(record);
+            }
+            OnChanged(record);
         }
 
         private void OnChanged(DownloadTaskRecord record)
