@@ -682,6 +682,10 @@ namespace Fuse.Core.Download
                 // A GUID temp directory per run, always removed in finally; IOException during
                 // that removal is ignored.
                 string tempRoot = Path.Combine(Path.GetTempPath(), "mcdl-optifine-" + Guid.NewGuid().ToString("N"));
+                // The patcher reads the game version's client jar, so it waits for a vanilla
+                // install of that version queued before it, as the loader installs do.
+                SemaphoreSlim gate = LockFor(meta.GameVersion);
+                await gate.WaitAsync(cancellation).ConfigureAwait(false);
                 try
                 {
                     await Installer.OptiFineInstaller.InstallAsync(
@@ -691,6 +695,7 @@ namespace Fuse.Core.Download
                 }
                 finally
                 {
+                    gate.Release();
                     try { if (Directory.Exists(tempRoot)) Directory.Delete(tempRoot, true); }
                     catch (IOException) { }
                 }
