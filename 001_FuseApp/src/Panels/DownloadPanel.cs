@@ -61,7 +61,7 @@ namespace Fuse.App.Panels
 
             _snapshots = new CheckBox { Style = (Style)Application.Current.Resources["GlassToggle"], VerticalAlignment = VerticalAlignment.Center };
             _loaderHeader = Header("加载器");
-            _status = Hint("");
+            _status = DialogKit.Hint("");
 
             if (_fixedVersionId == null)
             {
@@ -72,7 +72,7 @@ namespace Fuse.App.Panels
                 var snapshotRow = new Grid { Margin = new Thickness(2, 8, 0, 0) };
                 snapshotRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 snapshotRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-                snapshotRow.Children.Add(new TextBlock { Text = "显示快照", FontSize = 12.5, Foreground = Res("TextSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center });
+                snapshotRow.Children.Add(new TextBlock { Text = "显示快照", FontSize = 12.5, Foreground = DialogKit.Res("TextSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center });
                 Grid.SetColumn(_snapshots, 1);
                 snapshotRow.Children.Add(_snapshots);
                 _root.Children.Add(snapshotRow);
@@ -133,7 +133,7 @@ namespace Fuse.App.Panels
         private async void LoadManifest()
         {
             _versionList.Children.Clear();
-            _versionList.Children.Add(Hint("正在获取版本列表…"));
+            _versionList.Children.Add(DialogKit.Hint("正在获取版本列表…"));
             try
             {
                 _manifest = await MojangSource.FetchManifestAsync(AppServices.Http, CancellationToken.None);
@@ -142,7 +142,7 @@ namespace Fuse.App.Panels
             catch (Exception ex)
             {
                 _versionList.Children.Clear();
-                _versionList.Children.Add(Hint("获取版本列表失败:" + ex.Message));
+                _versionList.Children.Add(DialogKit.Hint("获取版本列表失败:" + ex.Message));
                 _versionList.Children.Add(Chip("重试", LoadManifest));
             }
         }
@@ -155,7 +155,7 @@ namespace Fuse.App.Panels
             var query = _search.Text.Trim();
             var shown = MojangSource.Filter(_manifest, query, "release").ToList();
             if (_snapshots.IsChecked == true) shown.AddRange(MojangSource.Filter(_manifest, query, "snapshot"));
-            if (shown.Count == 0) _versionList.Children.Add(Hint("没有匹配的版本"));
+            if (shown.Count == 0) _versionList.Children.Add(DialogKit.Hint("没有匹配的版本"));
             foreach (var entry in shown)
             {
                 var chip = Chip(entry.Id, () => { _picked = entry; RenderVersions(); ShowLoaderPart(); });
@@ -201,13 +201,13 @@ namespace Fuse.App.Panels
             if (key == "") return;
             if (key is "forge" or "neoforge")
             {
-                _loaderVersionHost.Children.Add(Hint(key == "forge" ? "Forge 版本号,如 47.2.0" : "NeoForge 版本号,如 20.4.237"));
+                _loaderVersionHost.Children.Add(DialogKit.Hint(key == "forge" ? "Forge 版本号,如 47.2.0" : "NeoForge 版本号,如 20.4.237"));
                 _loaderInput = DialogKit.Input();
                 _loaderVersionHost.Children.Add(_loaderInput);
                 return;
             }
             string mc = GameVersion();
-            _loaderVersionHost.Children.Add(Hint("正在获取版本…"));
+            _loaderVersionHost.Children.Add(DialogKit.Hint("正在获取版本…"));
             try
             {
                 List<object> items = key == "fabric"
@@ -218,7 +218,7 @@ namespace Fuse.App.Panels
                 _loaderVersionHost.Children.Clear();
                 if (items.Count == 0)
                 {
-                    _loaderVersionHost.Children.Add(Hint("没有适用于 " + mc + " 的版本"));
+                    _loaderVersionHost.Children.Add(DialogKit.Hint("没有适用于 " + mc + " 的版本"));
                     return;
                 }
                 _loaderVersions = new ComboBox { ItemsSource = items, SelectedIndex = 0, Margin = new Thickness(0, 8, 0, 0) };
@@ -229,7 +229,7 @@ namespace Fuse.App.Panels
             {
                 if (load != _loaderLoad) return;
                 _loaderVersionHost.Children.Clear();
-                _loaderVersionHost.Children.Add(Hint("获取版本失败:" + ex.Message));
+                _loaderVersionHost.Children.Add(DialogKit.Hint("获取版本失败:" + ex.Message));
             }
         }
 
@@ -369,8 +369,8 @@ namespace Fuse.App.Panels
             public TaskRow(string taskId)
             {
                 var stack = new StackPanel();
-                _name = new TextBlock { FontSize = 12.5, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = Res("TextPrimaryBrush") };
-                _state = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap, Foreground = Res("TextSecondaryBrush"), Margin = new Thickness(0, 2, 0, 0) };
+                _name = new TextBlock { FontSize = 12.5, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = DialogKit.Res("TextPrimaryBrush") };
+                _state = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap, Foreground = DialogKit.Res("TextSecondaryBrush"), Margin = new Thickness(0, 2, 0, 0) };
                 _bar = new ProgressBar { Height = 4, Minimum = 0, Maximum = 1, BorderThickness = new Thickness(0), Margin = new Thickness(0, 6, 0, 6), Background = new SolidColorBrush(Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF)) };
                 _bar.SetResourceReference(Control.ForegroundProperty, "GreenBrush");
                 stack.Children.Add(_name);
@@ -415,18 +415,10 @@ namespace Fuse.App.Panels
         {
             Text = text,
             FontSize = 14,
-            Foreground = Res("TextSecondaryBrush"),
+            Foreground = DialogKit.Res("TextSecondaryBrush"),
             Margin = new Thickness(2, 8, 0, 0),
         };
 
-        private static TextBlock Hint(string text) => new TextBlock
-        {
-            Text = text,
-            FontSize = 11.5,
-            Foreground = Res("TextSecondaryBrush"),
-            TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(2, 6, 0, 0),
-        };
 
         private static Button Chip(string text, Action click)
         {
@@ -442,6 +434,5 @@ namespace Fuse.App.Panels
             return button;
         }
 
-        private static Brush Res(string key) => (Brush)Application.Current.Resources[key];
     }
 }

@@ -21,7 +21,7 @@ namespace Fuse.App.Panels
         public VersionsPanel()
         {
             var root = new StackPanel();
-            _header = new TextBlock { FontSize = 14, Foreground = Res("TextSecondaryBrush"), Margin = new Thickness(2, 2, 0, 4) };
+            _header = new TextBlock { FontSize = 14, Foreground = DialogKit.Res("TextSecondaryBrush"), Margin = new Thickness(2, 2, 0, 4) };
             root.Children.Add(_header);
             root.Children.Add(_versions);
             root.Children.Add(_folders);
@@ -68,7 +68,7 @@ namespace Fuse.App.Panels
             string gameDir = AppServices.ActiveGameDirectory;
             _header.Text = "已安装版本 · " + AppServices.GameFolderName(gameDir);
             _versions.Children.Clear();
-            _versions.Children.Add(Hint("正在读取版本…"));
+            _versions.Children.Add(DialogKit.Hint("正在读取版本…"));
 
             // The scan sums folder sizes, so it runs off the UI thread. A newer Refresh makes an
             // older scan's result stale, and the older result is then dropped.
@@ -97,12 +97,12 @@ namespace Fuse.App.Panels
             _versions.Children.Clear();
             if (rows == null)
             {
-                _versions.Children.Add(Hint("读取版本失败:" + error));
+                _versions.Children.Add(DialogKit.Hint("读取版本失败:" + error));
                 return;
             }
             if (rows.Count == 0)
             {
-                _versions.Children.Add(Hint("这个文件夹里还没有版本。可以在下载页安装,或把整合包拖到这里导入。"));
+                _versions.Children.Add(DialogKit.Hint("这个文件夹里还没有版本。可以在下载页安装,或把整合包拖到这里导入。"));
                 return;
             }
             var list = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
@@ -119,7 +119,7 @@ namespace Fuse.App.Panels
                 Text = name,
                 FontSize = 13,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = Res("TextPrimaryBrush"),
+                Foreground = DialogKit.Res("TextPrimaryBrush"),
                 TextTrimming = TextTrimming.CharacterEllipsis,
             });
             // e.g. "1.20.1-fabric-0.15.7 · Fabric · Java 17 · 12 模组 · 350 MB"; the id is only
@@ -134,7 +134,7 @@ namespace Fuse.App.Panels
             {
                 Text = string.Join(" · ", details),
                 FontSize = 11,
-                Foreground = Res("TextSecondaryBrush"),
+                Foreground = DialogKit.Res("TextSecondaryBrush"),
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Margin = new Thickness(0, 2, 0, 0),
             });
@@ -172,16 +172,5 @@ namespace Fuse.App.Panels
                 _ => "原版",
             };
         }
-
-        private static TextBlock Hint(string text) => new TextBlock
-        {
-            Text = text,
-            FontSize = 11.5,
-            Foreground = Res("TextSecondaryBrush"),
-            TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(2, 4, 0, 12),
-        };
-
-        private static Brush Res(string key) => (Brush)Application.Current.Resources[key];
     }
 }
