@@ -10,8 +10,8 @@ public class CrashAnalyzerTests
         using var dir = new TempDir();
         var instance = dir.Combine("instance");
         var mods = dir.Combine("instance", "mods");
-        TestJars.FabricMod(Path.Combine(mods, "lithium-0.11.jar"), "lithium", "0.11");
-        TestJars.FabricMod(Path.Combine(mods, "sodium-0.5.jar"), "sodium", "0.5");
+        TestJars.FabricMod(mods, "lithium-0.11.jar", "lithium", "0.11");
+        TestJars.FabricMod(mods, "sodium-0.5.jar", "sodium", "0.5");
         Assert.Null(CrashAnalyzer.Analyze(instance, mods));
 
         dir.Write("instance/logs/latest.log", "[Render thread/ERROR]: mixin apply failed in sodium\n");

@@ -10,15 +10,6 @@ namespace FuseCore.Tests;
 [Collection("CurseForgeSource")]
 public class ModConflictTests
 {
-    /// <summary>Writes a Fabric mod jar: a zip holding fabric.mod.json.</summary>
-    private static void Jar(string modsDir, string fileName, string id, string version, string extra = "")
-    {
-        Directory.CreateDirectory(modsDir);
-        using var zip = ZipFile.Open(Path.Combine(modsDir, fileName), ZipArchiveMode.Create);
-        using var w = new StreamWriter(zip.CreateEntry("fabric.mod.json").Open());
-        w.Write("{\"id\":\"" + id + "\",\"name\":\"" + id.ToUpperInvariant() + "\",\"version\":\"" + version + "\"" + extra + "}");
-    }
-
     private static List<string> Files(string dir) => Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToList()!;
 
     [Fact]
@@ -26,9 +17,9 @@ public class ModConflictTests
     {
         using var dir = new TempDir();
         var mods = dir.Combine("mods");
-        Jar(mods, "lib-1.2.jar", "lib", "1.2.0");
-        Jar(mods, "lib-1.10.jar", "lib", "1.10.0");
-        Jar(mods, "lib-0.9.jar.disabled", "lib", "0.9.0");
+        TestJars.FabricMod(mods, "lib-1.2.jar", "lib", "1.2.0");
+        TestJars.FabricMod(mods, "lib-1.10.jar", "lib", "1.10.0");
+        TestJars.FabricMod(mods, "lib-0.9.jar.disabled", "lib", "0.9.0");
 
         var report = ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric");
         var dup = Assert.Single(report.Actions);
@@ -46,10 +37,10 @@ public class ModConflictTests
     {
         using var dir = new TempDir();
         var mods = dir.Combine("mods");
-        Jar(mods, "a.jar", "a", "1.0", ",\"depends\":{\"lib\":\">=2.0\",\"needed\":[\">=0.5\",\"<1\"],\"virt\":\"*\",\"fabricloader\":\">=0.14\",\"minecraft\":\"1.20.x\"}");
-        Jar(mods, "lib.jar", "lib", "1.2.0");
-        Jar(mods, "bundle.jar", "bundle", "1.0", ",\"provides\":[\"virt\"]");
-        Jar(mods, "b.jar", "b", "3.0", ",\"depends\":{\"minecraft\":\">=1.21\"}");
+        TestJars.FabricMod(mods, "a.jar", "a", "1.0", ",\"depends\":{\"lib\":\">=2.0\",\"needed\":[\">=0.5\",\"<1\"],\"virt\":\"*\",\"fabricloader\":\">=0.14\",\"minecraft\":\"1.20.x\"}");
+        TestJars.FabricMod(mods, "lib.jar", "lib", "1.2.0");
+        TestJars.FabricMod(mods, "bundle.jar", "bundle", "1.0", ",\"provides\":[\"virt\"]");
+        TestJars.FabricMod(mods, "b.jar", "b", "3.0", ",\"depends\":{\"minecraft\":\">=1.21\"}");
 
         var report = ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric");
         var install = Assert.Single(report.Actions, a => a.Kind == ModFixKind.InstallDependency);
@@ -63,7 +54,7 @@ public class ModConflictTests
 
         // A pin to an older Minecraft suggests nothing.
         File.Delete(Path.Combine(mods, "b.jar"));
-        Jar(mods, "b.jar", "b", "3.0", ",\"depends\":{\"minecraft\":\"1.19.x\"}");
+        TestJars.FabricMod(mods, "b.jar", "b", "3.0", ",\"depends\":{\"minecraft\":\"1.19.x\"}");
         Assert.Null(ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric").SuggestedGameVersion);
     }
 
@@ -101,10 +92,10 @@ public class ModConflictTests
 
         using var dir = new TempDir();
         var mods = dir.Combine("mods");
-        Jar(mods, "iris.jar", "iris", "1.6.4", ",\"depends\":{\"fabric-api\":\"*\"}");
-        Jar(mods, "sodium.jar", "sodium", "0.5.3");
-        Jar(mods, "sodium-extra.jar", "sodium-extra", "0.5.1");
-        Jar(mods, "oldthing.jar", "oldthing", "1.0");
+        TestJars.FabricMod(mods, "iris.jar", "iris", "1.6.4", ",\"depends\":{\"fabric-api\":\"*\"}");
+        TestJars.FabricMod(mods, "sodium.jar", "sodium", "0.5.3");
+        TestJars.FabricMod(mods, "sodium-extra.jar", "sodium-extra", "0.5.1");
+        TestJars.FabricMod(mods, "oldthing.jar", "oldthing", "1.0");
 
         var report = ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric", CrashText);
         Assert.Equal(new[]
@@ -122,10 +113,10 @@ public class ModConflictTests
     {
         using var dir = new TempDir();
         var mods = dir.Combine("mods");
-        Jar(mods, "dup-1.0.jar", "dup", "1.0");
-        Jar(mods, "dup-2.0.jar", "dup", "2.0");
-        Jar(mods, "needy.jar", "needy", "1.0", ",\"depends\":{\"dep\":\">=1.0\",\"gone\":\"*\",\"lib\":\">=2.0\"}");
-        Jar(mods, "lib-1.0.jar", "lib", "1.0.0");
+        TestJars.FabricMod(mods, "dup-1.0.jar", "dup", "1.0");
+        TestJars.FabricMod(mods, "dup-2.0.jar", "dup", "2.0");
+        TestJars.FabricMod(mods, "needy.jar", "needy", "1.0", ",\"depends\":{\"dep\":\">=1.0\",\"gone\":\"*\",\"lib\":\">=2.0\"}");
+        TestJars.FabricMod(mods, "lib-1.0.jar", "lib", "1.0.0");
         var before = Files(mods);
 
         var bodies = new Dictionary<string, byte[]>

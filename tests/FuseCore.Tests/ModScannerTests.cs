@@ -8,8 +8,8 @@ public class ModScannerTests
     public void Scan_ReadsFabricJars_IncludingDisabled_SkipsOthers()
     {
         using var dir = new TempDir();
-        TestJars.FabricMod(dir.Combine("mods", "sodium.jar"), "sodium", "0.5.3", """{"minecraft":["1.20.x"],"fabricloader":">=0.14"}""");
-        TestJars.FabricMod(dir.Combine("mods", "old.jar.disabled"), "old", "1.0.0");
+        TestJars.FabricMod(dir.Combine("mods"), "sodium.jar", "sodium", "0.5.3", ""","depends":{"minecraft":["1.20.x"],"fabricloader":">=0.14"}""");
+        TestJars.FabricMod(dir.Combine("mods"), "old.jar.disabled", "old", "1.0.0");
         dir.Write("mods/notes.txt", "x");
         dir.Write("mods/broken.jar", "not a zip");
 

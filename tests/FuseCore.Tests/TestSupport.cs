@@ -52,12 +52,12 @@ public sealed class TempDir : IDisposable
 /// <summary>Builds mod jars: a zip holding a fabric.mod.json.</summary>
 public static class TestJars
 {
-    public static string FabricMod(string path, string id, string version, string? dependsJson = null)
+    /// <summary>Writes modsDir/fileName; <paramref name="extra"/> adds JSON members such as ,"depends":{…}.</summary>
+    public static void FabricMod(string modsDir, string fileName, string id, string version, string extra = "")
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        Directory.CreateDirectory(modsDir);
+        using var zip = System.IO.Compression.ZipFile.Open(System.IO.Path.Combine(modsDir, fileName), System.IO.Compression.ZipArchiveMode.Create);
         using var w = new StreamWriter(zip.CreateEntry("fabric.mod.json").Open());
-        w.Write($"{{\"schemaVersion\":1,\"id\":\"{id}\",\"version\":\"{version}\",\"name\":\"{id}\",\"depends\":{dependsJson ?? "{}"}}}");
-        return path;
+        w.Write("{\"id\":\"" + id + "\",\"name\":\"" + id.ToUpperInvariant() + "\",\"version\":\"" + version + "\"" + extra + "}");
     }
 }
