@@ -465,7 +465,7 @@ namespace Fuse.App.Panels
                     // has been enqueued at this point.
                     if (string.IsNullOrEmpty(minecraft))
                         throw new InvalidOperationException("整合包索引缺少 minecraft 版本依赖");
-                    if (loaderKey == "quilt")
+                    if (loaderKey == "quilt-loader")
                         throw new InvalidOperationException("该整合包使用 Quilt 加载器,暂不支持");
                 }
             }

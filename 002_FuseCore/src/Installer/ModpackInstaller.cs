@@ -39,7 +39,7 @@ public static class ModpackInstaller
                 "fabric-loader"  => "fabric",
                 "forge"          => "forge",
                 "neoforge"       => "neoforge",
-                "quilt"          => "quilt",
+                "quilt-loader"   => "quilt",
                 _                => depProp.Name, // 当前构建没有的类型，调用方可决定是否支持
             };
             loaderVersion = (string?)depProp.Value;
