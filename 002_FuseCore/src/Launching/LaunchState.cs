@@ -55,7 +55,9 @@ public static class LaunchState
     private static Process? RunningLocked(string versionId)
     {
         if (!Running.TryGetValue(versionId, out var process)) return null;
-        if (!process.HasExited) return process;
+        // The play tracker disposes the process once it has exited, and a disposed Process throws
+        // here: that counts as exited.
+        try { if (!process.HasExited) return process; } catch (InvalidOperationException) { }
         Running.Remove(versionId);
         return null;
     }
