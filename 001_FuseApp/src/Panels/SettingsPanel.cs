@@ -1010,7 +1010,7 @@ namespace Fuse.App.Panels
                 using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(runKey);
                 if (on)
                 {
-                    string exePath = System.Reflection.Assembly.GetEntryAssembly()!.Location;
+                    string exePath = Environment.ProcessPath!;
                     // The path is wrapped in quotes so Windows reads it as one program path even
                     // when it contains spaces. Example: C:\Program Files\Fuse\Fuse.exe is stored
                     // as "C:\Program Files\Fuse\Fuse.exe".
