@@ -110,8 +110,9 @@ namespace Fuse.App
                 System.Diagnostics.Process p = _process;
                 string v = _versionId;
                 // Clearing the fields makes End run only once, whether it is reached through
-                // Exited, Tick or Track.
-                if (p == null || v == null)
+                // Exited, Tick or Track. An earlier game replaced by a later Track keeps its
+                // Exited handler, so its exit must not end the game tracked now.
+                if (p == null || v == null || sender != p)
                     return;
 
                 _process = null;
