@@ -155,12 +155,15 @@ namespace Fuse.Core.Installer
             var neoforge = libs.FirstOrDefault(l => l.Name?.StartsWith("net.neoforged:neoforge:", StringComparison.OrdinalIgnoreCase) == true);
             if (neoforge is not null)
             {
-                return new LoaderInfo("neoforge", AfterLastColon(neoforge.Name!));
+                return new LoaderInfo("neoforge", neoforge.Name!.Split(':')[2]);
             }
             var forgeArtifact = libs.FirstOrDefault(l => l.Name?.StartsWith("net.minecraftforge:forge:", StringComparison.OrdinalIgnoreCase) == true);
             if (forgeArtifact is not null)
             {
-                return new LoaderInfo("forge", AfterLastColon(forgeArtifact.Name!));
+                // The version field, not a classifier such as ":client", and without the game
+                // version: "net.minecraftforge:forge:1.20.1-47.2.0:client" gives "47.2.0".
+                var forgeVersion = forgeArtifact.Name!.Split(':')[2];
+                return new LoaderInfo("forge", forgeVersion.Substring(forgeVersion.IndexOf('-') + 1));
             }
             var fml = libs.FirstOrDefault(l => l.Name?.StartsWith("net.minecraftforge:fmlloader:", StringComparison.OrdinalIgnoreCase) == true);
             if (fml is not null)
