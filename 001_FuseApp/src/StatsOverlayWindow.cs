@@ -213,9 +213,10 @@ namespace Fuse.App
             try
             {
                 var auto = GetAutoJoinAddress();
-                // 優先使用最近啟動版本的自動加入伺服器，否則從當前遊戲目錄的 servers.dat 挑選一個位址。
+                // 優先使用最近啟動版本的自動加入伺服器，否則從該版本的遊戲目錄（實例目錄，遊戲與伺服器
+                // 列表都寫在這裡）的 servers.dat 挑選一個位址。
                 var address = string.IsNullOrWhiteSpace(auto)
-                    ? PingProbe.PickAddress(ServersDat.Read(Path.Combine(AppServices.ActiveGameDirectory, "servers.dat")))
+                    ? PingProbe.PickAddress(ServersDat.Read(Path.Combine(AppServices.InstanceDirectory(AppServices.Config.LastLaunchedVersion ?? ""), "servers.dat")))
                     : auto;
                 if (string.IsNullOrWhiteSpace(address))
                 {
