@@ -212,7 +212,9 @@ public class MirrorDownloadTests : IDisposable
         Assert.Equal(new[] { official, mirror }, MirrorProbe.Order("fabric", new[] { official, mirror }));
 
         MirrorProbe.StartProbe(new HttpClient(new DelayHandler(r => r.RequestUri!.Host == "bmclapi2.bangbang93.com" ? 0 : 300)));
-        for (var i = 0; i < 50 && MirrorProbe.Order("fabric", new[] { official, mirror }).First() == official; i++) await Task.Delay(50);
+        // Both keys ("fabric" and "mojang") are probed in the background; wait for both rankings.
+        for (var i = 0; i < 200 && (MirrorProbe.Order("fabric", new[] { official, mirror }).First() == official
+            || !UrlMirror.Rewrite("https://piston-meta.mojang.com/x").StartsWith(Mirror)); i++) await Task.Delay(50);
 
         Assert.Equal(new[] { mirror, official }, MirrorProbe.Order("fabric", new[] { official, mirror }));
         Assert.StartsWith(Mirror, UrlMirror.Rewrite("https://piston-meta.mojang.com/mc/game/version_manifest_v2.json"));
