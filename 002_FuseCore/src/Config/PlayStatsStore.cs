@@ -36,18 +36,20 @@ public sealed class PlayStatsStore
     }
 
     private readonly string _path;
-    private readonly Document _doc;
+    private Document? _loaded;
     private readonly object _lock = new object();
 
-    public PlayStatsStore(string path)
-    {
-        _path = path;
-        _doc = JsonFile.Load<Document>(path);
-    }
+    /// <summary>
+    /// Only remembers the path: AppServices creates the store before it moves legacy data into
+    /// the data folder, so the file is read on first use.
+    /// </summary>
+    public PlayStatsStore(string path) => _path = path;
+
+    private Document Doc => _loaded ??= JsonFile.Load<Document>(_path);
 
     public ActivePlaySession? Active
     {
-        get { lock (_lock) return _doc.Active; }
+        get { lock (_lock) return Doc.Active; }
     }
 
     /// <summary>开始计时；还开着的上一次会话先按最后心跳封存。</summary>
@@ -55,8 +57,8 @@ public sealed class PlayStatsStore
     {
         lock (_lock)
         {
-            if (_doc.Active != null) Close(_doc.Active.LastHeartbeatUtc, 0);
-            _doc.Active = new ActivePlaySession
+            if (Doc.Active != null) Close(Doc.Active.LastHeartbeatUtc, 0);
+            Doc.Active = new ActivePlaySession
             {
                 VersionId = versionId, Pid = pid,
                 ProcessStartedUtc = processStartedUtc, LastHeartbeatUtc = processStartedUtc,
@@ -69,8 +71,8 @@ public sealed class PlayStatsStore
     {
         lock (_lock)
         {
-            if (_doc.Active == null) return;
-            _doc.Active.LastHeartbeatUtc = utcNow;
+            if (Doc.Active == null) return;
+            Doc.Active.LastHeartbeatUtc = utcNow;
             Save();
         }
     }
@@ -80,7 +82,7 @@ public sealed class PlayStatsStore
     {
         lock (_lock)
         {
-            session = _doc.Active?.VersionId == versionId ? Close(utcNow, exitCode) : null;
+            session = Doc.Active?.VersionId == versionId ? Close(utcNow, exitCode) : null;
             Save();
         }
     }
@@ -90,8 +92,8 @@ public sealed class PlayStatsStore
     {
         lock (_lock)
         {
-            if (_doc.Active == null) return;
-            Close(_doc.Active.LastHeartbeatUtc, 0);
+            if (Doc.Active == null) return;
+            Close(Doc.Active.LastHeartbeatUtc, 0);
             Save();
         }
     }
@@ -100,7 +102,7 @@ public sealed class PlayStatsStore
     {
         lock (_lock)
         {
-            if (!_doc.Versions.TryGetValue(versionId, out var e)) return new PlayStatEntry();
+            if (!Doc.Versions.TryGetValue(versionId, out var e)) return new PlayStatEntry();
             return new PlayStatEntry
             {
                 Launches = e.Launches, Crashes = e.Crashes, TotalSeconds = e.TotalSeconds,
@@ -113,7 +115,7 @@ public sealed class PlayStatsStore
     public List<PlaySession> RecentOf(string versionId, int n)
     {
         lock (_lock)
-            return _doc.Sessions.Where(s => s.VersionId == versionId)
+            return Doc.Sessions.Where(s => s.VersionId == versionId)
                 .OrderByDescending(s => s.StartedUtc).Take(n).ToList();
     }
 
@@ -121,8 +123,8 @@ public sealed class PlayStatsStore
     {
         lock (_lock)
         {
-            _doc.Versions.Remove(versionId);
-            _doc.Sessions.RemoveAll(s => s.VersionId == versionId);
+            Doc.Versions.Remove(versionId);
+            Doc.Sessions.RemoveAll(s => s.VersionId == versionId);
             Save();
         }
     }
@@ -137,24 +139,24 @@ public sealed class PlayStatsStore
     // 把正在进行的会话封存到 endUtc，计入累计值。调用方持锁并负责落盘。
     private PlaySession Close(DateTime endUtc, int exitCode)
     {
-        var active = _doc.Active!;
-        _doc.Active = null;
+        var active = Doc.Active!;
+        Doc.Active = null;
         var session = new PlaySession(active.VersionId, active.ProcessStartedUtc,
             Math.Max(0, (long)(endUtc - active.ProcessStartedUtc).TotalSeconds), exitCode);
 
-        if (!_doc.Versions.TryGetValue(active.VersionId, out var e)) _doc.Versions[active.VersionId] = e = new PlayStatEntry();
+        if (!Doc.Versions.TryGetValue(active.VersionId, out var e)) Doc.Versions[active.VersionId] = e = new PlayStatEntry();
         e.Launches++;
         if (exitCode != 0) e.Crashes++;
         e.TotalSeconds += session.Seconds;
         e.FirstPlayedUtc ??= session.StartedUtc;
         e.LastPlayedUtc = endUtc;
 
-        _doc.Sessions.Add(session);
-        var old = _doc.Sessions.Where(s => s.VersionId == active.VersionId)
+        Doc.Sessions.Add(session);
+        var old = Doc.Sessions.Where(s => s.VersionId == active.VersionId)
             .OrderByDescending(s => s.StartedUtc).Skip(KeepSessionsPerVersion).ToList();
-        foreach (var s in old) _doc.Sessions.Remove(s);
+        foreach (var s in old) Doc.Sessions.Remove(s);
         return session;
     }
 
-    private void Save() => JsonFile.Save(_path, _doc);
+    private void Save() => JsonFile.Save(_path, Doc);
 }
