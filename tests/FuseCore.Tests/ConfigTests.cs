@@ -66,19 +66,12 @@ public class ConfigTests
         p.JvmArgs = "-XX:+UseG1GC";
         p.AutoJoinServer = "mc.example.org";
         store.Set("1.20.1", p);
-        store.Set("fabric", new VersionProfile { DisplayName = "Old" });
-        // A held copy is not changed behind the caller's back (the detail panel keeps one).
-        store.SetDisplayName("1.20.1", "  My World  ");
-        Assert.Null(p.DisplayName);
-        store.SetDisplayName("fabric", "   ");
 
         var reloaded = new VersionProfiles(path);
         var q = reloaded.Get("1.20.1");
         Assert.Equal(8192, q.MaxHeapMb);
         Assert.Equal("-XX:+UseG1GC", q.JvmArgs);
         Assert.Equal("mc.example.org", q.AutoJoinServer);
-        Assert.Equal("My World", q.DisplayName);
-        Assert.Null(reloaded.Get("fabric").DisplayName);
 
         // Changing a returned profile without Set changes nothing.
         q.MaxHeapMb = 1;

@@ -348,15 +348,14 @@ namespace Fuse.App.Panels
             Grid.SetColumn(box, 0); nameGrid.Children.Add(box);
             Button save = new Button { Content = "保存", Style = (Style)Application.Current.Resources["ChipButton"], Margin = new Thickness(8, 0, 0, 0) };
             TextBlock nameHint = new TextBlock { FontSize = 11, Foreground = T3, Margin = new Thickness(0, 6, 0, 0) };
+            BasicTabControls controls = new BasicTabControls { owner = this, box = box, nameHint = nameHint };
+            // SaveName stores the trimmed name (none when blank or equal to the id); then an open
+            // versions page is refreshed and the toast falls back to the version id.
+            save.Click += controls.SaveName;
             save.Click += delegate
             {
-                // The profile keeps the trimmed name. An empty result makes the toast fall back to
-                // the version id.
-                _profile.DisplayName = (box.Text ?? "").Trim();
-                AppServices.VersionProfiles.SetDisplayName(_versionId, box.Text);
                 BroadcastProfileChanged(_versionId);
-                nameHint.Text = "已保存";
-                Toast("显示名称已保存 — " + (_profile.DisplayName.Length == 0 ? _versionId : _profile.DisplayName));
+                Toast("显示名称已保存 — " + (_profile.DisplayName ?? _versionId));
             };
             Grid.SetColumn(save, 1); nameGrid.Children.Add(save);
             namePanel.Children.Add(nameGrid);
@@ -421,11 +420,8 @@ namespace Fuse.App.Panels
             // 自动模式时在数值前标"自动"，让人知道内存怎么来的
             memValue.Text = profileOwnsHeap && AppServices.Config.AutoHeap ? ("自动 · " + heap + " MB") : (heap + " MB");
             StackPanel hintHost = new StackPanel { Margin = new Thickness(14, 0, 14, 12) };  // 模组数 / 推荐内存提示
-            BasicTabControls controls = new BasicTabControls
-            {
-                owner = this, box = box, nameHint = nameHint, hintHost = hintHost,
-                advisedHeap = advisedHeap, modCount = modCount, memValue = memValue, slider = slider
-            };
+            controls.hintHost = hintHost; controls.advisedHeap = advisedHeap; controls.modCount = modCount;
+            controls.memValue = memValue; controls.slider = slider;
             // Clicking the Java row expands it and fills its options.
             javaGrid.MouseLeftButtonUp += controls.ToggleJava;
             // Once the user drags the slider, the label drops the "自动" prefix and the chosen

@@ -43,18 +43,6 @@ public sealed class VersionProfiles
         }
     }
 
-    /// <summary>去掉首尾空白后保存；空白表示不用自定义名。</summary>
-    public void SetDisplayName(string versionId, string? name)
-    {
-        var trimmed = name?.Trim();
-        lock (_lock)
-        {
-            if (!_profiles.TryGetValue(versionId, out var p)) _profiles[versionId] = p = new VersionProfile();
-            p.DisplayName = string.IsNullOrEmpty(trimmed) ? null : trimmed;
-            Save();
-        }
-    }
-
     public bool Remove(string versionId)
     {
         lock (_lock)
