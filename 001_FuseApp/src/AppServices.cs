@@ -603,7 +603,7 @@ namespace Fuse.App
         public static long ResolveHeapMb(string versionId, out bool auto, out int modCount)
         {
             var profile = VersionProfiles.Get(versionId);
-            modCount = MemoryAdvisor.CountMods(ModsDirectory(versionId));
+            modCount = MemoryAdvisor.CountMods(Path.Combine(InstanceDirectoryIn(FindVersionRoot(versionId) ?? ActiveGameDirectory, versionId), "mods"));
             // A per-version heap above zero overrides both the automatic advice and the global
             // setting; the mod count is still reported either way.
             if (profile.MaxHeapMb > 0) { auto = false; return profile.MaxHeapMb; }

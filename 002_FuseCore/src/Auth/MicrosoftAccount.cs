@@ -46,7 +46,8 @@ public static class MicrosoftAccount
 
     /// <summary>
     /// Unlike SendAsync this never throws on a non-success status, because the token endpoint
-    /// answers pending polls with an error status and a JSON body that the caller must still read.
+    /// answers pending polls with an error status and a JSON body that the caller must still read,
+    /// and XSTS answers a refused account with 401 and an XErr body.
     /// An unparsable body becomes an empty object.
     /// </summary>
     private static async Task<(JObject Json, bool Ok)> SendFormAsync(HttpRequestMessage request, CancellationToken ct)
@@ -183,7 +184,7 @@ public static class MicrosoftAccount
         var xblToken = xbl.Value<string>("Token") ?? throw new InvalidOperationException("XBL 登录失败：响应缺少 Token");
 
         // 2) XSTS
-        var xsts = await SendAsync(Post("https://xsts.auth.xboxlive.com/xsts/authorize", new
+        var (xsts, _) = await SendFormAsync(Post("https://xsts.auth.xboxlive.com/xsts/authorize", new
         {
             Properties = new { SandboxId = "RETAIL", UserTokens = new[] { xblToken } },
             RelyingParty = "rp://api.minecraftservices.com/",
