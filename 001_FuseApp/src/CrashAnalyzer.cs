@@ -53,7 +53,10 @@ internal static class CrashAnalyzer
         // Only the last 256 KiB is read, since the error and stack trace sit at the end of the
         // file.
         var text = ReadTail(file.FullName, 256 * 1024);
-        var suspects = FindSuspects(text, modsDir);
+        // A crash report's system details list every installed mod, so only the report above them
+        // is searched for suspects.
+        int details = text.IndexOf("-- System Details --", StringComparison.Ordinal);
+        var suspects = FindSuspects(details >= 0 ? text.Substring(0, details) : text, modsDir);
         var excerpt = BuildExcerpt(text);
         return new Result
         {

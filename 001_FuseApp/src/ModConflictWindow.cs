@@ -8,7 +8,7 @@ namespace Fuse.App
 {
     /// <summary>
     /// 模组冲突报告：每条处理建议一个勾选框(能自动修的默认勾上)，
-    /// 「修复所选」确认；报告建议换游戏版本时多一个切换按钮。
+    /// 「修复所选」确认；报告建议换游戏版本、且调用方能切换(版本页)时多一个切换按钮。
     /// </summary>
     internal sealed class ModConflictWindow : Window
     {
@@ -20,7 +20,7 @@ namespace Fuse.App
         /// <summary>True when the user chose to switch to the suggested game version instead.</summary>
         public bool SwitchGameVersion { get; private set; }
 
-        public ModConflictWindow(ModConflictReport report, string? loader)
+        public ModConflictWindow(ModConflictReport report, string? loader, bool offerSwitch = false)
         {
             DialogKit.ApplyWindow(this, 440);
 
@@ -53,7 +53,7 @@ namespace Fuse.App
             });
 
             var buttons = new List<UIElement> { DialogKit.Secondary("取消", () => { DialogResult = false; }) };
-            if (!string.IsNullOrEmpty(report.SuggestedGameVersion))
+            if (offerSwitch && !string.IsNullOrEmpty(report.SuggestedGameVersion))
                 buttons.Add(DialogKit.Secondary("改用 " + report.SuggestedGameVersion, () =>
                 {
                     SwitchGameVersion = true;

@@ -198,7 +198,7 @@ public static class DownloadFocus
             if (!live.Contains(id)) stale.Add(id);
         foreach (var id in stale) Owners.Remove(id);
 
-        // Drops tasks no longer active. With none left, focus clears; otherwise, if nothing had
+        // Drops tasks no longer live. With none left, focus clears; otherwise, if nothing had
         // focus, it goes to an arbitrary remaining owner.
         if (Owners.Count == 0) { Current = null; return; }
         if (Current == null)

@@ -21,9 +21,9 @@ public class CrashAnalyzerTests
             "java.lang.NullPointerException: Cannot invoke \"Object.hashCode()\"\n" +
             "\tat me.jellysquid.mods.lithium.common.world.WorldHelper.tick(WorldHelper.java:42)\n" +
             "Caused by: java.lang.IllegalStateException: bad state\n" +
-            "-- System Details --\n");
+            "-- System Details --\n\tFabric Mods: \n\t\tsodium: Sodium 0.5\n");
 
-        // The crash report wins over latest.log: only the mod it names is a suspect.
+        // The crash report wins over latest.log: only a mod named above its system details is a suspect.
         var result = CrashAnalyzer.Analyze(instance, mods)!;
         Assert.Equal(report, result.SourceFile);
         Assert.Equal("lithium", Assert.Single(result.Suspects).Id);

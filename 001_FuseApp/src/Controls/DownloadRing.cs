@@ -53,10 +53,12 @@ namespace Fuse.App.Controls
 
         private void Refresh()
         {
-            var active = AppServices.Queue.GetTasks()
+            var tasks = AppServices.Queue.GetTasks();
+            var active = tasks
                 .Where(t => t.Status is DownloadTaskStatus.Queued or DownloadTaskStatus.Downloading or DownloadTaskStatus.Paused)
                 .ToList();
-            DownloadFocus.Sync(active.Select(t => t.TaskId));
+            // A failed task keeps its owner, so after 重试 it shows on the ring that queued it.
+            DownloadFocus.Sync(tasks.Where(t => t.Status == DownloadTaskStatus.Failed || active.Contains(t)).Select(t => t.TaskId));
             var mine = active.Where(t => DownloadFocus.OwnerOf(t.TaskId) == _panelKind).ToList();
             if (mine.Count == 0)
             {

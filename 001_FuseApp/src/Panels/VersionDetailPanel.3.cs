@@ -32,7 +32,7 @@ namespace Fuse.App.Panels
                 var report = await System.Threading.Tasks.Task.Run(() => Fuse.Core.ModConflict.ModConflictAnalyzer.Analyze(ModsDir(), _gameVersion, _loader, errorText));
                 if (!report.HasProblems) { Toast("没有发现模组冲突", _conflictCard); return; }
 
-                var dialog = new ModConflictWindow(report, _loader) { Owner = System.Windows.Window.GetWindow(this) };
+                var dialog = new ModConflictWindow(report, _loader, offerSwitch: true) { Owner = System.Windows.Window.GetWindow(this) };
                 if (!dialog.ShowDialog().GetValueOrDefault()) return;
                 // Switching the game version is an alternative to repairing, so it returns without
                 // applying any selected fixes.

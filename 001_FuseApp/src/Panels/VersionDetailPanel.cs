@@ -126,8 +126,9 @@ namespace Fuse.App.Panels
             _versionId = versionId;
             // The root is taken from PendingVersionRoot first, then from searching for the
             // version, then from the active game directory. This lets a caller open a version that
-            // lives outside the active directory.
+            // lives outside the active directory. The pending root serves this one opening only.
             _gameRoot = PendingVersionRoot ?? AppServices.FindVersionRoot(versionId) ?? AppServices.ActiveGameDirectory;
+            PendingVersionRoot = null;
             _profile = AppServices.VersionProfiles.Get(versionId);
             DetectLoaderAndGameVersion();
             // Loader and game version are detected before the first render, so every tab builds

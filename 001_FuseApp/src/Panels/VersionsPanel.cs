@@ -146,16 +146,17 @@ namespace Fuse.App.Panels
                 Margin = new Thickness(0, 0, 0, 6),
             };
             AutomationProperties.SetName(button, "打开版本 " + name);
-            button.Click += (_, _) => OpenVersion(v.Id, name);
+            button.Click += (_, _) => OpenVersion(v.Id, v.RootDirectory, name);
             return button;
         }
 
         /// <summary>Opens the version's page; an open detail page is closed first so the chosen version opens fresh.</summary>
-        private static void OpenVersion(string id, string name)
+        private static void OpenVersion(string id, string root, string name)
         {
             WidgetWindow? w = AppServices.Widget;
             if (w == null) return;
             VersionDetailPanel.PendingVersionId = id;
+            VersionDetailPanel.PendingVersionRoot = root;
             VersionDetailPanel.PendingTitle = "详情 · " + name;
             if (PanelWindow.OpenPanels.TryGetValue("version-detail", out var existing)) existing.Close();
             PanelWindow.ShowPanel("version-detail", new Point(0, 0), false, w);
