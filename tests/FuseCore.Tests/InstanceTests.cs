@@ -66,6 +66,10 @@ public class InstanceTests
         Assert.Equal("v1-copy", JObject.Parse(File.ReadAllText(tmp.Combine("versions", copy, copy + ".json")))["id"]!.ToString());
         Assert.Equal("before", File.ReadAllText(tmp.Combine("instances", copy, "saves", "W", "level.dat")));
         Assert.Equal("v1-copy2", InstanceBackup.Clone(tmp.Path, tmp.Combine("versions"), tmp.Combine("instances"), "v1", "My Pack"));
+        // A vanilla json has no inheritsFrom: the copy keeps its game version all the same.
+        tmp.Write("versions/1.20.1/1.20.1.json", "{\"id\":\"1.20.1\"}");
+        var vanilla = InstanceBackup.Clone(tmp.Path, tmp.Combine("versions"), tmp.Combine("instances"), "1.20.1", "1.20.1");
+        Assert.Equal("1.20.1", Fuse.Core.Versioning.VersionJsonLoader.ResolveGameVersion(tmp.Combine("versions"), vanilla));
     }
 
     [Fact]

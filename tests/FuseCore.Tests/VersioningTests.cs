@@ -62,13 +62,14 @@ public class VersioningTests
         dir.Write("versions/1.20.1/1.20.1.json", """{"id":"1.20.1","releaseTime":"2023-06-12T00:00:00+00:00","javaVersion":{"majorVersion":17}}""");
         dir.Write("versions/1.20.1/1.20.1.jar", "jar");
         dir.Write("versions/fab/fab.json", """{"id":"fab","inheritsFrom":"1.20.1","releaseTime":"2023-07-01T00:00:00+00:00"}""");
+        dir.Write("versions/1.8.9/1.8.9.json", """{"id":"1.8.9","releaseTime":"2015-12-03T09:24:39+00:00"}""");
         dir.Write("versions/broken/readme.txt", "no json");
         dir.Write("instances/fab/mods/a.jar", "x");
         dir.Write("instances/fab/mods/b.jar.disabled", "x");
 
         var list = InstalledVersionScanner.Scan(dir.Combine("versions"), dir.Combine("instances"), dir.Combine("libraries"));
 
-        Assert.Equal(new[] { "fab", "1.20.1" }, list.Select(v => v.Id));   // newest first
+        Assert.Equal(new[] { "fab", "1.20.1", "1.8.9" }, list.Select(v => v.Id));   // newest first
         Assert.Equal(17, list[0].JavaMajor);                               // inherited
         Assert.True(list[0].HasClientJar);                                 // the parent's jar
         Assert.Equal(1, list[0].ModsCount);

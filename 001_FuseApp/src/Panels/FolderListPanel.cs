@@ -474,6 +474,11 @@ namespace Fuse.App.Panels
                 Show(new InfoWindow("无法导入整合包", ex.Message));
                 return;
             }
+            if (!AppServices.IsManagedLayout(gameDir))
+            {
+                Show(new InfoWindow("请先切换游戏目录", "外部游戏目录不支持整合包导入,请先切换到「Fuse 启动器文件夹」。"));
+                return;
+            }
 
             // 版本目录名:整合包文件名 + 整合包版本,消除常见命名冲突。
             string packVersionId = DownloadQueue.SanitizePackVersionId(packSlug, packVersion);

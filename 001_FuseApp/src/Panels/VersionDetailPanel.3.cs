@@ -347,11 +347,11 @@ namespace Fuse.App.Panels
             {
                 // Both the version folder and the instance folder are removed, which also takes
                 // saves, mods and configs; each is checked first so a missing folder is not an
-                // error.
+                // error. A shared-layout version's instance folder is the game root, which is kept.
                 var dir = System.IO.Path.Combine(VRoot(), _versionId);
                 var instanceDir = InstDir();
                 if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
-                if (System.IO.Directory.Exists(instanceDir)) System.IO.Directory.Delete(instanceDir, true);
+                if (!instanceDir.Equals(RootDir(), StringComparison.OrdinalIgnoreCase) && System.IO.Directory.Exists(instanceDir)) System.IO.Directory.Delete(instanceDir, true);
                 AppServices.VersionProfiles.Remove(_versionId);
                 // If the deleted version was the last launched one, the setting is cleared so it
                 // no longer points at a missing version.

@@ -89,6 +89,8 @@ namespace Fuse.App.Panels
                     DownloadPanel.PendingFixedVersionId = _isOptiFine ? _versionId : _gameVersion;
                     DownloadPanel.PendingFixedTitle = _profile.DisplayName ?? _versionId;
                     WidgetWindow w = AppServices.Widget;
+                    // An open install page was built for another version, so it is closed first.
+                    if (PanelWindow.OpenPanels.TryGetValue("loader-install", out var open)) open.Close();
                     if (w != null) PanelWindow.ShowPanel("loader-install", new Point(0, 0), false, w);
                 };
                 list.Children.Add(install);
@@ -454,6 +456,7 @@ namespace Fuse.App.Panels
                         DownloadPanel.PendingFixedVersionId = _versionId;
                         DownloadPanel.PendingFixedTitle = _profile.DisplayName ?? _versionId;
                         WidgetWindow w = AppServices.Widget;
+                        if (PanelWindow.OpenPanels.TryGetValue("loader-install", out var open)) open.Close();
                         if (w != null) PanelWindow.ShowPanel("loader-install", new Point(0, 0), false, w);
                     };
                     sp.Children.Add(goOf);

@@ -477,6 +477,7 @@ namespace Fuse.App.Panels
                                 var rec = AppServices.Queue.Enqueue(new DownloadTaskRecord { Name = System.IO.Path.GetFileName(it.DestPath), Kind = "file", SourceUrl = it.Url, DestPath = it.DestPath, ExpectedHash = it.ExpectedHash });
                                 DownloadFocus.Register(rec.TaskId, "version-detail");
                                 state.TaskIds.Add(rec.TaskId);
+                                if (System.IO.Path.GetFileName(it.DestPath) == plan.MainFileName) state.MainTaskIds.Add(rec.TaskId);
                                 // Recorded for the download-manifest export's mod list.
                                 AppServices.RecordModInstall(InstDir(), it.Url, System.IO.Path.GetFileName(it.DestPath), it.ExpectedHash);
                             }
@@ -492,6 +493,7 @@ namespace Fuse.App.Panels
                             var rec = AppServices.Queue.Enqueue(new DownloadTaskRecord { Name = file.FileName, Kind = "file", SourceUrl = file.Url, DestPath = System.IO.Path.Combine(destDir, file.FileName), ExpectedHash = string.IsNullOrEmpty(file.Sha1) ? null : file.Sha1 });
                             DownloadFocus.Register(rec.TaskId, "version-detail");
                             state.TaskIds.Add(rec.TaskId);
+                            state.MainTaskIds.Add(rec.TaskId);
                         }
                         await Dispatcher.InvokeAsync(() => ReconcileDownload(state));
                     }

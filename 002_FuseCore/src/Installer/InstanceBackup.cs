@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Fuse.Core.Versioning;
 using Newtonsoft.Json.Linq;
 
 namespace Fuse.Core.Installer;
@@ -66,7 +67,8 @@ public static class InstanceBackup
 
     /// <summary>
     /// Copies the version folder under a new id ("&lt;id&gt;-copy", then "-copy2"...), renaming its
-    /// json and jar and setting the json's id, and copies the instance beside it.
+    /// json and jar and setting the json's id (its clientVersion keeps the source's game version),
+    /// and copies the instance beside it.
     /// </summary>
     public static string Clone(string gameRoot, string versionsRoot, string instancesRoot, string versionId, string displayName)
     {
@@ -83,6 +85,7 @@ public static class InstanceBackup
         var jsonPath = Path.Combine(newVersionDir, newId + ".json");
         var json = JObject.Parse(File.ReadAllText(jsonPath));
         json["id"] = newId;
+        json["clientVersion"] = VersionJsonLoader.ResolveGameVersion(versionsRoot, versionId);
         File.WriteAllText(jsonPath, json.ToString());
         Directory.CreateDirectory(Path.Combine(instancesRoot, newId));
         InstanceMigrator.CopyTree(Path.Combine(instancesRoot, versionId), Path.Combine(instancesRoot, newId));

@@ -51,7 +51,8 @@ public static class InstalledVersionScanner
                 // 旧加载路径宽容读取（忽略父版本错误）
                 try
                 {
-                    var root = JObject.Parse(System.IO.File.ReadAllText(jsonPath));
+                    using var reader = new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(System.IO.File.ReadAllText(jsonPath))) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None };
+                    var root = JObject.Load(reader);
                     java = (int?)root["javaVersion"]?["majorVersion"];
                     time = (string?)root["releaseTime"];
                     hasJar = System.IO.File.Exists(System.IO.Path.Combine(versionsRoot, id, id + ".jar"));

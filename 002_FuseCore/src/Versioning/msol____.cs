@@ -129,7 +129,9 @@ public static class VersionJsonLoader
         if (!visiting.Add(versionId))
             throw new InvalidOperationException($"版本继承链存在循环：{string.Join(" -> ", visiting.Concat(new[] { versionId }))}");
 
-        var json = JObject.Parse(File.ReadAllText(LocateJson(versionsRoot, versionId)));
+        // Dates stay the json's text (releaseTime is sorted as text), not culture-formatted DateTimes.
+        using var reader = new JsonTextReader(new StringReader(File.ReadAllText(LocateJson(versionsRoot, versionId)))) { DateParseHandling = DateParseHandling.None };
+        var json = JObject.Load(reader);
         // A file without an id takes its directory id, so the merged result never ends up with an
         // empty id.
         if (json.Value<string>("id") is null) json["id"] = versionId;
