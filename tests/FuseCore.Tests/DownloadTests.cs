@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Reflection;
@@ -64,6 +65,30 @@ public class DownloadTests
     }
 
     [Fact]
+    public async Task FileSet_SameFileInTwoSetsAtOnce_BothSucceed()
+    {
+        using var tmp = new TempDir();
+        var dest = tmp.Combine("client-1.7.xml");
+        using var body = new AnonymousPipeServerStream(PipeDirection.Out);
+        var calls = 0;
+        // The first set's body stays open (its temp file too) until the second set is done.
+        var handler = new StubHandler(_ => Interlocked.Increment(ref calls) == 1
+            ? new HttpResponseMessage { Content = new StreamContent(new AnonymousPipeClientStream(PipeDirection.In, body.ClientSafePipeHandle)) }
+            : StubHandler.Text("xml"));
+        var dl = new SmallFileDownloader(new HttpClient(handler));
+        var items = new[] { new FileDownloadItem { Url = "http://127.0.0.1/c.xml", DestPath = dest, ExpectedHash = Sha1("xml") } };
+        var first = Task.Run(() => dl.DownloadSetAsync(items, new SmallFileOptions()));
+        SpinWait.SpinUntil(() => Directory.GetFiles(tmp.Path, "*.tmp").Length > 0, 5000);
+
+        Assert.Empty((await dl.DownloadSetAsync(items, new SmallFileOptions())).Failed);
+        body.Write("xml"u8);
+        body.Dispose();
+        Assert.Empty((await first).Failed);
+        Assert.Equal("xml", File.ReadAllText(dest));
+        Assert.Empty(Directory.GetFiles(tmp.Path, "*.tmp"));
+    }
+
+    [Fact]
     public async Task Hashing_GivesLowerHex_AndVerifiesIgnoringCaseAndBlanks()
     {
         using var tmp = new TempDir();
@@ -99,6 +124,18 @@ public class DownloadTests
         Assert.Equal((1, 2), (result.ChunksResumed, result.ChunksDownloaded));
         var chunkStarts = handler.Requests.Select(r => r.Headers.Range!.Ranges.First()).Where(r => r.To != 0).Select(r => r.From).OrderBy(f => f);
         Assert.Equal(new long?[] { 4, 8 }, chunkStarts);
+        Assert.False(File.Exists(dest + ".part") || File.Exists(dest + ".chunks.json"));
+    }
+
+    [Fact]
+    public async Task Chunked_DropsPartAndStateWhenTheHashFails()
+    {
+        using var tmp = new TempDir();
+        var dest = tmp.Combine("mod.jar");
+        var handler = new StubHandler(req => Serve(req, Encoding.ASCII.GetBytes("damaged!"), ranges: true));
+
+        await Assert.ThrowsAsync<IOException>(() => new ChunkedDownloader(new HttpClient(handler)).DownloadAsync(
+            "http://127.0.0.1/mod.jar", dest, Sha1("good one"), new ChunkedDownloadOptions { ChunkBytes = 4 }));
         Assert.False(File.Exists(dest + ".part") || File.Exists(dest + ".chunks.json"));
     }
 

@@ -253,10 +253,10 @@ public class InstallerTests
         g.Hosts.Add("https://maven.minecraftforge.net/net/minecraftforge/forge/9.9-1.0/forge-9.9-1.0-installer.jar", ForgeInstaller(g.Hosts, "9.9-forge-1.0"));
         g.Hosts.Add("https://maven.neoforged.net/releases/net/neoforged/neoforge/2.0/neoforge-2.0-installer.jar", ForgeInstaller(g.Hosts, "neoforge-2.0"));
         var log = FakeJava(g.Dir.Combine("jdk"));
-        // The queue's loader temp folder is fixed and keeps a downloaded installer.
+        // The queue's loader temp folder (one per loader version) keeps a downloaded installer.
         var loaderTemp = Path.Combine(Path.GetTempPath(), "FuseLauncher", "loader-install");
-        foreach (var jar in new[] { "9.9-forge-1.0-installer.jar", "9.9-neoforge-2.0-installer.jar" })
-            if (File.Exists(Path.Combine(loaderTemp, jar))) File.Delete(Path.Combine(loaderTemp, jar));
+        foreach (var id in new[] { "9.9-forge-1.0", "9.9-neoforge-2.0" })
+            if (File.Exists(Path.Combine(loaderTemp, id, id + "-installer.jar"))) File.Delete(Path.Combine(loaderTemp, id, id + "-installer.jar"));
 
         foreach (var (kind, loader) in new[] { ("forge", "1.0"), ("neoforge", "2.0") })
         {
@@ -274,7 +274,7 @@ public class InstallerTests
             "-cp", g.LibFile("net/minecraftforge/installertools/1.0/installertools-1.0.jar") + Path.PathSeparator + g.LibFile("net/sf/jopt-simple/jopt-simple/5.0/jopt-simple-5.0.jar"),
             "net.minecraftforge.installertools.ConsoleTool",
             "--input", g.Dir.Combine("versions", "9.9", "9.9.jar"),
-            "--patch", Path.Combine(loaderTemp, "data", "client.lzma"),
+            "--patch", Path.Combine(loaderTemp, "9.9-forge-1.0", "data", "client.lzma"),
             "--out", g.LibFile("de/oceanlabs/mcp/mcp_config/9.9/mcp_config-9.9-mappings.txt"),
             "--side", "client",
         }, calls[0].TrimEnd('|').Split('|'));

@@ -123,10 +123,14 @@ public class InstanceTests
         using var tmp = new TempDir();
         var mods = tmp.Combine("mods");
         tmp.Write("mods/present-1.0.jar", "here");
+        tmp.Write("mods/lib-old.jar", "lib");
         var handler = Modrinth(new()
         {
             ["/v2/project/main/version"] = new JArray(Version("m1", "main-2.0.jar", "aaa",
-                ("api", null, "required"), ("present", "p1", "required"), ("extra", null, "optional"))).ToString(),
+                ("api", null, "required"), ("present", "p1", "required"), ("extra", null, "optional"), ("lib", null, "required"))).ToString(),
+            // The hash lookup names lib-old.jar as project lib, so lib-1.1.jar is not planned beside it.
+            ["/v2/version_files"] = new JObject { ["h"] = new JObject(Version("l0", "lib-old.jar", "h")) { ["project_id"] = "lib" } }.ToString(),
+            ["/v2/project/lib/version"] = new JArray(Version("l1", "lib-1.1.jar", "ddd")).ToString(),
             // The dependency's own dependency points back at the main mod and is not planned twice.
             ["/v2/project/api/version"] = new JArray(Version("a1", "api-0.9.jar", "bbb", ("main", null, "required"))).ToString(),
             ["/v2/version/p1"] = Version("p1", "present-1.0.jar", "ccc", ("deep", null, "required")).ToString(),

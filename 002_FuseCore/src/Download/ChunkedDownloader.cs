@@ -164,7 +164,9 @@ public sealed class ChunkedDownloader
         }
 
         // ⑤ 全部分块完成 → 校验 → 替换最终文件
-        await VerifyOrThrowAsync(partPath, expectedSha1, opts.Algo, cancellation).ConfigureAwait(false);
+        // Bytes that fail the check are dropped with their state, so a retry downloads them again.
+        try { await VerifyOrThrowAsync(partPath, expectedSha1, opts.Algo, cancellation).ConfigureAwait(false); }
+        catch (IOException) { TryDeleteFile(statePath); TryDeleteFile(partPath); throw; }
         // The state file goes before the rename; if the replace fails, the next call rebuilds a
         // verified .part from scratch.
         File.Delete(statePath);

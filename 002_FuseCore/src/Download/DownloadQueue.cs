@@ -688,6 +688,17 @@ namespace Fuse.Core.Download
                 await gate.WaitAsync(cancellation).ConfigureAwait(false);
                 try
                 {
+                    // A paused or failed vanilla install leaves no client jar: as FabricInstaller
+                    // does, the base is installed first.
+                    string mc = string.IsNullOrEmpty(meta.McVersion) ? meta.GameVersion : meta.McVersion;
+                    if (!File.Exists(Path.Combine(meta.VersionsRoot, mc, mc + ".jar")))
+                    {
+                        Sources.MojangVersionEntry entry = (await Sources.MojangSource.FetchManifestAsync(_http, cancellation).ConfigureAwait(false))
+                            .FirstOrDefault(v => v.Id == mc) ?? throw new InvalidOperationException("官方清单里没有版本 " + mc);
+                        await VanillaInstallCoreAsync(new DownloadTaskRecord { Name = mc, SourceUrl = entry.Url, ExpectedHash = entry.Sha1 },
+                            new VanillaInstallMeta { VersionId = mc, LibrariesRoot = meta.LibrariesRoot, AssetsRoot = meta.AssetsRoot, GameDirectory = meta.GameDirectory },
+                            meta.VersionsRoot, progress, cancellation).ConfigureAwait(false);
+                    }
                     await Installer.OptiFineInstaller.InstallAsync(
                             _http, javaExe, meta.GameVersion, optiFine,
                             meta.VersionsRoot!, meta.LibrariesRoot, tempRoot, progress, cancellation)
@@ -730,17 +741,21 @@ namespace Fuse.Core.Download
                     throw new InvalidOperationException("加载器安装任务缺少必要参数");
                 Installer.ModLoaderInstaller.LoaderFlavor flavor = record.Kind == "forge-install"
                     ? Installer.ModLoaderInstaller.Forge : Installer.ModLoaderInstaller.NeoForge;
-                // An empty JavaHome passes null for the Java executable to the installer.
+                // An empty JavaHome takes a Java as the modpack install does (local, else downloaded).
                 string javaExe = string.IsNullOrEmpty(meta.JavaHome) ? null : Path.Combine(meta.JavaHome, "bin", "java.exe");
-                // This is a fixed temp path, not per run, and it is not deleted here.
-                string tempRoot = Path.Combine(Path.GetTempPath(), "FuseLauncher", "loader-install");
+                // One folder per loader version, so installs running at once never read each
+                // other's extracted installer files; it is not deleted here.
+                string tempRoot = Path.Combine(Path.GetTempPath(), "FuseLauncher", "loader-install",
+                    meta.GameVersion + "-" + flavor.Key + "-" + meta.LoaderVersion);
                 SemaphoreSlim gate = LockFor(meta.GameVersion);
                 await gate.WaitAsync(cancellation).ConfigureAwait(false);
                 try
                 {
+                    javaExe ??= await EnsureJavaForAsync(meta.VersionsRoot, meta.GameVersion,
+                        ToScaled(progress, 0, 0.1), cancellation).ConfigureAwait(false);
                     await Installer.ModLoaderInstaller.InstallAsync(
                             _http, flavor, meta.GameVersion, meta.LoaderVersion,
-                            meta.VersionsRoot!, meta.LibrariesRoot, javaExe, tempRoot, progress, cancellation)
+                            meta.VersionsRoot!, meta.LibrariesRoot, javaExe, tempRoot, ToScaled(progress, 0.1, 0.9), cancellation)
                         .ConfigureAwait(false);
                 }
                 finally { gate.Release(); }

@@ -54,7 +54,7 @@ public sealed class SmallFileDownloader
         if (await Hashing.VerifyFileAsync(item.DestPath, item.ExpectedHash ?? "", item.Algo, ct).ConfigureAwait(false)) return;
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(item.DestPath))!);
-        var tmp = item.DestPath + ".tmp";
+        var tmp = item.DestPath + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp";
         Exception? last = null;
         try
         {

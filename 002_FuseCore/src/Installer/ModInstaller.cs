@@ -23,6 +23,14 @@ public static class ModInstaller
         var main = await ModrinthSource.GetLatestVersionFileAsync(http, projectId, gameVersion, loader, ct).ConfigureAwait(false);
         var plan = new Plan { MainFileName = main.FileName };
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { projectId };
+        // Installed jars, enabled or disabled, count by project whatever their file name: the
+        // Modrinth hash lookup the mod update check uses names their projects.
+        var hashes = new List<string>();
+        foreach (var jar in Directory.Exists(destDir) ? Directory.GetFiles(destDir) : Array.Empty<string>())
+            if (jar.EndsWith(".jar", StringComparison.OrdinalIgnoreCase) || jar.EndsWith(".jar.disabled", StringComparison.OrdinalIgnoreCase))
+                hashes.Add(await Hashing.ComputeFileAsync(jar, HashAlgo.Sha1, ct).ConfigureAwait(false));
+        foreach (var installed in (await ModrinthSource.GetVersionsByHashesAsync(http, hashes, "sha1", ct).ConfigureAwait(false)).Values)
+            seen.Add(installed.ProjectId);
         await AddAsync(http, plan, main, seen, gameVersion, loader, destDir, ct).ConfigureAwait(false);
         return plan;
     }
