@@ -35,6 +35,7 @@ namespace Fuse.App
         private volatile bool _closed;
         private Fuse.Core.Multiplayer.FuseLink.FuseLinkHost _fuseLink;
         private string _fuseLinkCandidates;
+        private readonly object _publishGate = new object();
 
         public MultiplayerHostSession(string versionId, string gameRoot)
         {
@@ -51,13 +52,16 @@ namespace Fuse.App
 
         private void Publish(string phase, string detail, string channel = null)
         {
-            // A null channel keeps the previous channel kind, so detail-only updates don't reset
-            // the label.
-            _channelKind = channel ?? _channelKind;
-            // The invite is rebuilt on every publish, so any change to the address or the FuseLink
-            // candidates reaches the UI only through a later Publish call.
-            Current = new MultiplayerHostState(phase, detail, _address, _channelKind, _address == null ? null : TryBuildInvite());
-            StateChanged?.Invoke(Current);
+            lock (_publishGate)
+            {
+                // A null channel keeps the previous channel kind, so detail-only updates don't reset
+                // the label.
+                _channelKind = channel ?? _channelKind;
+                // The invite is rebuilt on every publish, so any change to the address or the FuseLink
+                // candidates reaches the UI only through a later Publish call.
+                Current = new MultiplayerHostState(phase, detail, _address, _channelKind, _address == null ? null : TryBuildInvite());
+                StateChanged?.Invoke(Current);
+            }
         }
 
         public Task RunAsync(CancellationToken ct) => Task.Run(() => RunCore(ct), ct);
@@ -155,6 +159,8 @@ namespace Fuse.App
         {
             // Only reached from the scanned-port branch, so the LAN port is set here.
             var port = _lanPort!.Value.port;
+            // A tunnel address the user set stays the address; only the P2P candidates are added.
+            if (_channelKind == "frp") { _ = Task.Run(() => PrepareFuseLink()); SetTunnelAddress(_address); return; }
             Publish("Probing", "已捕获 LAN 端口 " + port + ",正在探测穿透通道…");
             // FuseLink:后台准备 P2P 候选,进度消息走 P2pStatus 事件。
             _ = Task.Run(() => PrepareFuseLink());
@@ -281,7 +287,8 @@ namespace Fuse.App
                 _fuseLink = host;
                 _fuseLinkCandidates = host.CandidatesBase64;
                 Boot("[fuselink] candidates ready");
-                Publish(Current.Phase, Current.Detail); // 触发邀请码重建
+                // The phase is read under the publish lock, so a newer state is not overwritten.
+                lock (_publishGate) Publish(Current.Phase, Current.Detail); // 触发邀请码重建
             }
             catch (Exception ex) { Boot("[fuselink] prepare exception: " + ex.Message); }
         }

@@ -184,7 +184,6 @@ public sealed class MultiplayerTests
             using var game = new TcpClient();
             await game.ConnectAsync(IPAddress.Loopback, proxyPort, cts.Token);
             using var server = await lan.AcceptTcpClientAsync(cts.Token);
-            await Task.Delay(200); // let the host register the relayed connection
             var up = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
             var down = Enumerable.Range(0, 6000).Select(i => (byte)(i * 7)).ToArray();
             await game.GetStream().WriteAsync(up, cts.Token);

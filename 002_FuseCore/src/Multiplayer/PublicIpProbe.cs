@@ -14,18 +14,18 @@ public static class PublicIpProbe
         "https://ifconfig.me/ip",
     };
 
-    /// <summary>timeoutMs 是全部尝试的总时限;都失败返回 null。</summary>
+    /// <summary>timeoutMs 是全部尝试的总时限,每个服务各分一份;都失败返回 null。</summary>
     public static async Task<string?> ProbeAsync(HttpClient http, int timeoutMs)
     {
-        using var cts = new CancellationTokenSource(timeoutMs);
         foreach (var url in Services)
         {
+            using var cts = new CancellationTokenSource(timeoutMs / Services.Count);
             try
             {
                 var text = (await http.GetStringAsync(url, cts.Token).ConfigureAwait(false)).Trim();
                 if (IPAddress.TryParse(text, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork) return ip.ToString();
             }
-            catch (OperationCanceledException) { return null; }
+            catch (OperationCanceledException) { }
             catch (HttpRequestException) { }
         }
         return null;

@@ -41,6 +41,7 @@ public sealed class FuseLinkHost : System.IDisposable
     private volatile bool _closed;
     private readonly ConcurrentDictionary<int, TcpClient> _conns = new();
     private readonly ConcurrentDictionary<int, ConcurrentQueue<byte[]>> _pending = new();
+    private readonly object _connGate = new();
     private int _nextConnId = 100;
 
     public FuseLinkHost(string lanHost, int lanPort) { _lanHost = lanHost; _lanPort = lanPort; }
@@ -130,11 +131,14 @@ public sealed class FuseLinkHost : System.IDisposable
                     _ = System.Threading.Tasks.Task.Run(() => HandleOpen(connId));
                     break;
                 case 2:
-                    if (_conns.TryGetValue(connId, out var existing) && existing.Connected)
+                    lock (_connGate)
                     {
-                        try { existing.GetStream().Write(payload, 0, payload.Length); } catch (System.Exception) { CloseConn(connId); }
+                        if (_conns.TryGetValue(connId, out var existing) && existing.Connected)
+                        {
+                            try { existing.GetStream().Write(payload, 0, payload.Length); } catch (System.Exception) { CloseConn(connId); }
+                        }
+                        else _pending.GetOrAdd(connId, _ => new ConcurrentQueue<byte[]>()).Enqueue(payload);
                     }
-                    else _pending.GetOrAdd(connId, _ => new ConcurrentQueue<byte[]>()).Enqueue(payload);
                     break;
                 case 3:
                     CloseConn(connId);
@@ -151,13 +155,16 @@ public sealed class FuseLinkHost : System.IDisposable
             var client = new TcpClient();
             await client.ConnectAsync(_lanHost, _lanPort).ConfigureAwait(false);
             Diagnostic?.Invoke("game connect ok " + _lanHost + ":" + _lanPort);
-            // Registered before the pending queue is drained; DATA arriving meanwhile may be
-            // written directly before the queued bytes.
-            _conns[connId] = client;
+            // The pending queue is drained and the connection registered under the same lock as
+            // the DATA case, so DATA arriving meanwhile is queued behind the early bytes.
+            lock (_connGate)
+            {
+                if (_pending.TryRemove(connId, out var q))
+                    while (q.TryDequeue(out var early)) client.GetStream().Write(early, 0, early.Length);
+                _conns[connId] = client;
+            }
             // 回 OPEN 确认,并补写连接建立前先到的 DATA
             _pipe?.SendSegment(LinkFrame.Encode(connId, 1, new byte[0]));
-            if (_pending.TryRemove(connId, out var q))
-                while (q.TryDequeue(out var early)) await client.GetStream().WriteAsync(early, 0, early.Length).ConfigureAwait(false);
 
             // 游戏 → 管道
             var stream = client.GetStream();
