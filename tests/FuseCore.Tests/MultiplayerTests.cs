@@ -165,6 +165,8 @@ public sealed class MultiplayerTests
     [Fact]
     public async Task FuseLink_RelaysTcpBiggerThanOneSegmentBothWays()
     {
+        // The pipe loops block pool threads; on two cores the pool grows too slowly for the 5 s waits.
+        ThreadPool.SetMinThreads(16, 16);
         using var stun = new StunResponder();
         var lan = new TcpListener(IPAddress.Loopback, 0);
         lan.Start();
@@ -181,19 +183,23 @@ public sealed class MultiplayerTests
             Assert.True(proxyPort > 0);
 
             using var cts = new CancellationTokenSource(10_000);
-            using var game = new TcpClient();
-            await game.ConnectAsync(IPAddress.Loopback, proxyPort, cts.Token);
-            using var server = await lan.AcceptTcpClientAsync(cts.Token);
             var up = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
             var down = Enumerable.Range(0, 6000).Select(i => (byte)(i * 7)).ToArray();
-            await game.GetStream().WriteAsync(up, cts.Token);
-            var got = new byte[up.Length];
-            await server.GetStream().ReadExactlyAsync(got, cts.Token);
-            Assert.Equal(up, got);
-            await server.GetStream().WriteAsync(down, cts.Token);
-            got = new byte[down.Length];
-            await game.GetStream().ReadExactlyAsync(got, cts.Token);
-            Assert.Equal(down, got);
+            // Each connection sends as soon as it is open, in pieces, while the host is still registering it.
+            for (int n = 0; n < 30; n++)
+            {
+                using var game = new TcpClient();
+                await game.ConnectAsync(IPAddress.Loopback, proxyPort, cts.Token);
+                for (int i = 0; i < up.Length; i += 500) await game.GetStream().WriteAsync(up.AsMemory(i, 500), cts.Token);
+                using var server = await lan.AcceptTcpClientAsync(cts.Token);
+                var got = new byte[up.Length];
+                await server.GetStream().ReadExactlyAsync(got, cts.Token);
+                Assert.Equal(up, got);
+                await server.GetStream().WriteAsync(down, cts.Token);
+                got = new byte[down.Length];
+                await game.GetStream().ReadExactlyAsync(got, cts.Token);
+                Assert.Equal(down, got);
+            }
         }
         finally
         {
