@@ -120,19 +120,7 @@ namespace Fuse.App.Panels
             };
 
             // A pack or exported .mcdl.json dropped on the page is imported as on the versions page.
-            AllowDrop = true;
-            DragOver += (_, e) =>
-            {
-                if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
-                e.Effects = DragDropEffects.Copy;
-                e.Handled = true;
-            };
-            Drop += (_, e) =>
-            {
-                if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths || paths.Length == 0) return;
-                new FolderListPanel().HandleImportFile(paths[0]);
-                e.Handled = true;
-            };
+            VersionsPanel.AcceptImportDrops(this, path => new FolderListPanel().HandleImportFile(path));
 
             // The queue is shared, so the handler is detached when the panel goes away.
             Loaded += (_, _) =>
