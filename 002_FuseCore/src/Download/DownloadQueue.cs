@@ -691,13 +691,14 @@ namespace Fuse.Core.Download
                     // A paused or failed vanilla install leaves no client jar: as FabricInstaller
                     // does, the base is installed first.
                     string mc = string.IsNullOrEmpty(meta.McVersion) ? meta.GameVersion : meta.McVersion;
-                    if (!File.Exists(Path.Combine(meta.VersionsRoot, mc, mc + ".jar")))
+                    if (!File.Exists(Path.Combine(meta.VersionsRoot, meta.GameVersion, meta.GameVersion + ".jar"))
+                        && !File.Exists(Path.Combine(meta.VersionsRoot, mc, mc + ".jar")))
                     {
                         Sources.MojangVersionEntry entry = (await Sources.MojangSource.FetchManifestAsync(_http, cancellation).ConfigureAwait(false))
                             .FirstOrDefault(v => v.Id == mc) ?? throw new InvalidOperationException("官方清单里没有版本 " + mc);
                         await VanillaInstallCoreAsync(new DownloadTaskRecord { Name = mc, SourceUrl = entry.Url, ExpectedHash = entry.Sha1 },
                             new VanillaInstallMeta { VersionId = mc, LibrariesRoot = meta.LibrariesRoot, AssetsRoot = meta.AssetsRoot, GameDirectory = meta.GameDirectory },
-                            meta.VersionsRoot, progress, cancellation).ConfigureAwait(false);
+                            meta.VersionsRoot, ToScaled(progress, 0, 0.5), cancellation).ConfigureAwait(false);
                     }
                     await Installer.OptiFineInstaller.InstallAsync(
                             _http, javaExe, meta.GameVersion, optiFine,
