@@ -247,19 +247,8 @@ public static class AppLauncher
     /// <summary>粗略识别当前版本的 Mod 加载器名（fabric/forge/neoforge），供冲突检测使用。</summary>
     internal static string DetectLoader(string versionsRoot, string versionId)
     {
-        try
-        {
-            var version = Fuse.Core.Versioning.VersionJsonLoader.Load(versionsRoot, versionId);
-            // The first matching library decides the loader; an empty result means none was found
-            // or the JSON could not be loaded.
-            foreach (var lib in version.Libraries)
-            {
-                var n = lib.Name;
-                if (n.StartsWith("net.fabricmc:fabric-loader", StringComparison.OrdinalIgnoreCase)) return "fabric";
-                if (n.StartsWith("net.neoforged", StringComparison.OrdinalIgnoreCase)) return "neoforge";
-                if (n.StartsWith("net.minecraftforge:", StringComparison.OrdinalIgnoreCase)) return "forge";
-            }
-        }
+        // An empty result means no loader was found or the JSON could not be loaded.
+        try { return Fuse.Core.Versioning.VersionJsonLoader.DetectLoader(versionsRoot, versionId); }
         catch (Exception) { }
         return "";
     }

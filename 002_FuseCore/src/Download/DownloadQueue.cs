@@ -343,14 +343,9 @@ namespace Fuse.Core.Download
                     string json = File.ReadAllText(record.ManifestPath);
                     // A manifest whose content deserializes to null is treated as an empty set.
                     FileDownloadItem[] items = JsonConvert.DeserializeObject<FileDownloadItem[]>(json) ?? Array.Empty<FileDownloadItem>();
-                    var downloader = new SmallFileDownloader(_http);
-                    SmallFileBatchResult result = await downloader.DownloadSetAsync(
-                        items, new SmallFileOptions { Parallelism = _smallFileParallelism }, progress, cancellation)
-                        .ConfigureAwait(false);
                     // Any failed file fails the whole task; the message shows the count and the
                     // first failure.
-                    if (result.Failed.Count > 0)
-                        throw new IOException(string.Format("{0} 个文件下载失败：{1}", result.Failed.Count, result.Failed[0]));
+                    await Installer.VanillaInstaller.DownloadAsync(_http, items, _smallFileParallelism, progress, cancellation).ConfigureAwait(false);
                     return;
                 }
                 // 自定义下载(user-file)先校验来源与目标路径
@@ -377,6 +372,16 @@ namespace Fuse.Core.Download
                 await gate.WaitAsync(cancellation).ConfigureAwait(false);
                 try { await VanillaInstallCoreAsync(record, meta, versionsRoot, progress, cancellation).ConfigureAwait(false); }
                 finally { gate.Release(); }
+            }
+
+            /// <summary>Installs <paramref name="meta"/>'s version from Mojang's manifest, as its own vanilla task would.</summary>
+            private async Task InstallVanillaFromManifestAsync(VanillaInstallMeta meta, string versionsRoot, IProgress<double> progress, CancellationToken cancellation)
+            {
+                Sources.MojangVersionEntry entry = (await Sources.MojangSource.FetchManifestAsync(_http, cancellation).ConfigureAwait(false))
+                    .FirstOrDefault(v => string.Equals(v.Id, meta.VersionId, StringComparison.Ordinal))
+                    ?? throw new InvalidOperationException("官方清单里没有版本 " + meta.VersionId);
+                await VanillaInstallCoreAsync(new DownloadTaskRecord { Name = meta.VersionId, SourceUrl = entry.Url, ExpectedHash = entry.Sha1 },
+                    meta, versionsRoot, progress, cancellation).ConfigureAwait(false);
             }
 
             private async Task VanillaInstallCoreAsync(DownloadTaskRecord record, VanillaInstallMeta meta, string versionsRoot, IProgress<double> progress, CancellationToken cancellation)
@@ -498,10 +503,6 @@ namespace Fuse.Core.Download
                     if (!File.Exists(Path.Combine(meta.VersionsRoot, gameVersion, gameVersion + ".json")))
                     {
                         // 依赖原版 — 跑一次 vanilla 子任务同款流程(进度占 5..38%)
-                        var mojangEntries = await Sources.MojangSource.FetchManifestAsync(_http, cancellation).ConfigureAwait(false);
-                        Sources.MojangVersionEntry entry = mojangEntries.FirstOrDefault(v => string.Equals(v.Id, gameVersion, StringComparison.Ordinal));
-                        if (entry == null)
-                            throw new InvalidOperationException("官方清单里没有版本 " + gameVersion);
                         var vanillaMeta = new VanillaInstallMeta
                         {
                             VersionId = gameVersion,
@@ -510,14 +511,8 @@ namespace Fuse.Core.Download
                             AssetsRoot = meta.AssetsRoot,
                             GameDirectory = Path.Combine(meta.InstancesRoot, gameVersion)
                         };
-                        var vanillaRecord = new DownloadTaskRecord
-                        {
-                            Name = gameVersion,
-                            SourceUrl = entry.Url,
-                            ExpectedHash = entry.Sha1
-                        };
                         // Progress for this step maps to 0.05 + 0.33·p, so p = 0.5 reports 0.215.
-                        await VanillaInstallCoreAsync(vanillaRecord, vanillaMeta, meta.VersionsRoot, ToScaled(progress, 0.05, 0.33), cancellation).ConfigureAwait(false);
+                        await InstallVanillaFromManifestAsync(vanillaMeta, meta.VersionsRoot, ToScaled(progress, 0.05, 0.33), cancellation).ConfigureAwait(false);
                     }
                     string inheritsFrom = gameVersion;
                     Trace("modpack " + packVersionId + ": vanilla ready, installing loader");
@@ -693,13 +688,8 @@ namespace Fuse.Core.Download
                     string mc = string.IsNullOrEmpty(meta.McVersion) ? meta.GameVersion : meta.McVersion;
                     if (!File.Exists(Path.Combine(meta.VersionsRoot, meta.GameVersion, meta.GameVersion + ".jar"))
                         && !File.Exists(Path.Combine(meta.VersionsRoot, mc, mc + ".jar")))
-                    {
-                        Sources.MojangVersionEntry entry = (await Sources.MojangSource.FetchManifestAsync(_http, cancellation).ConfigureAwait(false))
-                            .FirstOrDefault(v => v.Id == mc) ?? throw new InvalidOperationException("官方清单里没有版本 " + mc);
-                        await VanillaInstallCoreAsync(new DownloadTaskRecord { Name = mc, SourceUrl = entry.Url, ExpectedHash = entry.Sha1 },
-                            new VanillaInstallMeta { VersionId = mc, LibrariesRoot = meta.LibrariesRoot, AssetsRoot = meta.AssetsRoot, GameDirectory = meta.GameDirectory },
+                        await InstallVanillaFromManifestAsync(new VanillaInstallMeta { VersionId = mc, LibrariesRoot = meta.LibrariesRoot, AssetsRoot = meta.AssetsRoot, GameDirectory = meta.GameDirectory },
                             meta.VersionsRoot, ToScaled(progress, 0, 0.5), cancellation).ConfigureAwait(false);
-                    }
                     await Installer.OptiFineInstaller.InstallAsync(
                             _http, javaExe, meta.GameVersion, optiFine,
                             meta.VersionsRoot!, meta.LibrariesRoot, tempRoot, progress, cancellation)

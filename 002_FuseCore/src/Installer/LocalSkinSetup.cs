@@ -47,7 +47,7 @@ public static class LocalSkinSetup
     public static async Task EnsureAsync(HttpClient http, string versionId, string versionsRoot, string instanceDir,
         string localSkinDir, string playerName, CancellationToken ct)
     {
-        var loader = DetectLoader(versionsRoot, versionId);
+        var loader = VersionJsonLoader.DetectLoader(versionsRoot, versionId);
         if (loader.Length == 0) return;
         var mods = Path.Combine(instanceDir, "mods");
         Directory.CreateDirectory(mods);
@@ -86,18 +86,5 @@ public static class LocalSkinSetup
                 ["cape"] = "LocalSkin/capes/{USERNAME}.png", ["elytra"] = "LocalSkin/elytras/{USERNAME}.png"
             })
         }.ToString());
-    }
-
-    /// <summary>fabric / neoforge / forge from the version's libraries (its whole inheritsFrom chain); "" for none.</summary>
-    private static string DetectLoader(string versionsRoot, string versionId)
-    {
-        foreach (var lib in VersionJsonLoader.Load(versionsRoot, versionId).Libraries)
-        {
-            var n = lib.Name;
-            if (n.StartsWith("net.fabricmc:fabric-loader", StringComparison.OrdinalIgnoreCase)) return "fabric";
-            if (n.StartsWith("net.neoforged", StringComparison.OrdinalIgnoreCase)) return "neoforge";
-            if (n.StartsWith("net.minecraftforge:", StringComparison.OrdinalIgnoreCase)) return "forge";
-        }
-        return "";
     }
 }

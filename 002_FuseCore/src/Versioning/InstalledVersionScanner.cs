@@ -51,8 +51,7 @@ public static class InstalledVersionScanner
                 // 旧加载路径宽容读取（忽略父版本错误）
                 try
                 {
-                    using var reader = new Newtonsoft.Json.JsonTextReader(new System.IO.StringReader(System.IO.File.ReadAllText(jsonPath))) { DateParseHandling = Newtonsoft.Json.DateParseHandling.None };
-                    var root = JObject.Load(reader);
+                    var root = VersionJsonLoader.ReadJson(jsonPath);
                     java = (int?)root["javaVersion"]?["majorVersion"];
                     time = (string?)root["releaseTime"];
                     hasJar = System.IO.File.Exists(System.IO.Path.Combine(versionsRoot, id, id + ".jar"));

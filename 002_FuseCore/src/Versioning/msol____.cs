@@ -122,6 +122,27 @@ public static class VersionJsonLoader
         throw new FileNotFoundException($"找不到版本 {versionId} 的 version.json（查找过 {nested} 与 {flat}）");
     }
 
+    /// <summary>Dates stay the json's text (releaseTime is sorted as text), not culture-formatted DateTimes.</summary>
+    internal static JObject ReadJson(string path)
+    {
+        using var reader = new JsonTextReader(new StringReader(File.ReadAllText(path))) { DateParseHandling = DateParseHandling.None };
+        return JObject.Load(reader);
+    }
+
+    /// <summary>fabric / neoforge / forge from the version's libraries (its whole inheritsFrom chain); "" for none.</summary>
+    public static string DetectLoader(string versionsRoot, string versionId)
+    {
+        // The first matching library decides the loader.
+        foreach (var lib in Load(versionsRoot, versionId).Libraries)
+        {
+            var n = lib.Name;
+            if (n.StartsWith("net.fabricmc:fabric-loader", StringComparison.OrdinalIgnoreCase)) return "fabric";
+            if (n.StartsWith("net.neoforged", StringComparison.OrdinalIgnoreCase)) return "neoforge";
+            if (n.StartsWith("net.minecraftforge:", StringComparison.OrdinalIgnoreCase)) return "forge";
+        }
+        return "";
+    }
+
     private static McVersion Resolve(string versionsRoot, string versionId, ISet<string> visiting)
     {
         // The set holds every id on the current chain, so revisiting one means a cycle; the
@@ -129,9 +150,7 @@ public static class VersionJsonLoader
         if (!visiting.Add(versionId))
             throw new InvalidOperationException($"版本继承链存在循环：{string.Join(" -> ", visiting.Concat(new[] { versionId }))}");
 
-        // Dates stay the json's text (releaseTime is sorted as text), not culture-formatted DateTimes.
-        using var reader = new JsonTextReader(new StringReader(File.ReadAllText(LocateJson(versionsRoot, versionId)))) { DateParseHandling = DateParseHandling.None };
-        var json = JObject.Load(reader);
+        var json = ReadJson(LocateJson(versionsRoot, versionId));
         // A file without an id takes its directory id, so the merged result never ends up with an
         // empty id.
         if (json.Value<string>("id") is null) json["id"] = versionId;
