@@ -24,13 +24,8 @@ public sealed class VanillaInstaller
         var files = new List<FileDownloadItem> { VanillaInstallPlanner.ClientJar(version, versionsRoot) };
         files.AddRange(VanillaInstallPlanner.LibraryFiles(version, librariesRoot, RuleEnvironment.WindowsX64));
         var logging = version.LoggingClient?.File;
-        if (!string.IsNullOrEmpty(logging?.Url))
-            files.Add(new FileDownloadItem
-            {
-                Url = logging.Url,
-                DestPath = Path.Combine(assetsRoot, "log_configs", Path.GetFileName(new Uri(logging.Url).AbsolutePath)),
-                ExpectedHash = logging.Sha1,
-            });
+        if (VanillaInstallPlanner.LoggingConfigPath(version, assetsRoot) is { } loggingPath)
+            files.Add(new FileDownloadItem { Url = logging!.Url, DestPath = loggingPath, ExpectedHash = logging.Sha1 });
 
         // The index comes first (0–5%): it lists the objects.
         if (!string.IsNullOrEmpty(version.AssetIndex?.Url))

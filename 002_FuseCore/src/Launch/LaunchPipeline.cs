@@ -62,11 +62,10 @@ namespace Fuse.Core.Launch
             var env = RuleEnvironment.WindowsX64;
             foreach (var lib in c.Version.Libraries)
             {
-                if (lib.Classifiers == null || !RuleEvaluator.Evaluate(lib.Rules, env)) continue;
-                foreach (var kv in lib.Classifiers)
+                if (!RuleEvaluator.Evaluate(lib.Rules, env)) continue;
+                foreach (var native in Installer.VanillaInstallPlanner.NativeClassifiers(lib, env))
                 {
-                    if (kv.Key != "natives-windows" && kv.Key != "natives-windows-64" || string.IsNullOrEmpty(kv.Value.Path)) continue;
-                    var jar = Path.Combine(c.Options.LibrariesDirectory, kv.Value.Path.Replace('/', Path.DirectorySeparatorChar));
+                    var jar = Path.Combine(c.Options.LibrariesDirectory, native.Path.Replace('/', Path.DirectorySeparatorChar));
                     using var zip = ZipFile.OpenRead(jar);
                     foreach (var entry in zip.Entries)
                     {
@@ -80,8 +79,6 @@ namespace Fuse.Core.Launch
         private static LaunchProfile ProfileOf(LaunchContext c)
         {
             var o = c.Options;
-            var jar = string.IsNullOrEmpty(c.Version.Jar) ? c.Version.Id : c.Version.Jar;
-            var logUrl = c.Version.LoggingClient?.File.Url;
             return new LaunchProfile
             {
                 LauncherName = "FuseLauncher",
@@ -96,11 +93,10 @@ namespace Fuse.Core.Launch
                 VersionType = c.Version.Type,
                 GameDirectory = o.GameDirectory,
                 AssetsRoot = o.AssetsRoot,
-                ClientJarPath = Path.Combine(o.VersionsRoot, jar, jar + ".jar"),
+                ClientJarPath = Installer.VanillaInstallPlanner.ClientJarPath(c.Version, o.VersionsRoot),
                 ServerAddress = o.ServerAddress,
                 // 安装器把 logging.client 的配置放在 assets/log_configs/<文件名>
-                LoggingConfigFile = string.IsNullOrEmpty(logUrl) ? null
-                    : Path.Combine(o.AssetsRoot, "log_configs", Path.GetFileName(new Uri(logUrl).AbsolutePath)),
+                LoggingConfigFile = Installer.VanillaInstallPlanner.LoggingConfigPath(c.Version, o.AssetsRoot),
                 CustomResolution = true,
                 Fullscreen = o.Fullscreen,
                 WindowWidth = o.WindowWidth,
