@@ -129,9 +129,9 @@ public sealed class FuseLinkGuest : System.IDisposable
             {
                 int n = await stream.ReadAsync(buf, 0, buf.Length).ConfigureAwait(false);
                 if (n <= 0) break;
-                for (int off = 0; off < n; off += LinkFrame.MaxPayload - 3)
+                for (int off = 0; off < n; off += LinkFrame.MaxData)
                 {
-                    var piece = new byte[System.Math.Min(LinkFrame.MaxPayload - 3, n - off)];
+                    var piece = new byte[System.Math.Min(LinkFrame.MaxData, n - off)];
                     System.Array.Copy(buf, off, piece, 0, piece.Length);
                     _pipe!.SendSegment(LinkFrame.Encode(connId, 2, piece));
                 }

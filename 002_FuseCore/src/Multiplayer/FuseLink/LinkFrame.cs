@@ -5,6 +5,8 @@ namespace Fuse.Core.Multiplayer.FuseLink
     public static class LinkFrame
     {
         public const int MaxPayload = 1000;
+        /// <summary>The most data one segment carries beside the 3-byte header.</summary>
+        public const int MaxData = MaxPayload - 3;
 
         public static byte[] Encode(int connId, byte op, byte[] data)
         {
