@@ -206,8 +206,7 @@ public static class AppLauncher
                 $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] 启动失败\n{ex}\n\n");
             status("启动失败：" + ex.Message);
             // 上报时附上本次启动所用游戏目录（版本可能在别的文件夹里）的 logs/latest-launch.log
-            var logPath = System.IO.Path.Combine(AppServices.InstanceDirectoryIn(
-                AppServices.FindVersionRoot(versionId) ?? AppServices.ActiveGameDirectory, versionId), "logs", "latest-launch.log");
+            var logPath = System.IO.Path.Combine(AppServices.InstanceDirectory(versionId), "logs", "latest-launch.log");
             ErrorReporter.Report("启动失败 " + versionId, ex, logPath);
             return LaunchOutcome.Failed;
         }

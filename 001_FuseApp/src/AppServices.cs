@@ -590,9 +590,9 @@ namespace Fuse.App
         public static string AssetsRoot => Path.Combine(ActiveGameDirectory, "assets");
         public static string InstancesRoot => Path.Combine(ActiveGameDirectory, "instances");
 
-        /// <summary>每个版本的运行实例隔离目录(saves/mods/config/screenshots 全在内),PCL 风格。</summary>
+        /// <summary>每个版本的运行实例隔离目录(saves/mods/config/screenshots 全在内),PCL 风格;在版本所在的游戏目录里找。</summary>
         public static string InstanceDirectory(string versionId) =>
-            InstanceDirectoryIn(ActiveGameDirectory, versionId);
+            InstanceDirectoryIn(FindVersionRoot(versionId) ?? ActiveGameDirectory, versionId);
 
         /// <summary>装 mod 的目录。共享根 + 版本文件夹的目录(kal/旧版)仍直接装进版本文件夹本身,
         /// 只有实例结构才有独立的 instances/<id>/mods。</summary>
@@ -603,7 +603,7 @@ namespace Fuse.App
         public static long ResolveHeapMb(string versionId, out bool auto, out int modCount)
         {
             var profile = VersionProfiles.Get(versionId);
-            modCount = MemoryAdvisor.CountMods(Path.Combine(InstanceDirectoryIn(FindVersionRoot(versionId) ?? ActiveGameDirectory, versionId), "mods"));
+            modCount = MemoryAdvisor.CountMods(ModsDirectory(versionId));
             // A per-version heap above zero overrides both the automatic advice and the global
             // setting; the mod count is still reported either way.
             if (profile.MaxHeapMb > 0) { auto = false; return profile.MaxHeapMb; }

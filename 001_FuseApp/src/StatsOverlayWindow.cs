@@ -215,9 +215,8 @@ namespace Fuse.App
                 var auto = GetAutoJoinAddress();
                 // 優先使用最近啟動版本的自動加入伺服器，否則從該版本的遊戲目錄（實例目錄，遊戲與伺服器
                 // 列表都寫在這裡）的 servers.dat 挑選一個位址。
-                var last = AppServices.Config.LastLaunchedVersion ?? "";
                 var address = string.IsNullOrWhiteSpace(auto)
-                    ? PingProbe.PickAddress(ServersDat.Read(Path.Combine(AppServices.InstanceDirectoryIn(AppServices.FindVersionRoot(last) ?? AppServices.ActiveGameDirectory, last), "servers.dat")))
+                    ? PingProbe.PickAddress(ServersDat.Read(Path.Combine(AppServices.InstanceDirectory(AppServices.Config.LastLaunchedVersion ?? ""), "servers.dat")))
                     : auto;
                 if (string.IsNullOrWhiteSpace(address))
                 {
