@@ -120,7 +120,7 @@ namespace Fuse.App.Panels
             };
 
             // A pack or exported .mcdl.json dropped on the page is imported as on the versions page.
-            VersionsPanel.AcceptImportDrops(this, path => new FolderListPanel().HandleImportFile(path));
+            FolderListPanel.AcceptImportDrops(this, path => new FolderListPanel().HandleImportFile(path));
 
             // The queue is shared, so the handler is detached when the panel goes away.
             Loaded += (_, _) =>

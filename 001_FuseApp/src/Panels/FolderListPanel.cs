@@ -30,8 +30,15 @@ namespace Fuse.App.Panels
         {
             Content = _root;
             // 文件夹区支持把整合包拖进来导入。
-            AllowDrop = true;
-            DragOver += (_, e) =>
+            AcceptImportDrops(this, HandleImportFile);
+            Reload();
+        }
+
+        /// <summary>Hands the first file dropped on <paramref name="page"/> to <paramref name="import"/>.</summary>
+        internal static void AcceptImportDrops(UIElement page, Action<string> import)
+        {
+            page.AllowDrop = true;
+            page.DragOver += (_, e) =>
             {
                 // Only file drops get the Copy effect; other data shows the default no-drop
                 // cursor.
@@ -41,17 +48,16 @@ namespace Fuse.App.Panels
                     e.Handled = true;
                 }
             };
-            Drop += (_, e) =>
+            page.Drop += (_, e) =>
             {
                 if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
                 // A drop with no file list, or an empty one, is ignored.
                 if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths || paths.Length == 0)
                     return;
                 // Only the first dropped file is imported. The rest are ignored.
-                HandleImportFile(paths[0]);
+                import(paths[0]);
                 e.Handled = true;
             };
-            Reload();
         }
 
         /// <summary>按当前状态重绘列表。</summary>

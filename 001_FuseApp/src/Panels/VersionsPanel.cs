@@ -38,26 +38,8 @@ namespace Fuse.App.Panels
 
             // A pack dropped anywhere on the page is imported; drops on the folder list are
             // already handled there and do not reach this handler.
-            AcceptImportDrops(this, _folders.HandleImportFile);
+            FolderListPanel.AcceptImportDrops(this, _folders.HandleImportFile);
             Refresh();
-        }
-
-        /// <summary>Hands the first file dropped on the page to <paramref name="import"/>.</summary>
-        internal static void AcceptImportDrops(UIElement page, Action<string> import)
-        {
-            page.AllowDrop = true;
-            page.DragOver += (_, e) =>
-            {
-                if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
-                e.Effects = DragDropEffects.Copy;
-                e.Handled = true;
-            };
-            page.Drop += (_, e) =>
-            {
-                if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths || paths.Length == 0) return;
-                import(paths[0]);
-                e.Handled = true;
-            };
         }
 
         /// <summary>版本的显示名:版本设置里起的名字,没有就用版本号。</summary>
