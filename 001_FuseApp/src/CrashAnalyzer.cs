@@ -36,13 +36,7 @@ internal static class CrashAnalyzer
     /// </summary>
     public static Result? Analyze(string instanceDir, string modsDir)
     {
-        FileInfo? file = null;
-        var crashDir = Path.Combine(instanceDir, "crash-reports");
-        if (Directory.Exists(crashDir))
-        {
-            file = new DirectoryInfo(crashDir).GetFiles("*.txt")
-                .OrderByDescending(f => f.LastWriteTime).FirstOrDefault();
-        }
+        FileInfo? file = LatestCrashReport(instanceDir);
         if (file == null)
         {
             var latest = Path.Combine(instanceDir, "logs", "latest.log");
@@ -71,6 +65,15 @@ internal static class CrashAnalyzer
     /// Opens with ReadWrite and Delete sharing so a log the game still holds open can be read. Any
     /// failure yields an empty string, which later gives no suspects and an empty excerpt.
     /// </summary>
+    /// <summary>The newest crash-reports/*.txt; null when there is none.</summary>
+    internal static FileInfo? LatestCrashReport(string instanceDir)
+    {
+        var crashDir = Path.Combine(instanceDir, "crash-reports");
+        return Directory.Exists(crashDir)
+            ? new DirectoryInfo(crashDir).GetFiles("*.txt").OrderByDescending(f => f.LastWriteTime).FirstOrDefault()
+            : null;
+    }
+
     internal static string ReadTail(string path, int maxBytes)
     {
         try

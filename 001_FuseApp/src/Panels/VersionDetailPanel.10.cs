@@ -73,11 +73,7 @@ namespace Fuse.App.Panels
         private string CrashDir() => Path.Combine(InstDir(), "crash-reports");
 
         /// <summary>最新的一份崩溃报告；没有返回 null。</summary>
-        private string? LatestCrashReport()
-        {
-            if (!Directory.Exists(CrashDir())) return null;
-            return new DirectoryInfo(CrashDir()).GetFiles("*.txt").OrderByDescending(f => f.LastWriteTime).FirstOrDefault()?.FullName;
-        }
+        private string? LatestCrashReport() => CrashAnalyzer.LatestCrashReport(InstDir())?.FullName;
 
         /// <summary>最近的报错文字：最新崩溃报告的尾部，没有就取 logs/latest.log 的尾部，都没有为空串。</summary>
         private string ReadRecentErrorText()
