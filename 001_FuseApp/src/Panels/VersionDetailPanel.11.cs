@@ -225,7 +225,7 @@ namespace Fuse.App.Panels
             _mpBadgeText.Text = state.ChannelKind ?? "";
             _mpBadge.Visibility = state.ChannelKind == null ? Visibility.Collapsed : Visibility.Visible;
             // The invite link when it can be built, else the bare address.
-            string? invite = state.Address == null ? null : (_mpSession?.TryBuildInvite() ?? state.Address);
+            string? invite = state.Address == null ? null : (state.InviteLink ?? state.Address);
             _mpInviteText.Text = invite ?? "";
             _mpInvitePanel.Visibility = invite == null ? Visibility.Collapsed : Visibility.Visible;
             if (invite != null) _mpHadSuccess = true;
