@@ -61,10 +61,6 @@ internal static class CrashAnalyzer
         };
     }
 
-    /// <summary>
-    /// Opens with ReadWrite and Delete sharing so a log the game still holds open can be read. Any
-    /// failure yields an empty string, which later gives no suspects and an empty excerpt.
-    /// </summary>
     /// <summary>The newest crash-reports/*.txt; null when there is none.</summary>
     internal static FileInfo? LatestCrashReport(string instanceDir)
     {
@@ -74,6 +70,10 @@ internal static class CrashAnalyzer
             : null;
     }
 
+    /// <summary>
+    /// Opens with ReadWrite and Delete sharing so a log the game still holds open can be read. Any
+    /// failure yields an empty string, which later gives no suspects and an empty excerpt.
+    /// </summary>
     internal static string ReadTail(string path, int maxBytes)
     {
         try
