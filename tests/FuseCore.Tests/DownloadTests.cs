@@ -196,6 +196,18 @@ public class DownloadTests
         Assert.Equal("21.0.3", JavaLocator.Pick(found, 18)!.VersionString);
         Assert.Null(JavaLocator.Pick(found, 22));
     }
+
+    [Fact]
+    public void JavaRuntimePlan_KeepsFilesInsideTheRuntimeFolder()
+    {
+        using var tmp = new TempDir();
+        var dest = tmp.Combine("runtime");
+        Newtonsoft.Json.Linq.JObject Manifest(string name) => new() { ["files"] = new Newtonsoft.Json.Linq.JObject { [name] =
+            Newtonsoft.Json.Linq.JObject.Parse("{\"type\":\"file\",\"downloads\":{\"raw\":{\"url\":\"https://piston-data.mojang.com/j\",\"sha1\":\"00\"}}}") } };
+
+        Assert.Equal(Path.Combine(dest, "bin", "java.exe"), Assert.Single(MojangJavaRuntime.PlanFiles(Manifest("bin/java.exe"), dest)).DestPath);
+        Assert.Throws<InvalidOperationException>(() => MojangJavaRuntime.PlanFiles(Manifest(tmp.Combine("bin", "java.exe")), dest));
+    }
 }
 
 [CollectionDefinition(nameof(MirrorDownloadTests), DisableParallelization = true)]

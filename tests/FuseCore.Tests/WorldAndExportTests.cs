@@ -46,6 +46,22 @@ public class WorldAndExportTests
     }
 
     [Fact]
+    public void WorldBackup_RefusesAWorldNameOutsideTheSaves()
+    {
+        using var dir = new TempDir();
+        var zipPath = dir.Combine("other.zip");
+        using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("__meta__/world.txt").Open())) w.Write(dir.Combine("W"));
+            using (var w = new StreamWriter(zip.CreateEntry("level.dat").Open())) w.Write("x");
+        }
+        dir.Write("W/level.dat", "keep");
+
+        Assert.Throws<InvalidOperationException>(() => WorldBackup.Restore(zipPath, dir.Combine("saves")));
+        Assert.Equal("keep", File.ReadAllText(dir.Combine("W", "level.dat")));
+    }
+
+    [Fact]
     public async Task ExportFullZip_TakesVersionInstanceAndLibraries_LeavesOutLogsAndOptions()
     {
         using var dir = new TempDir();

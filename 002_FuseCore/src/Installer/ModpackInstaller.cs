@@ -99,13 +99,13 @@ public static class ModpackInstaller
         }
     }
 
-    /// 规范化 Modrinth 相对路径：统一 '/'(跨平台)，去掉开头的 '/'，拒绝含 '.' 或 '..' 段的路径。
+    /// 规范化 Modrinth 相对路径：统一 '/'(跨平台)，去掉开头的 '/'，拒绝带盘符或含 '.' 或 '..' 段的路径。
     public static string NormalizePath(string raw)
     {
-        // Leading slashes are trimmed, so "/mods/a.jar" becomes "mods/a.jar" and cannot escape as
-        // an absolute path when combined.
+        // Leading slashes are trimmed, so "/mods/a.jar" becomes "mods/a.jar"; a path still rooted
+        // after that (a drive such as "C:/mods/a.jar" on Windows) is refused like "..".
         var p = raw.Replace('\\', '/').TrimStart('/');
-        if (p.Split('/').Any(seg => seg == ".." || seg == "."))
+        if (Path.IsPathRooted(p) || p.Split('/').Any(seg => seg == ".." || seg == "."))
             throw new InvalidOperationException($"整合包含有非法路径:{raw}");
         return p;
     }

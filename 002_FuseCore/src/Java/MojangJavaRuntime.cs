@@ -90,16 +90,21 @@ namespace Fuse.Core.Java
             var files = manifest["files"] as JObject
                 ?? throw new InvalidOperationException("运行时清单缺少 files 字段");
             var plan = new List<FileDownloadItem>();
+            var root = Path.GetFullPath(destDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (var prop in files.Properties())
             {
                 // Only type=file entries are downloaded; directories and links have no raw
                 // download and are not created here.
                 if (prop.Value is not JObject f || f.Value<string>("type") != "file") continue;
                 if (f["downloads"]?["raw"] is not JObject raw) continue; // 文件夹/链接项无 raw
+                // A name that resolves outside destDir (rooted or through "..") refuses the manifest.
+                var dest = Path.GetFullPath(Path.Combine(destDir, prop.Name.Replace('/', Path.DirectorySeparatorChar)));
+                if (!dest.StartsWith(root, StringComparison.Ordinal))
+                    throw new InvalidOperationException("运行时清单含有非法路径:" + prop.Name);
                 plan.Add(new FileDownloadItem
                 {
                     Url = raw.Value<string>("url") ?? "",
-                    DestPath = Path.Combine(destDir, prop.Name.Replace('/', Path.DirectorySeparatorChar)),
+                    DestPath = dest,
                     ExpectedHash = raw.Value<string>("sha1"), Algo = HashAlgo.Sha1,
                 });
             }
