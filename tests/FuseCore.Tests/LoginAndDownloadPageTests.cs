@@ -24,6 +24,13 @@ public class LoginAndDownloadPageTests
             }
             if (url == "https://skin.test/yggdrasil/api") return StubHandler.Text("{\"meta\":{\"serverName\":\"Test Skins\"}}");
             if (url.StartsWith("https://plain.test")) return StubHandler.Text("{}");
+            if (url == "https://old.test/")
+            {
+                var root = StubHandler.Text("<html></html>");
+                root.Headers.Add("X-Authlib-Injector-API-Location", "http://old.test/api");
+                return root;
+            }
+            if (url == "http://old.test/api") return StubHandler.Text("{\"meta\":{}}");
             return StubHandler.NotFound();
         }));
 
@@ -35,6 +42,9 @@ public class LoginAndDownloadPageTests
         Assert.Contains("authlib-injector", notYggdrasil.Message);
         var plainHttp = await Assert.ThrowsAsync<InvalidOperationException>(() => ExternalAuth.ProbeAsync(http, "http://skin.test", default));
         Assert.Contains("https", plainHttp.Message);
+        // An API location on plain http is refused like a typed http address.
+        var httpApi = await Assert.ThrowsAsync<InvalidOperationException>(() => ExternalAuth.ProbeAsync(http, "old.test", default));
+        Assert.Contains("https", httpApi.Message);
     }
 
     [Fact]

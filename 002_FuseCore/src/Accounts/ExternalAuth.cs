@@ -26,7 +26,7 @@ public static class ExternalAuth
     {
         var baseUrl = (input ?? "").Trim().TrimEnd('/');
         if (baseUrl.Length == 0) throw new InvalidOperationException("请填写皮肤站地址");
-        if (!baseUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)) baseUrl = "https://" + baseUrl;
+        if (!baseUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) baseUrl = "https://" + baseUrl;
         if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("认证服务器必须使用 https");
         // The /api/yggdrasil form is tried first and the bare address second; input already ending
@@ -50,6 +50,8 @@ public static class ExternalAuth
                 if (resp.Headers.TryGetValues("X-Authlib-Injector-API-Location", out var hv) && hv.FirstOrDefault() is var loc && !string.IsNullOrWhiteSpace(loc))
                 {
                     var apiRoot = new Uri(new Uri(candidate), loc.Trim()).ToString().TrimEnd('/');
+                    if (!apiRoot.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidOperationException("认证服务器必须使用 https");
                     using var api = await http.GetAsync(apiRoot, cts.Token).ConfigureAwait(false);
                     if (api.IsSuccessStatusCode)
                     {
