@@ -302,6 +302,21 @@ public class InstallerTests
     }
 
     [Fact]
+    public async Task OptiFineAssemble_CopiesOnlyTheJarBuiltForItsGameVersion()
+    {
+        using var g = new Game();
+        await g.Run(g.VanillaTask());
+        Task<string> Assemble() => OptiFineAssembler.AssembleAsync(g.Http, "9.9", "0.1.0", g.Versions, g.Libraries, g.Assets, g.Dir.Combine("instances"), null, default);
+        g.Dir.Write("libraries/optifine/OptiFine/9.9.1_HD_U_A1/OptiFine-9.9.1_HD_U_A1.jar", "other");
+
+        await Assert.ThrowsAsync<FileNotFoundException>(Assemble);
+        g.Dir.Write("libraries/optifine/OptiFine/9.9_HD_U_A1/OptiFine-9.9_HD_U_A1.jar", "own");
+        await Assemble();
+
+        Assert.Equal(new[] { "OptiFine-9.9_HD_U_A1.jar" }, Directory.GetFiles(g.Dir.Combine("instances", "9.9-fabric-0.1.0", "mods")).Select(Path.GetFileName));
+    }
+
+    [Fact]
     public async Task Doctor_NamesMissingClientJarAndLibrary_NoneWhenComplete()
     {
         using var g = new Game();

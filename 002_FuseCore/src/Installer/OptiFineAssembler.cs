@@ -58,10 +58,10 @@ public static class OptiFineAssembler
     {
         var of = Path.Combine(librariesRoot, "optifine", "OptiFine");
         if (!Directory.Exists(of)) return null;
-        // Version directories are those whose name starts with mcVersion; the greatest name in
+        // Version directories are those named "<mcVersion>_<type>_<patch>"; the greatest name in
         // case-insensitive ordinal order is searched first, and its first jar is used.
         return Directory.EnumerateDirectories(of)
-            .Where(d => Path.GetFileName(d).StartsWith(mcVersion, StringComparison.OrdinalIgnoreCase))
+            .Where(d => Path.GetFileName(d).StartsWith(mcVersion + "_", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(Path.GetFileName, StringComparer.OrdinalIgnoreCase)
             .SelectMany(d => Directory.EnumerateFiles(d, "*.jar"))
             .FirstOrDefault();
