@@ -75,4 +75,17 @@ public class VersioningTests
         Assert.Equal(1, list[0].ModsCount);
         Assert.Equal(0, list[1].ModsCount);
     }
+
+    [Fact]
+    public void Scan_ExternalIsolatedVersionCountsItsFolderOnce()
+    {
+        using var dir = new TempDir();
+        dir.Write("versions/iso/iso.json", "{}");
+        dir.Write("versions/iso/mods/a.jar", "12345");
+
+        var v = Assert.Single(InstalledVersionScanner.Scan(dir.Combine("versions"), dir.Combine("instances"), dir.Combine("libraries"), externalLayout: true));
+
+        Assert.Equal(7, v.SizeBytes);
+        Assert.Equal(1, v.ModsCount);
+    }
 }

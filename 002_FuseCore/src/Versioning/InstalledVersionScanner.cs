@@ -63,9 +63,10 @@ public static class InstalledVersionScanner
             long size = DirectorySize(dir);
             var isolated = externalLayout ? InstanceLayout.ResolveExternal(gameRoot, id) : System.IO.Path.Combine(instancesRoot, id);
             // Instance data is added only when it is a separate directory, so gameRoot is not
-            // counted twice.
+            // counted twice; an isolated external version's directory is its own version folder,
+            // already measured above.
             if (System.IO.Directory.Exists(isolated) && !isolated.Equals(gameRoot, StringComparison.OrdinalIgnoreCase))
-                size += DirectorySize(isolated);
+                size += externalLayout ? 0 : DirectorySize(isolated);
             else if (externalLayout)
             {
                 var gameMods = System.IO.Path.Combine(gameRoot, "mods");
