@@ -84,6 +84,18 @@ public class WorldAndExportTests
     }
 
     [Fact]
+    public async Task ExportFullZip_Cancelled_LeavesTheTargetAsItWas()
+    {
+        using var dir = new TempDir();
+        dir.Write("versions/v/v.json", "{}");
+        var target = dir.Write("out/v.zip", "old");
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => VersionExporter.ExportFullZipAsync("v", dir.Combine("versions"),
+            dir.Combine("instances"), dir.Combine("libraries"), target, new CancellationToken(true)));
+        Assert.Equal("old", File.ReadAllText(target));
+    }
+
+    [Fact]
     public void LogSink_KeepsOnlyTheTailOncePastItsSize()
     {
         using var dir = new TempDir();

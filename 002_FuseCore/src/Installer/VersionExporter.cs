@@ -90,6 +90,7 @@ namespace Fuse.Core.Installer
 
                 void AddFile(string file, string entryName)
                 {
+                    cancellation.ThrowIfCancellationRequested();
                     var entry = archive.CreateEntry(entryName.Replace('\\', '/'), CompressionLevel.Fastest);
                     using var src = File.OpenRead(file);
                     using var dst = entry.Open();
