@@ -157,6 +157,24 @@ public class DownloadTests
     }
 
     [Fact]
+    public async Task Chunked_RetriesAChunkAnsweredWithTheWholeFile()
+    {
+        using var tmp = new TempDir();
+        var data = Encoding.ASCII.GetBytes("0123456789ab");
+        var dest = tmp.Combine("lib.jar");
+        var middle = 0;
+        // The first request for the middle chunk gets a plain 200 with the whole file, as from a mirror that ignores ranges.
+        var handler = new StubHandler(req => Serve(req, data,
+            ranges: req.Headers.Range!.Ranges.First().From != 4 || Interlocked.Increment(ref middle) > 1));
+
+        await new ChunkedDownloader(new HttpClient(handler)).DownloadAsync(
+            "http://127.0.0.1/lib.jar", dest, null, new ChunkedDownloadOptions { ChunkBytes = 4 });
+
+        Assert.Equal(data, File.ReadAllBytes(dest));
+        Assert.Equal(2, middle);
+    }
+
+    [Fact]
     public void UserDownloadGuard_RefusesBadUrlsAndDestinations()
     {
         using var tmp = new TempDir();

@@ -245,10 +245,14 @@ public sealed class ChunkedDownloader
                 // in sync.
                 if (response.StatusCode == (HttpStatusCode)429) { UrlMirror.NoteThrottled(); throw new IOException("429 请求过于频繁"); }
                 response.EnsureSuccessStatusCode();
+                // A plain 200 carries the whole file, not this range; written at the chunk's offset
+                // it would overwrite the chunks after it, so it counts as a failure and is retried.
+                if (response.StatusCode != HttpStatusCode.PartialContent)
+                    throw new IOException($"分块 {chunk.Offset} 未按范围返回（{(int)response.StatusCode}）");
                 using var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                // FileShare.Read with write access still lets other chunk tasks open the same
-                // file, since each writes only its own range.
-                using var target = new FileStream(partPath, FileMode.Open, FileAccess.Write, FileShare.Read, 64 * 1024, useAsync: true);
+                // FileShare.ReadWrite lets the other chunk tasks open the same file for writing at
+                // once, since each writes only its own range.
+                using var target = new FileStream(partPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 64 * 1024, useAsync: true);
                 target.Seek(chunk.Offset, SeekOrigin.Begin);
                 await stream.CopyToAsync(target, 64 * 1024, chunkToken).ConfigureAwait(false);
                 // A short or long body counts as a failure and is retried, so a truncated range is
