@@ -41,10 +41,12 @@ public class ModConflictTests
         TestJars.FabricMod(mods, "lib.jar", "lib", "1.2.0");
         TestJars.FabricMod(mods, "bundle.jar", "bundle", "1.0", ",\"provides\":[\"virt\"]");
         TestJars.FabricMod(mods, "b.jar", "b", "3.0", ",\"depends\":{\"minecraft\":\">=1.21\"}");
+        // An array of ranges is met by any one of them.
+        TestJars.FabricMod(mods, "c.jar", "c", "1.0", ",\"depends\":{\"minecraft\":[\"1.19.x\",\"1.20.x\"]}");
 
         var report = ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric");
         var install = Assert.Single(report.Actions, a => a.Kind == ModFixKind.InstallDependency);
-        Assert.Equal(("needed", ">=0.5 <1", ""), (install.DependencyId, install.Constraint, install.FileName));
+        Assert.Equal(("needed", ">=0.5 || <1", ""), (install.DependencyId, install.Constraint, install.FileName));
         var lib = Assert.Single(report.Actions, a => a.ModId == "lib");
         Assert.Equal((ModFixKind.ReplaceVersion, ">=2.0", "lib.jar", false), (lib.Kind, lib.Constraint, lib.FileName, lib.DisableIfNoReplacement));
         var pinned = Assert.Single(report.Actions, a => a.ModId == "b");
@@ -109,6 +111,20 @@ public class ModConflictTests
     }
 
     [Fact]
+    public void AModTooOldForTheGameIsStillDisabledOnAMissWhenAnotherModWantsItNewer()
+    {
+        using var dir = new TempDir();
+        var mods = dir.Combine("mods");
+        TestJars.FabricMod(mods, "addon.jar", "addon", "1.0", ",\"depends\":{\"oldthing\":\">=2.0\"}");
+        TestJars.FabricMod(mods, "oldthing.jar", "oldthing", "1.0");
+
+        var report = ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric", CrashText);
+
+        var old = Assert.Single(report.Actions, a => a.ModId == "oldthing");
+        Assert.Equal((ModFixKind.ReplaceVersion, true), (old.Kind, old.DisableIfNoReplacement));
+    }
+
+    [Fact]
     public async Task FixerAppliesActionsAndItsBackupRestores()
     {
         using var dir = new TempDir();
@@ -117,12 +133,15 @@ public class ModConflictTests
         TestJars.FabricMod(mods, "dup-2.0.jar", "dup", "2.0");
         TestJars.FabricMod(mods, "needy.jar", "needy", "1.0", ",\"depends\":{\"dep\":\">=1.0\",\"gone\":\"*\",\"lib\":\">=2.0\"}");
         TestJars.FabricMod(mods, "lib-1.0.jar", "lib", "1.0.0");
+        // Its replacement for this game has the same file name.
+        TestJars.FabricMod(mods, "pinned.jar", "pinned", "1.0", ",\"depends\":{\"minecraft\":\">=1.21\"}");
         var before = Files(mods);
 
         var bodies = new Dictionary<string, byte[]>
         {
             ["https://cdn.test/dep-1.1.0.jar"] = Encoding.UTF8.GetBytes("dep jar"),
             ["https://cdn.test/lib-2.1.0.jar"] = Encoding.UTF8.GetBytes("lib jar"),
+            ["https://cdn.test/pinned.jar"] = Encoding.UTF8.GetBytes("pinned jar"),
         };
         string Version(string number, string file) =>
             "[{\"id\":\"v\",\"version_number\":\"" + number + "\",\"game_versions\":[\"1.20.1\"],\"files\":[{\"url\":\"https://cdn.test/" + file +
@@ -136,6 +155,7 @@ public class ModConflictTests
                 "https://api.modrinth.com/v2/project/dep/version" => StubHandler.Text(Version("1.1.0", "dep-1.1.0.jar")),
                 "https://api.modrinth.com/v2/project/lib/version" => StubHandler.Text(Version("2.1.0", "lib-2.1.0.jar")),
                 "https://api.modrinth.com/v2/project/gone/version" => StubHandler.Text("[]"),
+                "https://api.modrinth.com/v2/project/pinned/version" => StubHandler.Text(Version("2.0", "pinned.jar")),
                 _ => StubHandler.NotFound(),
             };
         });
@@ -144,9 +164,10 @@ public class ModConflictTests
         var report = ModConflictAnalyzer.Analyze(mods, "1.20.1", "fabric");
         var outcome = await ModConflictFixer.ApplyAsync(mods, "1.20.1", "fabric", report.Actions, http, null!, CancellationToken.None);
 
-        Assert.Equal(new[] { "dep-1.1.0.jar", "dup-1.0.jar.disabled", "dup-2.0.jar", "lib-1.0.jar.disabled", "lib-2.1.0.jar", "needy.jar" }, Files(mods));
+        Assert.Equal(new[] { "dep-1.1.0.jar", "dup-1.0.jar.disabled", "dup-2.0.jar", "lib-1.0.jar.disabled", "lib-2.1.0.jar", "needy.jar", "pinned.jar" }, Files(mods));
         Assert.Equal("dep jar", File.ReadAllText(Path.Combine(mods, "dep-1.1.0.jar")));
-        Assert.Equal(3, outcome.Applied.Count);
+        Assert.Equal("pinned jar", File.ReadAllText(Path.Combine(mods, "pinned.jar")));
+        Assert.Equal(4, outcome.Applied.Count);
         Assert.StartsWith("gone", Assert.Single(outcome.Failed));
 
         Assert.True(outcome.BackupCreated);

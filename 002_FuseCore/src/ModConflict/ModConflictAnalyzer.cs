@@ -229,10 +229,10 @@ namespace Fuse.Core.ModConflict
                 }
             }
 
-            // 去重(保留报告里出现的第一处)
+            // 去重(保留报告里出现的第一处;同一文件的换版本里,找不到就禁用的那条优先)
             var unique = actions
                 .GroupBy(a => a.Kind.ToString() + "|" + a.ModId + "|" + a.FileName)
-                .Select(g => g.First())
+                .Select(g => g.FirstOrDefault(a => a.DisableIfNoReplacement) ?? g.First())
                 .ToList();
 
             // Counts the active mods with an id, before duplicates are dropped.

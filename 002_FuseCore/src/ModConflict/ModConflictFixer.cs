@@ -68,8 +68,10 @@ namespace Fuse.Core.ModConflict
                             // failed download leaves the old file active.
                             await DownloadAsync(http, resolved.Url, Path.Combine(modsDir, resolved.FileName), resolved.Sha1, ct).ConfigureAwait(false);
                             // InstallDependency-like replacements with no file name skip the
-                            // disable step.
-                            if (!string.IsNullOrEmpty(action.FileName))
+                            // disable step, and so does a replacement saved under the old file's
+                            // own name, which the download has already overwritten.
+                            if (!string.IsNullOrEmpty(action.FileName)
+                                && !string.Equals(action.FileName, resolved.FileName, StringComparison.OrdinalIgnoreCase))
                                 Disable(modsDir, action.FileName);
                             applied.Add(action.DependencyName + " " + action.InstalledVersion + " → " + resolved.VersionNumber);
                             progress?.Report(applied[applied.Count - 1]);

@@ -52,14 +52,14 @@ namespace Fuse.Core.ModConflict
                 var j = JObject.Parse(stream.ReadToEnd());
 
                 var depends = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                // Array-valued ranges are joined with spaces, so ["\>=1.0","<2.0"] becomes "\>=1.0
-                // <2.0". Matches later treats that as an AND of clauses.
+                // An array lists alternative ranges, any one of which will do: ["1.20.x","1.21.x"]
+                // becomes "1.20.x || 1.21.x", which Matches accepts when either part passes.
                 if (j["depends"] is JObject deps)
                 {
                     foreach (var prop in deps.Properties())
                     {
                         var v = prop.Value.Type == JTokenType.Array
-                            ? string.Join(" ", prop.Value.Values<string>())
+                            ? string.Join(" || ", prop.Value.Values<string>())
                             : prop.Value.ToString();
                         depends[prop.Name] = v;
                     }

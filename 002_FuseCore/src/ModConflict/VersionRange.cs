@@ -9,7 +9,8 @@ namespace Fuse.Core.ModConflict
     ///   "1.20.x"     "1.20.*"   "1.2.x"     "*"
     ///   "0.38.0-alpha" 这类带后缀的预发布版本。
     ///
-    /// 只用于「检查冲突 / 兼容性」，不做更深入的解析（不处理 ||、[] 区间等）—— 这些
+    /// 以 || 分隔的几个候选范围（ModScanner 由 depends 数组拼成）满足其一即可。
+    /// 只用于「检查冲突 / 兼容性」，不做更深入的解析（不处理 [] 区间等）—— 这些
     /// 在 Fabric 的 depends 里用得不多。
     /// </summary>
     public static class VersionRange
@@ -22,6 +23,8 @@ namespace Fuse.Core.ModConflict
         {
             if (string.IsNullOrWhiteSpace(constraint) || constraint.Trim() == "*" || constraint.Trim() == "")
                 return true;
+            if (constraint.Contains("||"))
+                return Array.Exists(constraint.Split("||"), alternative => Matches(version, alternative));
             if (string.IsNullOrWhiteSpace(version)) return false;
 
             var current = Parse(version);
