@@ -499,7 +499,13 @@ namespace Fuse.Core.Download
                     Directory.CreateDirectory(gameDir);
 
                     // The vanilla base is installed only when its version json is missing;
-                    // otherwise that step's 5–38% range is skipped.
+                    // otherwise that step's 5–38% range is skipped. The check and the install
+                    // take the game version's lock, as a vanilla task or another pack of that
+                    // version does, so the base files are never written twice at once.
+                    SemaphoreSlim baseGate = LockFor(gameVersion);
+                    await baseGate.WaitAsync(cancellation).ConfigureAwait(false);
+                    try
+                    {
                     if (!File.Exists(Path.Combine(meta.VersionsRoot, gameVersion, gameVersion + ".json")))
                     {
                         // 依赖原版 — 跑一次 vanilla 子任务同款流程(进度占 5..38%)
@@ -514,6 +520,7 @@ namespace Fuse.Core.Download
                         // Progress for this step maps to 0.05 + 0.33·p, so p = 0.5 reports 0.215.
                         await InstallVanillaFromManifestAsync(vanillaMeta, meta.VersionsRoot, ToScaled(progress, 0.05, 0.33), cancellation).ConfigureAwait(false);
                     }
+                    } finally { baseGate.Release(); }
                     string inheritsFrom = gameVersion;
                     Trace("modpack " + packVersionId + ": vanilla ready, installing loader");
                     if (index.LoaderType == "fabric")
