@@ -342,6 +342,36 @@ public class InstallerTests
         Assert.True(File.Exists(g.Dir.Combine("instances", "pack-1.0", "mods", "a.jar")));
         Assert.Equal("cfg", File.ReadAllText(g.Dir.Combine("instances", "pack-1.0", "config", "x.txt")));
     }
+
+    [Fact]
+    public async Task ModpackInstallTask_WaitsForARunningVanillaInstallOfItsBase()
+    {
+        using var g = new Game();
+        var index = new JObject { ["formatVersion"] = 1, ["game"] = "minecraft", ["versionId"] = "1.0", ["name"] = "Pack", ["files"] = new JArray(),
+            ["dependencies"] = new JObject { ["minecraft"] = "9.9", ["fabric-loader"] = "0.1.0" } };
+        var pack = g.Dir.Combine("pack.mrpack");
+        File.WriteAllBytes(pack, Zip(("modrinth.index.json", index.ToString())));
+        var forward = new HttpMessageInvoker(g.Hosts.Handler);
+        var held = new TaskCompletionSource();
+        using var release = new ManualResetEventSlim();
+        // The version json is held back, so the vanilla task is still installing 9.9 when the pack starts.
+        var http = new HttpClient(new StubHandler(req =>
+        {
+            if (req.RequestUri!.AbsolutePath.EndsWith("/9.9.json")) { held.TrySetResult(); release.Wait(); }
+            return forward.SendAsync(req, default).Result;
+        }));
+
+        var vanilla = RunAsync(http, g.Dir.Combine("a.json"), g.VanillaTask());
+        await held.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        var modpack = RunAsync(http, g.Dir.Combine("b.json"), new DownloadTaskRecord { Kind = "modpack-install", Name = "Pack",
+            Meta = g.Meta(new { MrpackLocalPath = pack, PackSlug = "pack", VersionNumber = "1.0", InstancesRoot = g.Dir.Combine("instances") }) });
+        for (var i = 0; i < 40 && !g.Hosts.Asked("version_manifest_v2.json"); i++) await Task.Delay(50);
+        release.Set();
+
+        Assert.Equal((DownloadTaskStatus.Completed, DownloadTaskStatus.Completed), ((await vanilla).Status, (await modpack).Status));
+        // The pack found the base the vanilla task had installed instead of installing it alongside.
+        Assert.False(g.Hosts.Asked("version_manifest_v2.json"));
+    }
 }
 
 internal static class JObjectExtensions
