@@ -211,6 +211,39 @@ public sealed class MultiplayerTests
     }
 
     [Fact]
+    public async Task FuseLinkPipe_AttachedLateDeliversInOrderPastAThrowingHandler()
+    {
+        ThreadPool.SetMinThreads(16, 16);
+        using var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var pipe = new FuseLinkPipe(udp, new byte[] { 7 });
+        var got = new List<string>();
+        pipe.SegmentReceived += s =>
+        {
+            var text = Encoding.ASCII.GetString(s);
+            if (text == "b") throw new InvalidDataException("bad segment");
+            lock (got) got.Add(text);
+        };
+        // The peer is attached after a signalling round longer than the pipe's 8 s silence limit.
+        await Task.Delay(8300);
+        pipe.AttachPeer((IPEndPoint)peer.Client.LocalEndPoint!);
+        await Task.Delay(300);
+        // Segments 2 and 3 wait for 1; the handler throws on 2.
+        foreach (var (seq, text) in new[] { (2u, 'b'), (3u, 'c'), (1u, 'a'), (4u, 'd') })
+        {
+            var packet = new byte[12];
+            packet[0] = 1;
+            BinaryPrimitives.WriteUInt32BigEndian(packet.AsSpan(1), seq);
+            packet[10] = 1;
+            packet[11] = (byte)text;
+            peer.Send(packet, packet.Length, new IPEndPoint(IPAddress.Loopback, pipe.LocalPort));
+        }
+        for (int i = 0; i < 50 && got.Count < 3; i++) await Task.Delay(100);
+        lock (got) Assert.Equal(new[] { "a", "c", "d" }, got);
+        Assert.False(pipe.IsDead);
+    }
+
+    [Fact]
     public async Task TunnelRunner_ReportsAddressAndStopsProcess()
     {
         if (OperatingSystem.IsWindows()) return; // the stand-in frpc is a shell script

@@ -111,6 +111,7 @@ namespace Fuse.Core.Multiplayer.FuseLink
         public void AttachPeer(IPEndPoint peer)
         {
             _peer = peer;
+            _lastRecvMs = NowMs();
             _established = true;
             Established?.Invoke();
         }
@@ -268,7 +269,7 @@ namespace Fuse.Core.Multiplayer.FuseLink
                 {
                     _expectedSeq++;
                     _ackSeq = seq;
-                    SegmentReceived?.Invoke(payload);
+                    try { SegmentReceived?.Invoke(payload); } catch (Exception ex) { Diagnostic?.Invoke($"segment handler error: {ex.Message}"); }
                 }
                 else
                 {
@@ -279,7 +280,7 @@ namespace Fuse.Core.Multiplayer.FuseLink
                 {
                     _outOfOrder.Remove(_expectedSeq);
                     _ackSeq = _expectedSeq;
-                    SegmentReceived?.Invoke(buffered);
+                    try { SegmentReceived?.Invoke(buffered); } catch (Exception ex) { Diagnostic?.Invoke($"segment handler error: {ex.Message}"); }
                     _expectedSeq++;
                 }
             }
