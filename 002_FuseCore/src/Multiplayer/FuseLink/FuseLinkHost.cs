@@ -150,9 +150,10 @@ public sealed class FuseLinkHost : System.IDisposable
 
     private async Task HandleOpen(int connId)
     {
+        TcpClient? client = null;
         try
         {
-            var client = new TcpClient();
+            client = new TcpClient();
             await client.ConnectAsync(_lanHost, _lanPort).ConfigureAwait(false);
             Diagnostic?.Invoke("game connect ok " + _lanHost + ":" + _lanPort);
             // The pending queue is drained and the connection registered under the same lock as
@@ -185,7 +186,7 @@ public sealed class FuseLinkHost : System.IDisposable
             // socket and tells the peer with op 3.
             CloseConn(connId);
         }
-        catch (System.Exception ex) { Diagnostic?.Invoke("game connect failed: " + ex.Message); CloseConn(connId); }
+        catch (System.Exception ex) { Diagnostic?.Invoke("game connect failed: " + ex.Message); client?.Close(); CloseConn(connId); }
     }
 
     private void CloseConn(int connId)
