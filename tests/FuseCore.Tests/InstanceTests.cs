@@ -151,6 +151,18 @@ public class InstanceTests
     }
 
     [Fact]
+    public async Task Search_without_a_game_version_sends_no_empty_version_group()
+    {
+        var handler = Modrinth(new() { ["/v2/search"] = "{\"hits\":[{\"project_id\":\"p1\",\"slug\":\"sodium\"}],\"total_hits\":1}" });
+
+        var (hits, total) = await Fuse.Core.Sources.ModrinthSource.SearchAsync(new HttpClient(handler), "", null, "fabric", null, 0, 20, CancellationToken.None);
+
+        Assert.Equal(("sodium", 1), (Assert.Single(hits).Slug, total));
+        var facets = JArray.Parse(System.Web.HttpUtility.ParseQueryString(handler.Requests.Single().RequestUri!.Query)["facets"]!);
+        Assert.Equal(new[] { "[\"categories:fabric\"]", "[\"project_type:mod\"]" }, facets.Select(f => f.ToString(Newtonsoft.Json.Formatting.None)));
+    }
+
+    [Fact]
     public async Task Local_skin_places_mod_and_skin_and_is_suspended_for_other_accounts()
     {
         using var tmp = new TempDir();

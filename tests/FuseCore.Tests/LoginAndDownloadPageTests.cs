@@ -99,10 +99,11 @@ public class LoginAndDownloadPageTests
         // OptiFine (BMCLAPI lists oldest first): releases newest first, then previews; no patch, no entry.
         var handler = new StubHandler(_ => StubHandler.Text(
             "[{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"I5\"},{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"pre1\"}," +
-            "{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"I6\"},{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"pre2\"},{\"type\":\"HD_U\"}]"));
+            "{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"I6\"},{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"pre2\"}," +
+            "{\"mcversion\":\"1.20.1\",\"type\":\"HD_U\",\"patch\":\"I7_pre1\"},{\"type\":\"HD_U\"}]"));
         var builds = await OptiFineSource.FetchVersionsAsync(new HttpClient(handler), "1.20.1", default);
         Assert.Equal("https://bmclapi2.bangbang93.com/optifine/1.20.1", handler.Requests[0].RequestUri!.ToString());
-        Assert.Equal(new[] { "I6", "I5", "pre2", "pre1" }, builds.Select(b => b.Patch));
+        Assert.Equal(new[] { "I6", "I5", "I7_pre1", "pre2", "pre1" }, builds.Select(b => b.Patch));
         // The download page queues Display as the loader version; the executor reads it back as
         // "OptiFine <mc> <type> <patch>".
         Assert.Equal(new[] { "OptiFine", "1.20.1", "HD_U", "I6" }, builds[0].Display.Split(' '));

@@ -78,7 +78,7 @@ namespace Fuse.Core.Sources
             // Values inside one inner facet array are ORed and the inner arrays are ANDed. So the
             // expanded versions act as alternatives, while loader, category and type each narrow
             // the result.
-            facets.Add(new JArray(versions.Select(v => "versions:" + v).ToArray()));
+            if (versions.Count > 0) facets.Add(new JArray(versions.Select(v => "versions:" + v).ToArray()));
             // "全部" is treated the same as no filter.
             if (!string.IsNullOrEmpty(loader) && loader != "全部") facets.Add(new JArray("categories:" + loader));
             if (!string.IsNullOrEmpty(category) && category != "全部") facets.Add(new JArray("categories:" + category));
@@ -92,11 +92,11 @@ namespace Fuse.Core.Sources
             using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             var json = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
-            // Hits without a project id are dropped. The project type is fixed to "mod" whatever
-            // projectType was searched.
+            // Hits without a project id are dropped. Each hit carries the projectType that was
+            // searched.
             var hits = json["hits"]!.Cast<JObject>().Select(h => new ModrinthHit(
             h.Value<string>("project_id") ?? "", h.Value<string>("slug") ?? "", h.Value<string>("title") ?? "",
-            h.Value<string>("description") ?? "", h.Value<long?>("downloads") ?? 0, "mod",
+            h.Value<string>("description") ?? "", h.Value<long?>("downloads") ?? 0, projectType,
             h.Value<string>("icon_url") ?? "", IsoDate(h["date_modified"]))).Where(h => h.ProjectId.Length > 0).ToList();
             // total_hits counts all matches on the server, not just this page. It is meant for
             // paging with offset and limit.
@@ -384,7 +384,7 @@ namespace Fuse.Core.Sources
                 // only when this stage throws.
                 return null;
             }
-            catch
+            catch when (!ct.IsCancellationRequested)
             {
             }
 
@@ -417,7 +417,7 @@ namespace Fuse.Core.Sources
                         }
                     }
                 }
-                catch
+                catch when (!ct.IsCancellationRequested)
                 {
                 }
             }
@@ -451,7 +451,7 @@ namespace Fuse.Core.Sources
                     return new ResolvedModFile(projectId, v.Value<string>("id") ?? "", number, file.FileName, file.Url, file.Sha1);
                 }
             }
-            catch
+            catch when (!ct.IsCancellationRequested)
             {
             }
             return null;

@@ -63,9 +63,9 @@ public static class OptiFineSource
         return release.Concat(all.Where(IsPreview).Reverse()).ToList();
     }
 
-    /// <summary>预览构建 = Patch 以 pre 开头。</summary>
+    /// <summary>预览构建 = Patch 含 pre 标记(如 "pre1"、"H1_pre13")。</summary>
     internal static bool IsPreview(OptiFineVersion v) =>
-        v.Patch.StartsWith("pre", StringComparison.OrdinalIgnoreCase);
+        v.Patch.Contains("pre", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>BMCL 的 OptiFine JAR 下载 URL 规则。</summary>
     public static string DownloadUrl(OptiFineVersion v) =>
