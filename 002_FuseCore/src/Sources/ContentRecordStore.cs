@@ -63,7 +63,8 @@ public static class ContentRecordStore
         if (string.IsNullOrWhiteSpace(instanceDir) || string.IsNullOrWhiteSpace(projectId)) return false;
         try
         {
-            var doc = Load(instanceDir);
+            Document doc;
+            lock (Gate) doc = Load(instanceDir);
             foreach (var e in doc.Items)
             {
                 if (!e.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase)) continue;

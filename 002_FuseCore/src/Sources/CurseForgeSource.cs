@@ -227,7 +227,7 @@ public static class CurseForgeSource
                     file.FileName, file.DownloadUrl, file.Sha1 ?? "", file.DisplayName);
             }
         }
-        catch
+        catch when (!ct.IsCancellationRequested)
         {
             // Compatibility is advisory: never fail install preparation over it.
         }

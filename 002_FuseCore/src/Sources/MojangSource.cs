@@ -28,9 +28,9 @@ public static class MojangSource
         HttpClient http, CancellationToken ct)
     {
         Exception? last = null;
-        // Three attempts; the value is passed to UrlMirror.ForAttempt to pick the mirror, so the
-        // loop count, not the value, gives the "/3" in the timeout message.
-        foreach (var attempt in new[] { 0, 1, 3 })
+        // Three attempts; the value is passed to UrlMirror.ForAttempt to pick the mirror and
+        // numbers the attempt in the timeout message.
+        foreach (var attempt in new[] { 0, 1, 2 })
         {
             try
             {
@@ -154,6 +154,7 @@ public static class MojangSource
         // Writing to .tmp first means an interrupted copy never leaves a partial file at destPath
         // that the cache check could read.
         var tmpPath = destPath + ".tmp";
+        using (response)
         using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
         using (var target = File.Create(tmpPath))
         {
