@@ -71,6 +71,9 @@ public static class AppLauncher
         // 启动前模组冲突检测（失败时放行；可在设置中关掉）
         if (AppServices.Config.CheckModConflictsBeforeLaunch)
         {
+            // Set once fixing starts: a fixer that throws partway reaches the outer catch and
+            // aborts the launch, as a failed fix does.
+            var fixing = false;
             try
             {
                 var gameVersion = Fuse.Core.Versioning.VersionJsonLoader.ResolveGameVersion(versionsRoot, versionId);
@@ -99,6 +102,7 @@ public static class AppLauncher
                         }
                         status("正在修复模组冲突…");
                         var modsPath = System.IO.Path.Combine(gameDirectory, "mods");
+                        fixing = true;
                         var outcome = await Fuse.Core.ModConflict.ModConflictFixer.ApplyAsync(
                             modsPath, gameVersion, loader, dlg.Selected,
                             AppServices.Http, new System.Progress<string>(msg => status(msg)),
@@ -119,7 +123,7 @@ public static class AppLauncher
                     }
                 }
             }
-            catch (Exception confEx)
+            catch (Exception confEx) when (!fixing)
             {
                 Log("conflict precheck skipped: " + confEx.Message);
                 // 检测失败不阻断启动
