@@ -103,13 +103,9 @@ namespace Fuse.App
 
         private static void Hide(ScrollBar bar)
         {
+            // Only the opacity fades: the faded bar keeps hit testing, so the pointer entering it
+            // or a drag of its thumb still reaches it and shows it again.
             var fade = new DoubleAnimation(0, TimeSpan.FromMilliseconds(200));
-            fade.Completed += (_, __) =>
-            {
-                // Hit testing is turned off only after the fade finishes, so a faded bar does not
-                // catch clicks.
-                try { bar.IsHitTestVisible = false; } catch { }
-            };
             bar.BeginAnimation(UIElement.OpacityProperty, fade);
         }
     }
