@@ -31,6 +31,11 @@ internal static class ModIconCache
     /// </summary>
     private static readonly Dictionary<string, List<Border>> Waiting = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
+    /// The file key each host was last attached to, so a lookup that finishes after the host was
+    /// re-attached to another file leaves the new file's letter or icon alone.
+    /// </summary>
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Border, string> KeyByHost = new();
+    /// <summary>
     /// At most four icon downloads run at once, across all batches.
     /// </summary>
     private static readonly SemaphoreSlim DownloadGate = new(4);
@@ -58,6 +63,7 @@ internal static class ModIconCache
         // The letter is set first so the entry is never blank, and a re-attached host drops its
         // old image.
         host.Child = Letter(title);
+        KeyByHost.Remove(host);
 
         // Loads the on-disk hash index once, before the first lookup.
         LoadIndex();
@@ -69,6 +75,7 @@ internal static class ModIconCache
         // The key holds path, size and write time, so an edited or replaced file gets a new key
         // and is hashed again.
         var key = $"{filePath}|{info.Length}|{info.LastWriteTimeUtc.Ticks}";
+        KeyByHost.AddOrUpdate(host, key);
         string? hash;
         lock (Gate) HashByPath.TryGetValue(key, out hash);
 
@@ -97,8 +104,9 @@ internal static class ModIconCache
         var icon = LoadCachedIcon(hash);
         if (icon != null)
         {
-            // Hosts detached from the tree while hashing are skipped.
-            await dispatcher.InvokeAsync(() => { if (host.Parent != null) host.Child = MakeImage(icon); });
+            // Hosts detached from the tree or re-attached to another file while hashing are
+            // skipped.
+            await dispatcher.InvokeAsync(() => { if (host.Parent != null && ShowsHash(host, hash)) host.Child = MakeImage(icon); });
             return;
         }
         if (HasMiss(hash)) return;
@@ -211,11 +219,18 @@ internal static class ModIconCache
             await dispatcher.InvokeAsync(() =>
             {
                 foreach (var host in hosts)
-                    if (host.Parent != null) host.Child = MakeImage(icon);
+                    if (host.Parent != null && ShowsHash(host, hash)) host.Child = MakeImage(icon);
             });
         }
         catch { }
         finally { DownloadGate.Release(); }
+    }
+
+    /// <summary>True while the host is still attached to a file whose hash is this one.</summary>
+    private static bool ShowsHash(Border host, string hash)
+    {
+        if (!KeyByHost.TryGetValue(host, out var key)) return false;
+        lock (Gate) return HashByPath.TryGetValue(key, out var current) && string.Equals(current, hash, StringComparison.OrdinalIgnoreCase);
     }
 
     private static void LoadIndex()
