@@ -277,10 +277,10 @@ namespace Fuse.App
         {
             try
             {
-                // Relative values such as "games" resolve against the process's current directory,
-                // and the result is the key used for every case-insensitive comparison in this
-                // class.
-                string resolved = Path.GetFullPath(dir.Trim());
+                // Relative values such as "games" resolve against the program folder, not the
+                // process's current directory, and the result is the key used for every
+                // case-insensitive comparison in this class.
+                string resolved = Path.GetFullPath(dir.Trim(), AppDomain.CurrentDomain.BaseDirectory);
                 // 盘符/UNC 根本身带尾随分隔符不能去掉(D:\ 去掉尾随斜杠会变成"当前目录")
                 string root = Path.GetPathRoot(resolved) ?? "";
                 // A drive root like "D:\" keeps its trailing separator, since "D:" alone resolves
@@ -388,16 +388,21 @@ namespace Fuse.App
 
             // 先探出包里的版本节点 id
             string? packVersion = null;
-            using (var probe = System.IO.Compression.ZipFile.OpenRead(zipPath))
-                foreach (var e in probe.Entries)
-                {
-                    var kp = e.FullName.Replace('\\', '/').Split('/');
-                    // Only a three-segment path of the form versions/<id>/<id>.json marks the
-                    // pack's version; the first match wins and the rest of the archive is not
-                    // checked.
-                    if (kp.Length == 3 && kp[0].Equals("versions", StringComparison.OrdinalIgnoreCase) && kp[2].Equals(kp[1] + ".json", StringComparison.OrdinalIgnoreCase))
-                    { packVersion = kp[1]; break; }
-                }
+            // A corrupt or non-zip file is reported through error, like every other failure here.
+            try
+            {
+                using (var probe = System.IO.Compression.ZipFile.OpenRead(zipPath))
+                    foreach (var e in probe.Entries)
+                    {
+                        var kp = e.FullName.Replace('\\', '/').Split('/');
+                        // Only a three-segment path of the form versions/<id>/<id>.json marks the
+                        // pack's version; the first match wins and the rest of the archive is not
+                        // checked.
+                        if (kp.Length == 3 && kp[0].Equals("versions", StringComparison.OrdinalIgnoreCase) && kp[2].Equals(kp[1] + ".json", StringComparison.OrdinalIgnoreCase))
+                        { packVersion = kp[1]; break; }
+                    }
+            }
+            catch (Exception ex) { error = ex.Message; return null; }
             if (packVersion == null) { error = "不是启动器导出的版本包:缺少 versions/<id>/<id>.json。"; return null; }
 
             // The "-import" suffix and the numbering in MakePackVersionId keep an import from
