@@ -84,10 +84,11 @@ public partial class App : Application
             return;
         }
 
-        // A negative saved coordinate means no saved position. The fallback puts the window 40 px
-        // in from the work area's bottom-right corner. For a 1920×1040 work area this gives Left
-        // 1420 and Top 620.
-        var start = AppServices.Config.WidgetLeft >= 0 && AppServices.Config.WidgetTop >= 0
+        // A saved coordinate of -1, the config's default, means no saved position; other negative
+        // values are places on a monitor left of or above the primary one. The fallback puts the
+        // window 40 px in from the work area's bottom-right corner. For a 1920×1040 work area this
+        // gives Left 1420 and Top 620.
+        var start = AppServices.Config.WidgetLeft != -1 && AppServices.Config.WidgetTop != -1
             ? (Left: AppServices.Config.WidgetLeft, Top: AppServices.Config.WidgetTop)
             : (Left: SystemParameters.WorkArea.Right - 460.0 - 40,
                Top: SystemParameters.WorkArea.Bottom - 380.0 - 40);

@@ -735,8 +735,10 @@ public partial class WidgetWindow : Window
             return;
         }
 
-        // The launch is not awaited, so the mouse-up handler returns right away.
-        LaunchLastVersionAsync();
+        // The launch is not awaited, so the mouse-up handler returns right away; a failure it
+        // throws (the version scan, the launcher) is still logged and shown.
+        _ = LaunchLastVersionAsync().ContinueWith(t => ErrorReporter.Report("启动失败", t.Exception!.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     private void Orb_MouseLeave(object sender, MouseEventArgs e)
@@ -997,9 +999,9 @@ public partial class WidgetWindow : Window
     private void ApplySavedPosition()
     {
         var cfg = AppServices.Config;
-        // A negative value means no position is saved. A position saved at a negative coordinate,
-        // such as a monitor to the left, is therefore also treated as unset.
-        if (cfg.WidgetLeft < 0 || cfg.WidgetTop < 0)
+        // -1, the config's default, means no position is saved. Other negative values are real
+        // positions, such as on a monitor left of or above the primary one.
+        if (cfg.WidgetLeft == -1 || cfg.WidgetTop == -1)
         {
             // 默认放在右下角
             var work = SystemParameters.WorkArea;
