@@ -141,10 +141,13 @@ namespace Fuse.App
                                 // launcher or game still holds it open for writing.
                                 using var input = new FileStream(path, FileMode.Open, FileAccess.Read,
                                     FileShare.ReadWrite | FileShare.Delete);
-                                // A failed attempt can leave a partial entry behind, and each
-                                // retry creates one more entry with the same name.
+                                // The file is read whole before its entry is created, so a read
+                                // that fails partway leaves no partial entry and the retry adds no
+                                // second entry with the same name.
+                                var data = new MemoryStream();
+                                input.CopyTo(data);
                                 using var output = zip.CreateEntry(entry, CompressionLevel.Optimal).Open();
-                                input.CopyTo(output);
+                                data.WriteTo(output);
                                 ok = true;
                             }
                             catch (IOException ex)
