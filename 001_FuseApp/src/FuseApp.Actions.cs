@@ -111,7 +111,9 @@ namespace Fuse.App
                 string v = _versionId;
                 // Clearing the fields makes End run only once, whether it is reached through
                 // Exited, Tick or Track. An earlier game replaced by a later Track keeps its
-                // Exited handler, so its exit must not end the game tracked now.
+                // Exited handler, so its exit must not end the game tracked now; its process is
+                // released here instead, now that it has exited.
+                if (sender != p) { try { (sender as System.Diagnostics.Process)?.Dispose(); } catch { } }
                 if (p == null || v == null || sender != p)
                     return;
 
