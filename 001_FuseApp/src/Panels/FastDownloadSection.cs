@@ -182,7 +182,7 @@ namespace Fuse.App.Panels
             if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) || uri is null) return "";
 
             // 取最后一段路径；查询串、#片段本来就留不进路径段。
-            var lastSegment = uri.AbsoluteUri.Split(new[] { '?', '#' })[0]
+            var lastSegment = uri.AbsolutePath
                 .TrimEnd('/').Split('/').LastOrDefault() ?? "";
             // An empty last segment (bare host) or one over 200 characters yields no name.
             if (lastSegment.Length == 0 || lastSegment.Length > 200) return "";
