@@ -1169,6 +1169,7 @@ namespace Fuse.App.Panels
             {
                 var check = new TextBlock { Text = "✓", FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
                 check.SetResourceReference(TextBlock.ForegroundProperty, "AccentTextBrush");
+                Grid.SetColumn(check, 1);
                 g.Children.Add(check);
             }
             row.Child = g;

@@ -427,6 +427,7 @@ namespace Fuse.App.Panels
                 var check = new TextBlock { Text = "✓", FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
                 // A resource reference is used so the check mark follows theme changes.
                 check.SetResourceReference(TextBlock.ForegroundProperty, "AccentTextBrush");
+                Grid.SetColumn(check, 1);
                 grid.Children.Add(check);
             }
             // 选中用 AccentChipBrush 做底色；非选中保持浅灰。

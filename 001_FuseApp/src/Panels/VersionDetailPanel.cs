@@ -385,6 +385,9 @@ namespace Fuse.App.Panels
             _content.Children.Add(WrapCard(javaGrid));
             _javaOptions = new StackPanel { Visibility = Visibility.Collapsed };
             _content.Children.Add(_javaOptions);
+            // The expanded state outlives a tab switch, so the options are filled again to match
+            // the chevron.
+            if (_javaExpanded) RefreshJavaSection();
 
             // 内存分配段：标题 + 右侧带色胶囊数值 + 滑块 + 滑块下方提示
             StackPanel memPanel = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
