@@ -86,8 +86,10 @@ namespace Fuse.App
                     if (_closed) return;
                     if (LaunchState.GetRunning(_versionId) == null)
                     {
-                        Cleanup();
+                        // The flag is set before Cleanup, as in the main wait loop, so that loop
+                        // won't also clean up and publish.
                         _closed = true;
+                        Cleanup();
                         Publish("Closed", "游戏已退出,联机已关闭,UPnP 映射已删除");
                         return;
                     }
@@ -340,6 +342,8 @@ namespace Fuse.App
         {
             Cleanup();
             _watcher?.Dispose();
+            // Releases the linked source's registration on the caller's token.
+            _cts?.Dispose();
         }
 
         /// <summary>
