@@ -217,11 +217,12 @@ namespace Fuse.App
             // local proxy port.
             SaveServerEntry(_selected, _invite.Address);
             // Set before launching so closing the window doesn't dispose the guest the game now
-            // depends on.
+            // depends on. A cancelled launch confirmation takes it back: the window keeps the
+            // guest, for a retry or to dispose when it closes.
             _handedOff = true;
+            if (!StartLaunch(_selected, "127.0.0.1:" + port)) { _handedOff = false; return; }
             MultiplayerP2pRegistry.Hold(_guest);
             WidgetWindow.Boot("[p2p] guest handed off, proxy=127.0.0.1:" + port);
-            StartLaunch(_selected, "127.0.0.1:" + port);
         }
 
         private async Task PingRoomAsync()
@@ -355,15 +356,17 @@ namespace Fuse.App
             StartLaunch(_selected, _invite.Address);
         }
 
-        private void StartLaunch(Fuse.Core.Versioning.InstalledVersionInfo version, string connectAddress)
+        /// <summary>False when the user cancels the launch confirmation.</summary>
+        private bool StartLaunch(Fuse.Core.Versioning.InstalledVersionInfo version, string connectAddress)
         {
             var id = version.Id;
             var confirmed = new ConfirmWindow("加入房间", "启动 " + id + " 并连接到 " + connectAddress + "？", confirmText: "启动游戏", danger: false) { Owner = AppServices.Widget }.ShowDialog() == true;
-            if (!confirmed) return;
+            if (!confirmed) return false;
             // Setting DialogResult closes the window before the launch starts; the launch isn't
             // awaited.
             DialogResult = true;
             _ = AppLauncher.LaunchAsync(id, _ => { }, connectAddress);
+            return true;
         }
     }
 }
