@@ -413,8 +413,12 @@ namespace Fuse.App
                 new System.Windows.Media.Media3D.Vector3D(-0.3, -0.7, 0.9)));
             _root.Children.Add(new System.Windows.Media.Media3D.ModelVisual3D { Content = lights });
 
-            // With no skin, only the lights remain and the cape is not drawn either.
-            if (skin == null) return;
+            // With no skin, only the lights and the cape, if any, are drawn.
+            if (skin == null)
+            {
+                if (cape != null) AddCape(cape, new System.Windows.Media.Media3D.Point3D(-0.3125, 0.5, -0.19375), 0.625, 1.0, 0.0125);
+                return;
+            }
 
             // 经典皮肤手臂宽 4 像素，Slim 皮肤 3 像素
             bool slim = skin.PixelWidth >= 64 && IsSlim(skin);
