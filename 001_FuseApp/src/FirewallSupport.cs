@@ -67,6 +67,7 @@ namespace Fuse.App
                     // up as the rule still missing.
                     try { p.WaitForExit(30000); return RuleExists(); }
                     catch (Exception) { return false; }
+                    finally { p.Dispose(); }
                 });
             }
             catch (Exception) { return Task.FromResult(false); }
