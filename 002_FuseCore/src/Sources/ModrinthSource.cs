@@ -265,7 +265,9 @@ namespace Fuse.Core.Sources
                 if (entry == null) return false;
                 using var reader = new StreamReader(entry.Open());
                 var json = JObject.Parse(reader.ReadToEnd());
-                var range = json["depends"]?["minecraft"]?.ToString();
+                // An array lists alternative ranges, any one of which will do, as ModScanner reads it.
+                var minecraft = json["depends"]?["minecraft"];
+                var range = minecraft is JArray alternatives ? string.Join(" || ", alternatives.Values<string>()) : minecraft?.ToString();
                 // A jar that declares no minecraft dependency is treated as compatible with any
                 // version.
                 var compatible = string.IsNullOrWhiteSpace(range) || VersionRange.Matches(gameVersion, range);
