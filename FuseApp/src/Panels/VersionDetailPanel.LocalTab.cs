@@ -123,8 +123,8 @@ namespace Fuse.App.Panels
             }
             // The fields are copied into locals so the timer callback does not read the state
             // object after the method has returned.
-            var pid = state.ProjectId; var btn = state.Button;
-            var tt = state.Title; var kd = state.Kind; var dd = state.DestDir;
+            var projectId = state.ProjectId; var button = state.Button;
+            var title = state.Title; var kind = state.Kind; var destDir = state.DestDir;
             var timer = new DispatcherTimer
             {
                 Interval = TimeSpan.FromSeconds(1.5)
@@ -134,8 +134,8 @@ namespace Fuse.App.Panels
             timer.Tick += (_, _) =>
             {
                 timer.Stop();
-                _itemDownloads.Remove(pid);
-                if (btn != null) ApplyDownloadButton(btn, pid, tt, kd, dd);
+                _itemDownloads.Remove(projectId);
+                if (button != null) ApplyDownloadButton(button, projectId, title, kind, destDir);
             };
             timer.Start();
             Toast("下载失败,请重试");
@@ -271,7 +271,7 @@ namespace Fuse.App.Panels
             bool isShaders = _localDirKind == "shaderpacks";
             // Only the mods folder is resolved through ModsDir(). Every other chip maps to a
             // subfolder with the same name under the instance directory.
-            string modsDir = isMods ? ModsDir()
+            string localDir = isMods ? ModsDir()
                 : Path.Combine(InstDir(), _localDirKind);
 
             // Filter chips over the instance subfolders. Click switches
@@ -315,8 +315,8 @@ namespace Fuse.App.Panels
             // Servers, saves and screenshots use their own builders and return early, so the
             // update row, file list and open-folder footer below only appear for mods and packs.
             if (_localDirKind == "servers") { BuildServersList(); return; }
-            if (_localDirKind == "saves") { BuildSavesList(modsDir); return; }
-            if (_localDirKind == "screenshots") { BuildScreenshotsList(modsDir); return; }
+            if (_localDirKind == "saves") { BuildSavesList(localDir); return; }
+            if (_localDirKind == "screenshots") { BuildScreenshotsList(localDir); return; }
 
             // Mod update checker — check, then one-click update.
             if (isMods) _content.Children.Add(BuildModUpdateRow());
@@ -327,8 +327,8 @@ namespace Fuse.App.Panels
             // shows the empty hint instead of throwing.
             try
             {
-                if (System.IO.Directory.Exists(modsDir))
-                    files = new DirectoryInfo(modsDir)
+                if (System.IO.Directory.Exists(localDir))
+                    files = new DirectoryInfo(localDir)
                         .GetFiles()
                         .Where(f => isMods
                             ? (f.Name.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)
@@ -512,10 +512,10 @@ namespace Fuse.App.Panels
                 {
                     // The folder is created first, so the button also works for an instance that
                     // has no such folder yet.
-                    System.IO.Directory.CreateDirectory(modsDir);
+                    System.IO.Directory.CreateDirectory(localDir);
                     // The path is wrapped in quotes so explorer receives it as one argument even
                     // if it contains spaces.
-                    Process.Start("explorer.exe", "\"" + modsDir + "\"");
+                    Process.Start("explorer.exe", "\"" + localDir + "\"");
                 }
                 catch (Exception ex) { Toast("打开失败：" + ex.Message); }
             };

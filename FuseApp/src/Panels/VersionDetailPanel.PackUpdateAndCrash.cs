@@ -103,11 +103,11 @@ namespace Fuse.App.Panels
                 // The source directory is captured before the task runs, so the backfill migrates
                 // from this instance even if the panel changes.
                 var fromDir = InstDir();
-                var meta2 = new JObject {
+                var installMeta = new JObject {
                     ["mrpackUrl"]=_packNewUrl, ["mrpackSha1"]=_packNewSha1, ["packSlug"]=meta.Value.slug, ["versionNumber"]=newVersion, ["title"]=_packNewTitle ?? meta.Value.title,
                     ["versionsRoot"]=VRoot(), ["librariesRoot"]=LibsRoot(), ["assetsRoot"]=AssetsRoot(), ["instancesRoot"]=Path.Combine(_gameRoot,"instances")
                 }.ToString();
-                var task = AppServices.Queue.Enqueue(new Fuse.Core.Download.DownloadTaskRecord { Name = "整合包更新 " + newVersion, Kind = "modpack-install", Meta = meta2 });
+                var task = AppServices.Queue.Enqueue(new Fuse.Core.Download.DownloadTaskRecord { Name = "整合包更新 " + newVersion, Kind = "modpack-install", Meta = installMeta });
                 DownloadFocus.Register(task.TaskId, "version-detail");
                 // The new-version prompt is cleared immediately, so a second click cannot queue a
                 // duplicate install.

@@ -35,13 +35,13 @@ namespace Fuse.App.Panels
                 int enqueued = 0;
                 foreach (var item in new[] { primary }.Concat(fallbacks))
                 {
-                    string modId = item.Item1;
-                    string modId2 = item.Item2;
+                    string carrierModId = item.Item1;
+                    string depModId = item.Item2;
                     string loaderId = item.Item3;
                     string canonicalLoader = item.Item4;
                     // ConfigureAwait(false) means the rest of this loop may run off the UI thread,
                     // so UI state below is only touched through the Dispatcher.
-                    var pair = await ResolveCompatiblePairAsync(modId, modId2, loaderId, canonicalLoader, mcVersion).ConfigureAwait(false);
+                    var pair = await ResolveCompatiblePairAsync(carrierModId, depModId, loaderId, canonicalLoader, mcVersion).ConfigureAwait(false);
                     if (!pair.HasValue)
                     {
                         continue;
@@ -115,7 +115,7 @@ namespace Fuse.App.Panels
                         // The version json's URL and sha1 come from the official manifest.
                         MojangVersionEntry entry = (await MojangSource.FetchManifestAsync(AppServices.Http, CancellationToken.None)).FirstOrDefault(v => v.Id == targetVersion)
                             ?? throw new InvalidOperationException("官方清单里没有 " + targetVersion);
-                        string meta = JsonConvert.SerializeObject(new
+                        string vanillaMeta = JsonConvert.SerializeObject(new
                         {
                             versionId = targetVersion,
                             versionsRoot = VRoot(),
@@ -123,19 +123,19 @@ namespace Fuse.App.Panels
                             assetsRoot = AssetsRoot(),
                             gameDirectory = preparedInstanceDir
                         });
-                        DownloadTaskRecord downloadTaskRecord = AppServices.Queue.Enqueue(new DownloadTaskRecord
+                        DownloadTaskRecord vanillaTask = AppServices.Queue.Enqueue(new DownloadTaskRecord
                         {
                             Name = "Minecraft " + targetVersion + "（切换版本）",
                             Kind = "vanilla-install",
                             SourceUrl = entry.Url,
                             ExpectedHash = entry.Sha1,
-                            Meta = meta
+                            Meta = vanillaMeta
                         });
-                        await WaitForInstallAsync(downloadTaskRecord.TaskId, "原版 " + targetVersion);
+                        await WaitForInstallAsync(vanillaTask.TaskId, "原版 " + targetVersion);
                     }
                     // Fabric install always runs, even when vanilla was skipped, and must follow
                     // the vanilla wait because it layers onto that version.
-                    string meta2 = JsonConvert.SerializeObject(new
+                    string fabricMeta = JsonConvert.SerializeObject(new
                     {
                         gameVersion = targetVersion,
                         mcVersion = targetVersion,
@@ -145,13 +145,13 @@ namespace Fuse.App.Panels
                         assetsRoot = AssetsRoot(),
                         gameDirectory = preparedInstanceDir
                     });
-                    DownloadTaskRecord downloadTaskRecord2 = AppServices.Queue.Enqueue(new DownloadTaskRecord
+                    DownloadTaskRecord fabricTask = AppServices.Queue.Enqueue(new DownloadTaskRecord
                     {
                         Name = targetVersion + " + Fabric " + fabricVersion,
                         Kind = "fabric-install",
-                        Meta = meta2
+                        Meta = fabricMeta
                     });
-                    await WaitForInstallAsync(downloadTaskRecord2.TaskId, "Fabric " + fabricVersion);
+                    await WaitForInstallAsync(fabricTask.TaskId, "Fabric " + fabricVersion);
                     WidgetWindow.Boot("[switch] installed " + prepareInstanceId);
                     // Data is copied only after both installs complete; the source instance is
                     // read, not moved, so it stays usable if later steps fail.
