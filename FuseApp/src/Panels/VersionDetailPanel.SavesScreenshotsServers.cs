@@ -247,8 +247,7 @@ namespace Fuse.App.Panels
                 // The loop index is copied so each row's edit and delete handlers keep their own
                 // position.
                 var index = i;
-                var s = servers[i];
-                var captured = s;
+                var captured = servers[i];
                 var row = new Border { Style = (Style)Application.Current.Resources["GlassRowBorder"], Margin = new Thickness(0, 0, 0, 6) };
                 var g = new Grid();
                 g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

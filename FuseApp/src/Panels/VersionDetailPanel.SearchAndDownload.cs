@@ -170,10 +170,9 @@ namespace Fuse.App.Panels
                     }
                     else
                     {
-                        var (h2, t2) = await ModrinthSource.SearchAsync(AppServices.Http, effectiveQuery,
+                        (hits, total) = await ModrinthSource.SearchAsync(AppServices.Http, effectiveQuery,
                             _gameVersion, _browseProjectType == "mod" ? _loader : "", category, offset, 20, System.Threading.CancellationToken.None,
                             _browseProjectType).ConfigureAwait(false);
-                        hits = h2; total = t2;
                     }
                     await Dispatcher.InvokeAsync(() =>
                     {
