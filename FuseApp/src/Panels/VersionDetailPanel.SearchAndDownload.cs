@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -56,7 +57,7 @@ namespace Fuse.App.Panels
                         // again for every such carrier, and a failure there skips only that
                         // carrier.
                         var filesB = await ModrinthSource.GetVersionFilesAsync(AppServices.Http, slugB, gv, loaderB, System.Threading.CancellationToken.None).ConfigureAwait(false);
-                        var compat = System.Linq.Enumerable.FirstOrDefault(filesB, x => SupportsGameVersion(x, gv));
+                        var compat = filesB.FirstOrDefault(x => SupportsGameVersion(x, gv));
                         if (compat != null) return (carrier, compat);
                     }
                     catch { }
@@ -70,7 +71,7 @@ namespace Fuse.App.Panels
         /// A file listing no game versions at all counts as supporting every version.
         /// </summary>
         static bool SupportsGameVersion(ModrinthVersionFile f, string gv)
-            => f.GameVersions.Count == 0 || System.Linq.Enumerable.Any(f.GameVersions, v => string.Equals(v, gv, System.StringComparison.OrdinalIgnoreCase));
+            => f.GameVersions.Count == 0 || f.GameVersions.Any(v => string.Equals(v, gv, System.StringComparison.OrdinalIgnoreCase));
 
         static Button MakeOptionRow(string title, string trailing, bool selected)
         {
@@ -164,9 +165,9 @@ namespace Fuse.App.Panels
                         // CurseForge hits are converted to ModrinthHit so the rest of the panel
                         // handles one type. The numeric id becomes the project id string, and the
                         // date is empty, so rows from this source show no date.
-                        hits = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(cf.Item1,
-                            h => new ModrinthHit(h.Id.ToString(), h.Slug, h.Name, h.Summary, h.Downloads, h.ProjectType, h.IconUrl ?? "", "")));
-                        total = cf.Item2;
+                        hits = cf.Hits.Select(
+                            h => new ModrinthHit(h.Id.ToString(), h.Slug, h.Name, h.Summary, h.Downloads, h.ProjectType, h.IconUrl ?? "", "")).ToList();
+                        total = cf.TotalCount;
                     }
                     else
                     {
@@ -233,8 +234,7 @@ namespace Fuse.App.Panels
             var enQ = (enQuery ?? "").Trim();
             // With no query text at all, the server's order is kept as is.
             if (zhQ.Length == 0 && enQ.Length == 0) return hits;
-            return System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.OrderByDescending(hits, h =>
+            return hits.OrderByDescending(h =>
                 {
                     var zhName = ModLocalization.ChineseName(h.Slug) ?? "";
                     var title = h.Title ?? "";
@@ -253,7 +253,7 @@ namespace Fuse.App.Panels
                     // title is Chinese still rank.
                     Update(title, zhQ);
                     return best;
-                }));
+                }).ToList();
         }
 
         void RefreshFoot()
@@ -524,7 +524,7 @@ namespace Fuse.App.Panels
             var files = await CurseForgeSource.GetFilesAsync(projectId, _gameVersion, loader, System.Threading.CancellationToken.None).ConfigureAwait(false);
             // The first file that has a download URL is used. A file with no URL cannot be fetched
             // here, hence the message pointing to the web page.
-            var main = System.Linq.Enumerable.FirstOrDefault(files, f => !string.IsNullOrWhiteSpace(f.DownloadUrl));
+            var main = files.FirstOrDefault(f => !string.IsNullOrWhiteSpace(f.DownloadUrl));
             if (main == null) throw new System.InvalidOperationException("作者未授权第三方下载，请点网页按钮到 CurseForge 下载");
             state.MainFileName = main.FileName;
             // The content record is written before any file is queued, keyed by project, file
@@ -539,11 +539,11 @@ namespace Fuse.App.Panels
                 var deps = await CurseForgeSource.GetDependenciesAsync(projectId, main.Id, System.Threading.CancellationToken.None).ConfigureAwait(false);
                 // Only dependencies with relation type 3 are fetched. A dependency whose lookup
                 // throws or has no downloadable file is skipped without failing the main download.
-                foreach (var d in System.Linq.Enumerable.Where(deps, d => d.RelationType == 3))
+                foreach (var d in deps.Where(d => d.RelationType == 3))
                 {
                     try
                     {
-                        var depFile = System.Linq.Enumerable.FirstOrDefault(await CurseForgeSource.GetFilesAsync(d.ModId, _gameVersion, loader, System.Threading.CancellationToken.None).ConfigureAwait(false), f => !string.IsNullOrWhiteSpace(f.DownloadUrl));
+                        var depFile = (await CurseForgeSource.GetFilesAsync(d.ModId, _gameVersion, loader, System.Threading.CancellationToken.None).ConfigureAwait(false)).FirstOrDefault(f => !string.IsNullOrWhiteSpace(f.DownloadUrl));
                         if (depFile != null) EnqueueCfFile(state, depFile, names, false);
                     }
                     catch { }
