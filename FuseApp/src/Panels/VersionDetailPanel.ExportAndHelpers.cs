@@ -187,7 +187,7 @@ public partial class VersionDetailPanel : UserControl
                 // Adding 8 skips the length of "-fabric-", so "1.20.1-fabric-0.15.0" gives the
                 // loader version "0.15.0". Only ids containing that marker get a loader URL.
                 loaderVersion = _versionId.Substring(_versionId.IndexOf("-fabric-", StringComparison.Ordinal) + 8);
-                loaderUrl = $"https://meta.fabricmc.net/v2/versions/loader/{_gameVersion}/{loaderVersion}/profile/json";
+                loaderUrl = $"{FabricInstaller.MetaBase}/{_gameVersion}/{loaderVersion}/profile/json";
             }
 
             // ConfigureAwait(true) keeps the rest on the UI thread. An unknown game version gives
