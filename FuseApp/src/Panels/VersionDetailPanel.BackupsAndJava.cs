@@ -44,7 +44,7 @@ namespace Fuse.App.Panels
                 Toast("正在修复 " + dialog.Selected.Count + " 项…", _conflictCard);
                 // Progress messages are queued onto the dispatcher so the toast is always updated
                 // on the UI thread, whatever thread the fixer reports from.
-                var progress = new Progress<string>(msg => Dispatcher.BeginInvoke((Action)(() => Toast(msg, _conflictCard))));
+                var progress = new Progress<string>(msg => Dispatcher.BeginInvoke(() => Toast(msg, _conflictCard)));
                 var outcome = await Fuse.Core.ModConflict.ModConflictFixer.ApplyAsync(ModsDir(), _gameVersion, _loader, dialog.Selected, AppServices.Http, progress, System.Threading.CancellationToken.None);
 
                 string resultText = outcome.Applied.Count + " 项已修复";
