@@ -478,7 +478,7 @@ namespace Fuse.App.Panels
                     HorizontalAlignment = HorizontalAlignment.Left, Height = 42 };
                 AutomationProperties.SetName(install, "一键安装配套前置");
                 // The flag is set before redrawing so the redrawn card shows the waiting note.
-                install.Click += delegate { _shaderPrePending = true; _ = ResolveAndEnqueueShaderPrePendingsAsync(); RenderTab(); };
+                install.Click += delegate { _shaderPrePending = true; _ = ResolveAndEnqueueShaderPrerequisitesAsync(); RenderTab(); };
                 sp.Children.Add(install);
             }
             Button recheck = new Button { Content = "重新检测", Style = (Style)Application.Current.Resources["ChipButton"],

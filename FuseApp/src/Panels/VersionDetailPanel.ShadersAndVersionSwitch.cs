@@ -15,7 +15,7 @@ namespace Fuse.App.Panels
 {
     public partial class VersionDetailPanel : UserControl
     {
-        private async System.Threading.Tasks.Task ResolveAndEnqueueShaderPrePendingsAsync()
+        private async System.Threading.Tasks.Task ResolveAndEnqueueShaderPrerequisitesAsync()
         {
             try
             {
