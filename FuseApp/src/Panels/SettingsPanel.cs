@@ -12,7 +12,7 @@ namespace Fuse.App.Panels
 {
     public class SettingsPanel : UserControl
     {
-        private readonly TextBlock[] _javaPick;   // [0] = Java label
+        private TextBlock _javaLabel;
         private TextBlock _repairHint;
         private StackPanel _javaOptions;
         private bool _javaExpanded;
@@ -45,7 +45,6 @@ namespace Fuse.App.Panels
 
         public SettingsPanel()
         {
-            _javaPick = new TextBlock[1];
             // The height cap lets the settings list scroll inside the panel window.
             Content = new ScrollViewer
             {
@@ -140,7 +139,7 @@ namespace Fuse.App.Panels
                 Foreground = (Brush)Application.Current.Resources["TextPrimaryBrush"],
                 FontFamily = new System.Windows.Media.FontFamily("Consolas"),
             };
-            _javaPick[0] = javaText;
+            _javaLabel = javaText;
             javaTextStack.Children.Add(javaText);
             Grid.SetColumn(javaTextStack, 0);
             javaHeader.Children.Add(javaTextStack);
@@ -793,9 +792,9 @@ namespace Fuse.App.Panels
         private void UpdateJavaText()
         {
             var c = AppServices.Config;
-            if (_javaPick[0] is null) return;
+            if (_javaLabel is null) return;
             // A manual policy with no override path still reads as automatic detection.
-            _javaPick[0].Text = c.JavaPolicy == "manual" && !string.IsNullOrEmpty(c.JavaHomeOverride)
+            _javaLabel.Text = c.JavaPolicy == "manual" && !string.IsNullOrEmpty(c.JavaHomeOverride)
                 ? $"手动指定：{c.JavaHomeOverride}"
                 : "Java 自动检测";
         }
