@@ -16,7 +16,7 @@ namespace Fuse.App.Panels
         private TextBlock _repairHint;
         private StackPanel _javaOptions;
         private bool _javaExpanded;
-        private TextBlock JavaChevron;
+        private TextBlock _javaChevron;
         private Slider _memSlider;
         private TextBlock _memValue;
         private CheckBox _autoHeapToggle;
@@ -144,7 +144,7 @@ namespace Fuse.App.Panels
             Grid.SetColumn(javaTextStack, 0);
             javaHeader.Children.Add(javaTextStack);
             var chevron = new TextBlock { Text = "▾", FontSize = 12, Foreground = T2, VerticalAlignment = VerticalAlignment.Center };
-            JavaChevron = chevron;
+            _javaChevron = chevron;
             Grid.SetColumn(chevron, 1);
             javaHeader.Children.Add(chevron);
             // Expanding rebuilds the option list each time, which re-scans installed Java
@@ -1126,7 +1126,7 @@ namespace Fuse.App.Panels
             if (_javaOptions is null) return;
             _javaOptions.Children.Clear();
             _javaOptions.Visibility = _javaExpanded ? Visibility.Visible : Visibility.Collapsed;
-            if (JavaChevron is not null) JavaChevron.Text = _javaExpanded ? "▴" : "▾";
+            if (_javaChevron is not null) _javaChevron.Text = _javaExpanded ? "▴" : "▾";
             var c = AppServices.Config;
             // The empty home marks the automatic choice. AddJavaOption treats an empty home as
             // "switch back to auto".
