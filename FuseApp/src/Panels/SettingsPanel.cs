@@ -1082,7 +1082,7 @@ namespace Fuse.App.Panels
             if (_updateBtn is not null) _updateBtn.IsEnabled = false;
             SetUpdateStatus("正在检查…");
             // The check and download run off the UI thread. All status text therefore goes through
-            // Ui(), which posts to the dispatcher.
+            // PostUpdateStatus(), which posts to the dispatcher.
             _ = Task.Run(async () =>
             {
                 try
@@ -1090,16 +1090,16 @@ namespace Fuse.App.Panels
                     Updater.Manifest manifest;
                     try
                     {
-                        if (Updater.ConfiguredUrl is null) { Ui("未配置更新源"); return; }
+                        if (Updater.ConfiguredUrl is null) { PostUpdateStatus("未配置更新源"); return; }
                         manifest = await Updater.CheckAsync();
-                        if (!Updater.IsNewer(manifest.Version, AppServices.AppVersion)) { Ui("已是最新版本"); return; }
-                        Ui("发现新版本 V" + manifest.Version + ",下载中…");
-                        var file = await Updater.DownloadAsync(manifest, pct => Ui("下载中 " + pct + "%"));
-                        Ui("安装更新…");
+                        if (!Updater.IsNewer(manifest.Version, AppServices.AppVersion)) { PostUpdateStatus("已是最新版本"); return; }
+                        PostUpdateStatus("发现新版本 V" + manifest.Version + ",下载中…");
+                        var file = await Updater.DownloadAsync(manifest, pct => PostUpdateStatus("下载中 " + pct + "%"));
+                        PostUpdateStatus("安装更新…");
                         // ApplyAndRestart 放到 UI 线程执行
                         await Dispatcher.InvokeAsync(() => Updater.ApplyAndRestart(file));
                     }
-                    catch (Exception ex) { Ui("更新失败:" + ex.Message); }
+                    catch (Exception ex) { PostUpdateStatus("更新失败:" + ex.Message); }
                 }
                 finally
                 {
@@ -1326,7 +1326,7 @@ namespace Fuse.App.Panels
         /// Safe to call from any thread. It queues the status change on the UI dispatcher without
         /// waiting for it.
         /// </summary>
-        private void Ui(string text)
+        private void PostUpdateStatus(string text)
         {
             Dispatcher.BeginInvoke(new Action(() => SetUpdateStatus(text)));
         }
