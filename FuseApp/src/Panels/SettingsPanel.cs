@@ -1135,9 +1135,9 @@ namespace Fuse.App.Panels
             // folder. A runtime found by both scans appears twice.
             var found = Fuse.Core.Java.JavaLocator.FindInstalled()
                 .Concat(Fuse.Core.Java.JavaLocator.ScanRuntimesRoot(System.IO.Path.Combine(AppServices.InstallDirectory, "runtimes")));
-            foreach (var rf in found)
-                AddJavaOption($"Java {rf.VersionString}（{rf.MajorVersion}）· {rf.Source}", rf.Home,
-                    c.JavaPolicy == "manual" && c.JavaHomeOverride == rf.Home);
+            foreach (var runtime in found)
+                AddJavaOption($"Java {runtime.VersionString}（{runtime.MajorVersion}）· {runtime.Source}", runtime.Home,
+                    c.JavaPolicy == "manual" && c.JavaHomeOverride == runtime.Home);
         }
 
         private void AddJavaOption(string label, string home, bool selected)
