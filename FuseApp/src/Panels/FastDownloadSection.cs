@@ -250,7 +250,7 @@ namespace Fuse.App.Panels
         }
 
         /// <summary>保存位置是个目录（没有文件名）时返回 true。</summary>
-        private static bool SameDirectory(string dest) =>
+        private static bool IsDirectoryPath(string dest) =>
             dest.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) ||
             dest.EndsWith("/", StringComparison.Ordinal) || Directory.Exists(dest);
 
@@ -293,7 +293,7 @@ namespace Fuse.App.Panels
             var fileName = derivedName.Length == 0 ? "download.bin" : derivedName;
             // A destination ending in a separator or naming an existing directory is treated as a
             // folder and gets the file name appended.
-            var dest = SameDirectory(probeDest) ? System.IO.Path.Combine(probeDest, fileName) : probeDest;
+            var dest = IsDirectoryPath(probeDest) ? System.IO.Path.Combine(probeDest, fileName) : probeDest;
 
             // 填进来时若已是完整路径，就原样用，不另起名。
             if (System.IO.Path.GetFileName(dest).Length == 0)
