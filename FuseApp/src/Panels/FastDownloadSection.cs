@@ -263,7 +263,7 @@ namespace Fuse.App.Panels
 
         private void RefreshHintSafe(string text) => Dispatcher.BeginInvoke(new Action(() => Hint(text)));
 
-        private async void Download(string probeUrl, string probeDest, string probeHash)
+        private async void Download(string probeUrl, string typedDest, string expectedHash)
         {
             string finalUrl = probeUrl;
             long? size = null;
@@ -293,7 +293,7 @@ namespace Fuse.App.Panels
             var fileName = derivedName.Length == 0 ? "download.bin" : derivedName;
             // A destination ending in a separator or naming an existing directory is treated as a
             // folder and gets the file name appended.
-            var dest = IsDirectoryPath(probeDest) ? System.IO.Path.Combine(probeDest, fileName) : probeDest;
+            var dest = IsDirectoryPath(typedDest) ? System.IO.Path.Combine(typedDest, fileName) : typedDest;
 
             // 填进来时若已是完整路径，就原样用，不另起名。
             if (System.IO.Path.GetFileName(dest).Length == 0)
@@ -331,16 +331,16 @@ namespace Fuse.App.Panels
             try
             {
                 // 把跳转后的最终地址记进 Meta。
-                var finish = new JObject { ["finalUrl"] = finalUrl };
+                var meta = new JObject { ["finalUrl"] = finalUrl };
                 var taskId = AppServices.Queue.Enqueue(new DownloadTaskRecord
                 {
                     Name = fileName,
                     Kind = "user-file",
                     SourceUrl = finalUrl,
                     DestPath = dest,
-                    ExpectedHash = probeHash.Length == 0 ? null : probeHash,
+                    ExpectedHash = expectedHash.Length == 0 ? null : expectedHash,
                     Algo = HashAlgo.Sha256,
-                    Meta = finish.ToString()
+                    Meta = meta.ToString()
                 }).TaskId;
                 // Registers the new task id under "more" with DownloadFocus.
                 DownloadFocus.Register(taskId, "more");
