@@ -641,12 +641,12 @@ namespace Fuse.App.Panels
         {
             try
             {
-                var root0 = JObject.Parse(System.IO.File.ReadAllText(path));
+                var manifest = JObject.Parse(System.IO.File.ReadAllText(path));
                 // Only files whose "format" is "mcdl-manifest" (case-insensitive) are accepted. The
                 // file extension alone is not enough.
-                if (!string.Equals(root0.Value<string>("format"), "mcdl-manifest", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(manifest.Value<string>("format"), "mcdl-manifest", StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("不是启动器导出的下载清单(.mcdl.json)");
-                var items = (root0["items"] as JArray) ?? throw new InvalidOperationException("清单内容为空");
+                var items = (manifest["items"] as JArray) ?? throw new InvalidOperationException("清单内容为空");
                 // The manifest must contain an "mc-version" item with a name. The loader is
                 // optional, and the mod list may be empty.
                 var vanilla = items.OfType<JObject>().FirstOrDefault(i => i.Value<string>("type") == "mc-version")
