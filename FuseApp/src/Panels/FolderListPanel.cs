@@ -448,14 +448,14 @@ namespace Fuse.App.Panels
                         e.FullName.Equals("modrinth.index.json", StringComparison.OrdinalIgnoreCase));
                     if (entry == null)
                     {
-                        var kind = ClassifyArchive(zip);
-                        if (kind.kind == "plain")
+                        var verdict = ClassifyArchive(zip);
+                        if (verdict.kind == "plain")
                         {
                             // 解压式整合包:按 .minecraft 布局解出来。
                             ImportPlainPack(path);
                             return;
                         }
-                        Show(new InfoWindow("无法导入这个整合包", kind.advice));
+                        Show(new InfoWindow("无法导入这个整合包", verdict.advice));
                         return;
                     }
                     using var reader = new StreamReader(entry.Open());
