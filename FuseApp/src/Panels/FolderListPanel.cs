@@ -778,7 +778,7 @@ namespace Fuse.App.Panels
             }
         }
 
-        private Nullable<bool> Show(Window dialog)
+        private bool? Show(Window dialog)
         {
             var owner = Window.GetWindow(this);
             // With an owner the dialog stays modal over the launcher window. If the panel is not
