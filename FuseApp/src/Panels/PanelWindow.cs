@@ -126,8 +126,7 @@ namespace Fuse.App.Panels
                 PanelContent = content,
             };
 
-            var chrome = BuildChrome(kind, title, content, out var titleBar, out var closeButton);
-            window.Content = chrome;
+            window.Content = BuildChrome(kind, title, content, out var titleBar, out var closeButton);
             window.AllowDrop = true;   /* 认证服务器地址可拖到面板上 */
             window.PreviewDragOver += (_, e) =>
             {
