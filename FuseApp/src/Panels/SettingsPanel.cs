@@ -12,11 +12,11 @@ namespace Fuse.App.Panels
 {
     public class SettingsPanel : UserControl
     {
-        private readonly TextBlock[] _javaPick;   // [0] = Java label
+        private TextBlock _javaLabel;
         private TextBlock _repairHint;
         private StackPanel _javaOptions;
         private bool _javaExpanded;
-        private TextBlock JavaChevron;
+        private TextBlock _javaChevron;
         private Slider _memSlider;
         private TextBlock _memValue;
         private CheckBox _autoHeapToggle;
@@ -45,7 +45,6 @@ namespace Fuse.App.Panels
 
         public SettingsPanel()
         {
-            _javaPick = new TextBlock[1];
             // The height cap lets the settings list scroll inside the panel window.
             Content = new ScrollViewer
             {
@@ -140,12 +139,12 @@ namespace Fuse.App.Panels
                 Foreground = (Brush)Application.Current.Resources["TextPrimaryBrush"],
                 FontFamily = new System.Windows.Media.FontFamily("Consolas"),
             };
-            _javaPick[0] = javaText;
+            _javaLabel = javaText;
             javaTextStack.Children.Add(javaText);
             Grid.SetColumn(javaTextStack, 0);
             javaHeader.Children.Add(javaTextStack);
             var chevron = new TextBlock { Text = "▾", FontSize = 12, Foreground = T2, VerticalAlignment = VerticalAlignment.Center };
-            JavaChevron = chevron;
+            _javaChevron = chevron;
             Grid.SetColumn(chevron, 1);
             javaHeader.Children.Add(chevron);
             // Expanding rebuilds the option list each time, which re-scans installed Java
@@ -793,9 +792,9 @@ namespace Fuse.App.Panels
         private void UpdateJavaText()
         {
             var c = AppServices.Config;
-            if (_javaPick[0] is null) return;
+            if (_javaLabel is null) return;
             // A manual policy with no override path still reads as automatic detection.
-            _javaPick[0].Text = c.JavaPolicy == "manual" && !string.IsNullOrEmpty(c.JavaHomeOverride)
+            _javaLabel.Text = c.JavaPolicy == "manual" && !string.IsNullOrEmpty(c.JavaHomeOverride)
                 ? $"手动指定：{c.JavaHomeOverride}"
                 : "Java 自动检测";
         }
@@ -1083,7 +1082,7 @@ namespace Fuse.App.Panels
             if (_updateBtn is not null) _updateBtn.IsEnabled = false;
             SetUpdateStatus("正在检查…");
             // The check and download run off the UI thread. All status text therefore goes through
-            // Ui(), which posts to the dispatcher.
+            // PostUpdateStatus(), which posts to the dispatcher.
             _ = Task.Run(async () =>
             {
                 try
@@ -1091,16 +1090,16 @@ namespace Fuse.App.Panels
                     Updater.Manifest manifest;
                     try
                     {
-                        if (Updater.ConfiguredUrl is null) { Ui("未配置更新源"); return; }
+                        if (Updater.ConfiguredUrl is null) { PostUpdateStatus("未配置更新源"); return; }
                         manifest = await Updater.CheckAsync();
-                        if (!Updater.IsNewer(manifest.Version, AppServices.AppVersion)) { Ui("已是最新版本"); return; }
-                        Ui("发现新版本 V" + manifest.Version + ",下载中…");
-                        var file = await Updater.DownloadAsync(manifest, pct => Ui("下载中 " + pct + "%"));
-                        Ui("安装更新…");
+                        if (!Updater.IsNewer(manifest.Version, AppServices.AppVersion)) { PostUpdateStatus("已是最新版本"); return; }
+                        PostUpdateStatus("发现新版本 V" + manifest.Version + ",下载中…");
+                        var file = await Updater.DownloadAsync(manifest, pct => PostUpdateStatus("下载中 " + pct + "%"));
+                        PostUpdateStatus("安装更新…");
                         // ApplyAndRestart 放到 UI 线程执行
                         await Dispatcher.InvokeAsync(() => Updater.ApplyAndRestart(file));
                     }
-                    catch (Exception ex) { Ui("更新失败:" + ex.Message); }
+                    catch (Exception ex) { PostUpdateStatus("更新失败:" + ex.Message); }
                 }
                 finally
                 {
@@ -1127,7 +1126,7 @@ namespace Fuse.App.Panels
             if (_javaOptions is null) return;
             _javaOptions.Children.Clear();
             _javaOptions.Visibility = _javaExpanded ? Visibility.Visible : Visibility.Collapsed;
-            if (JavaChevron is not null) JavaChevron.Text = _javaExpanded ? "▴" : "▾";
+            if (_javaChevron is not null) _javaChevron.Text = _javaExpanded ? "▴" : "▾";
             var c = AppServices.Config;
             // The empty home marks the automatic choice. AddJavaOption treats an empty home as
             // "switch back to auto".
@@ -1136,9 +1135,9 @@ namespace Fuse.App.Panels
             // folder. A runtime found by both scans appears twice.
             var found = Fuse.Core.Java.JavaLocator.FindInstalled()
                 .Concat(Fuse.Core.Java.JavaLocator.ScanRuntimesRoot(System.IO.Path.Combine(AppServices.InstallDirectory, "runtimes")));
-            foreach (var rf in found)
-                AddJavaOption($"Java {rf.VersionString}（{rf.MajorVersion}）· {rf.Source}", rf.Home,
-                    c.JavaPolicy == "manual" && c.JavaHomeOverride == rf.Home);
+            foreach (var runtime in found)
+                AddJavaOption($"Java {runtime.VersionString}（{runtime.MajorVersion}）· {runtime.Source}", runtime.Home,
+                    c.JavaPolicy == "manual" && c.JavaHomeOverride == runtime.Home);
         }
 
         private void AddJavaOption(string label, string home, bool selected)
@@ -1327,7 +1326,7 @@ namespace Fuse.App.Panels
         /// Safe to call from any thread. It queues the status change on the UI dispatcher without
         /// waiting for it.
         /// </summary>
-        private void Ui(string text)
+        private void PostUpdateStatus(string text)
         {
             Dispatcher.BeginInvoke(new Action(() => SetUpdateStatus(text)));
         }
