@@ -127,7 +127,7 @@ namespace Fuse.Core.Java
         /// <summary>公开 helper:读某 Java home 的版本。</summary>
         public static string ReadVersion(string home) => ReadVersionFromReleaseFile(home);
 
-        /// <summary>③：扫描托管运行时目录下所有子目录。返回的 JavaRuntime 来源标为"Mojang java-runtime"。</summary>
+        /// <summary>扫描托管运行时目录下所有子目录。返回的 JavaRuntime 来源标为"Mojang java-runtime"。</summary>
         public static IReadOnlyList<JavaRuntime> ScanRuntimesRoot(string runtimesRoot)
         {
             var result = new List<JavaRuntime>();

@@ -11,12 +11,12 @@ using Newtonsoft.Json.Linq;
 
 namespace Fuse.Core.Java
 {
-    /// <summary>④：Mojang 官方 java-runtime 清单里的一条运行时记录。</summary>
+    /// <summary>Mojang 官方 java-runtime 清单里的一条运行时记录。</summary>
     public sealed record JavaRuntimeEntry(string Component, string VersionName, int MajorVersion,
                                           string ManifestUrl, string ManifestSha1, string Platform);
 
     /// <summary>
-    /// ④：Mojang 官方 Java 运行时(java_runtime_t),无需外部管理器(Scoop/JDK)即可下载/运行 MC。
+    /// Mojang 官方 Java 运行时(java_runtime_t),无需外部管理器(Scoop/JDK)即可下载/运行 MC。
     /// </summary>
     public static class MojangJavaRuntime
     {
