@@ -24,7 +24,7 @@ public sealed class ChunkState
 public sealed class ChunkedDownloadOptions
 {
     public int Parallelism { get; set; } = 4;
-    public long ChunkBytes { get; set; } = 2 * 1024 * 1024; // 2MB 分块
+    public long ChunkBytes { get; set; } = ChunkPlanner.DefaultChunkBytes; // 2MB 分块
     public int MaxRetriesPerChunk { get; set; } = 4;
     public HashAlgo Algo { get; set; }
 }
@@ -197,7 +197,7 @@ public sealed class ChunkedDownloader
                 // ranges work; 200 means no ranges.
                 headReq.Headers.Range = new RangeHeaderValue(0, 0);
                 using var resp = await _http.SendAsync(headReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
-                if (resp.StatusCode == (HttpStatusCode)429) { UrlMirror.NoteThrottled(); throw new IOException("429 请求过于频繁"); }
+                if (resp.StatusCode == HttpStatusCode.TooManyRequests) { UrlMirror.NoteThrottled(); throw new IOException("429 请求过于频繁"); }
                 if (resp.StatusCode == HttpStatusCode.PartialContent)
                 {
                     var cr = resp.Content.Headers.ContentRange;
@@ -243,7 +243,7 @@ public sealed class ChunkedDownloader
                 using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, chunkToken).ConfigureAwait(false);
                 // The "429" message prefix is what the backoff check above matches on; keep them
                 // in sync.
-                if (response.StatusCode == (HttpStatusCode)429) { UrlMirror.NoteThrottled(); throw new IOException("429 请求过于频繁"); }
+                if (response.StatusCode == HttpStatusCode.TooManyRequests) { UrlMirror.NoteThrottled(); throw new IOException("429 请求过于频繁"); }
                 response.EnsureSuccessStatusCode();
                 // A plain 200 carries the whole file, not this range; written at the chunk's offset
                 // it would overwrite the chunks after it, so it counts as a failure and is retried.

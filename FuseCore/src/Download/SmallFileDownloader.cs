@@ -65,7 +65,7 @@ public sealed class SmallFileDownloader
                 {
                     using (var response = await _http.GetAsync(UrlMirror.ForAttempt(item.Url, attempt), HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
                     {
-                        if (response.StatusCode == (HttpStatusCode)429) UrlMirror.NoteThrottled();
+                        if (response.StatusCode == HttpStatusCode.TooManyRequests) UrlMirror.NoteThrottled();
                         response.EnsureSuccessStatusCode();
                         using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
                         using var target = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, useAsync: true);
