@@ -351,13 +351,13 @@ namespace Fuse.Core.Download
                 // 自定义下载(user-file)先校验来源与目标路径
                 if (record.Kind == "user-file")
                     UserDownloadGuard.Validate(record.SourceUrl, record.DestPath);
-                var downloaderDefault = new ChunkedDownloader(_http);
+                var downloader = new ChunkedDownloader(_http);
                 // SHA-256 is used only for user-file tasks; everything else passes null options to
                 // the chunked downloader.
                 ChunkedDownloadOptions options = record.Algo == HashAlgo.Sha256 && record.Kind == "user-file"
                     ? new ChunkedDownloadOptions { Algo = HashAlgo.Sha256 }
                     : null;
-                await downloaderDefault.DownloadAsync(record.SourceUrl, record.DestPath, record.ExpectedHash,
+                await downloader.DownloadAsync(record.SourceUrl, record.DestPath, record.ExpectedHash,
                         options, progress, cancellation)
                     .ConfigureAwait(false);
             }
@@ -666,7 +666,7 @@ namespace Fuse.Core.Download
 
             private async Task ExecuteOptiFineInstallAsync(DownloadTaskRecord record, IProgress<double> progress, CancellationToken cancellation)
             {
-                var meta = JsonConvert.DeserializeObject<FabricInstallMeta>(record.Meta ?? "{}") ?? new FabricInstallMeta();
+                var meta = JsonConvert.DeserializeObject<LoaderInstallMeta>(record.Meta ?? "{}") ?? new LoaderInstallMeta();
                 if (string.IsNullOrEmpty(meta.GameVersion) || string.IsNullOrEmpty(meta.LoaderVersion) ||
                     string.IsNullOrEmpty(meta.VersionsRoot))
                     throw new InvalidOperationException("OptiFine 安装任务缺少必要参数");
@@ -712,7 +712,7 @@ namespace Fuse.Core.Download
 
             private async Task ExecuteOptiFineAssembleAsync(DownloadTaskRecord record, IProgress<double> progress, CancellationToken cancellation)
             {
-                var meta = JsonConvert.DeserializeObject<FabricInstallMeta>(record.Meta ?? "{}") ?? new FabricInstallMeta();
+                var meta = JsonConvert.DeserializeObject<LoaderInstallMeta>(record.Meta ?? "{}") ?? new LoaderInstallMeta();
                 if (string.IsNullOrEmpty(meta.McVersion) || string.IsNullOrEmpty(meta.LoaderVersion)
                     || string.IsNullOrEmpty(meta.VersionsRoot) || string.IsNullOrEmpty(meta.LibrariesRoot)
                     || string.IsNullOrEmpty(meta.InstancesRoot))
@@ -733,7 +733,7 @@ namespace Fuse.Core.Download
 
             private async Task ExecuteModLoaderInstallAsync(DownloadTaskRecord record, IProgress<double> progress, CancellationToken cancellation)
             {
-                var meta = JsonConvert.DeserializeObject<FabricInstallMeta>(record.Meta ?? "{}") ?? new FabricInstallMeta();
+                var meta = JsonConvert.DeserializeObject<LoaderInstallMeta>(record.Meta ?? "{}") ?? new LoaderInstallMeta();
                 if (string.IsNullOrEmpty(meta.GameVersion) || string.IsNullOrEmpty(meta.LoaderVersion) ||
                     string.IsNullOrEmpty(meta.VersionsRoot) || string.IsNullOrEmpty(meta.LibrariesRoot))
                     throw new InvalidOperationException("加载器安装任务缺少必要参数");
@@ -761,7 +761,7 @@ namespace Fuse.Core.Download
 
             private async Task ExecuteFabricInstallAsync(DownloadTaskRecord record, IProgress<double> progress, CancellationToken cancellation)
             {
-                var meta = JsonConvert.DeserializeObject<FabricInstallMeta>(record.Meta ?? "{}") ?? new FabricInstallMeta();
+                var meta = JsonConvert.DeserializeObject<LoaderInstallMeta>(record.Meta ?? "{}") ?? new LoaderInstallMeta();
                 if (string.IsNullOrEmpty(meta.GameVersion) || string.IsNullOrEmpty(meta.LoaderVersion))
                     throw new InvalidOperationException("Fabric 安装任务缺少版本信息");
                 SemaphoreSlim gate = LockFor(meta.GameVersion);
@@ -777,7 +777,7 @@ namespace Fuse.Core.Download
                 finally { gate.Release(); }
             }
 
-            private sealed class FabricInstallMeta
+            private sealed class LoaderInstallMeta
             {
                 public string GameVersion { get; set; }
                 // 原版版本号,与 GameVersion(目录 key)区分
