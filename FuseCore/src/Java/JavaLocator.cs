@@ -98,9 +98,8 @@ namespace Fuse.Core.Java
             // Otherwise the smallest major above the requirement: needing 17 with 8, 21 and 22
             // installed picks 21. A lower major is never returned, so the result is null when none
             // qualifies.
-            var higher = runtimes.Where(r => r.MajorVersion > requiredMajor)
+            return runtimes.Where(r => r.MajorVersion > requiredMajor)
                                  .OrderBy(r => r.MajorVersion).FirstOrDefault();
-            return higher;
         }
 
         /// <summary>规范化版本号主版本:"1.8.0_121" → 8,"17.0.9" → 17,"21" → 21。解析失败返回 0。</summary>

@@ -35,7 +35,7 @@ namespace Fuse.Core.Java
         {
             // The URL may be rewritten to a mirror, so the request can go to a host other than the
             // one in CatalogUrl.
-            var url = Fuse.Core.Download.UrlMirror.Rewrite(CatalogUrl);
+            var url = UrlMirror.Rewrite(CatalogUrl);
             using var response = await http.GetAsync(url, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
