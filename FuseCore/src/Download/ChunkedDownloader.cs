@@ -192,11 +192,11 @@ public sealed class ChunkedDownloader
             if (attempt > 0) await Task.Delay(Math.Min(attempt * 1500, 8000), ct).ConfigureAwait(false);
             try
             {
-                using var headReq = new HttpRequestMessage(HttpMethod.Get, UrlMirror.ForAttempt(url, attempt));
+                using var probeReq = new HttpRequestMessage(HttpMethod.Get, UrlMirror.ForAttempt(url, attempt));
                 // A one-byte range request: 206 with Content-Range gives the full size and proves
                 // ranges work; 200 means no ranges.
-                headReq.Headers.Range = new RangeHeaderValue(0, 0);
-                using var resp = await _http.SendAsync(headReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+                probeReq.Headers.Range = new RangeHeaderValue(0, 0);
+                using var resp = await _http.SendAsync(probeReq, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
                 if (resp.StatusCode == HttpStatusCode.TooManyRequests) { UrlMirror.NoteThrottled(); throw new IOException("429 请求过于频繁"); }
                 if (resp.StatusCode == HttpStatusCode.PartialContent)
                 {

@@ -120,14 +120,14 @@ namespace Fuse.Core.Java
         {
             Directory.CreateDirectory(destDir);
             var manifestPath = Path.Combine(destDir, ".manifest.json");
-            var mdl = new SmallFileDownloader(http);
-            var mStep = await mdl.DownloadSetAsync(new[] {
+            var manifestDownloader = new SmallFileDownloader(http);
+            var manifestResult = await manifestDownloader.DownloadSetAsync(new[] {
                 new FileDownloadItem { Url = entry.ManifestUrl, DestPath = manifestPath,
                                        ExpectedHash = entry.ManifestSha1, Algo = HashAlgo.Sha1 },
             }, new SmallFileOptions { Parallelism = 1 }, null, cancellation).ConfigureAwait(false);
             // The manifest is hash-checked against the catalog SHA-1 before any file from it is
             // planned, so the per-file hashes come from verified data.
-            if (mStep.Failed.Count > 0) throw new IOException("Java 运行时清单下载失败:" + mStep.Failed[0]);
+            if (manifestResult.Failed.Count > 0) throw new IOException("Java 运行时清单下载失败:" + manifestResult.Failed[0]);
             var plan = PlanFiles(JObject.Parse(File.ReadAllText(manifestPath)), destDir);
             var dl = new SmallFileDownloader(http);
             var result = await dl.DownloadSetAsync(plan, new SmallFileOptions { Parallelism = 16 },
