@@ -50,7 +50,7 @@ public static class MicrosoftAccount
     /// and XSTS answers a refused account with 401 and an XErr body.
     /// An unparsable body becomes an empty object.
     /// </summary>
-    private static async Task<(JObject Json, bool Ok)> SendFormAsync(HttpRequestMessage request, CancellationToken ct)
+    private static async Task<(JObject Json, bool Ok)> SendLenientAsync(HttpRequestMessage request, CancellationToken ct)
     {
         using var response = await Http.SendAsync(request, ct).ConfigureAwait(false);
         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -111,7 +111,7 @@ public static class MicrosoftAccount
             // Waits before the first request as well, so the first poll happens one interval after
             // the code is issued.
             await Task.Delay(interval, ct).ConfigureAwait(false);
-            var (json, _) = await SendFormAsync(PostForm(TokenUrl, new Dictionary<string, string>
+            var (json, _) = await SendLenientAsync(PostForm(TokenUrl, new Dictionary<string, string>
             {
                 ["client_id"] = clientId ?? DefaultClientId,
                 ["grant_type"] = "urn:ietf:params:oauth:grant-type:device_code",
@@ -136,14 +136,14 @@ public static class MicrosoftAccount
                     throw new InvalidOperationException("微软授权失败：" + (json.Value<string>("error_description") ?? err));
             }
 
-            var xboxAccess = json.Value<string>("access_token");
-            var xboxRefresh = json.Value<string>("refresh_token");
-            if (string.IsNullOrEmpty(xboxAccess) || string.IsNullOrEmpty(xboxRefresh))
+            var access = json.Value<string>("access_token");
+            var refresh = json.Value<string>("refresh_token");
+            if (string.IsNullOrEmpty(access) || string.IsNullOrEmpty(refresh))
             {
                 throw new InvalidOperationException("微软授权响应缺少令牌");
             }
 
-            return (xboxAccess, xboxRefresh);
+            return (access, refresh);
         }
 
         throw new TimeoutException("设备码已过期，请重新登录");
@@ -184,7 +184,7 @@ public static class MicrosoftAccount
         var xblToken = xbl.Value<string>("Token") ?? throw new InvalidOperationException("XBL 登录失败：响应缺少 Token");
 
         // 2) XSTS
-        var (xsts, _) = await SendFormAsync(Post("https://xsts.auth.xboxlive.com/xsts/authorize", new
+        var (xsts, _) = await SendLenientAsync(Post("https://xsts.auth.xboxlive.com/xsts/authorize", new
         {
             Properties = new { SandboxId = "RETAIL", UserTokens = new[] { xblToken } },
             RelyingParty = "rp://api.minecraftservices.com/",
@@ -246,8 +246,8 @@ public static class MicrosoftAccount
     /// <summary>刷新登录态：用已存的微软 refresh_token 续期 → 重新走 XBL/XSTS/MC（免设备码）。</summary>
     public static async Task<MicrosoftAuthResult> LoginByRefreshTokenAsync(string refreshToken, string clientId, CancellationToken ct)
     {
-        var (xboxAccess, newRefresh) = await RefreshAsync(refreshToken, clientId, ct).ConfigureAwait(false);
-        var result = await CompleteLoginAsync(xboxAccess, ct).ConfigureAwait(false);
+        var (microsoftAccess, newRefresh) = await RefreshAsync(refreshToken, clientId, ct).ConfigureAwait(false);
+        var result = await CompleteLoginAsync(microsoftAccess, ct).ConfigureAwait(false);
         // Replaces the empty refresh token from CompleteLoginAsync with the one just issued, which
         // may differ from the token passed in.
         return result with { RefreshToken = newRefresh };
