@@ -98,9 +98,8 @@ namespace Fuse.Core.Java
             // Otherwise the smallest major above the requirement: needing 17 with 8, 21 and 22
             // installed picks 21. A lower major is never returned, so the result is null when none
             // qualifies.
-            var higher = runtimes.Where(r => r.MajorVersion > requiredMajor)
+            return runtimes.Where(r => r.MajorVersion > requiredMajor)
                                  .OrderBy(r => r.MajorVersion).FirstOrDefault();
-            return higher;
         }
 
         /// <summary>规范化版本号主版本:"1.8.0_121" → 8,"17.0.9" → 17,"21" → 21。解析失败返回 0。</summary>
@@ -127,7 +126,7 @@ namespace Fuse.Core.Java
         /// <summary>公开 helper:读某 Java home 的版本。</summary>
         public static string ReadVersion(string home) => ReadVersionFromReleaseFile(home);
 
-        /// <summary>③：扫描托管运行时目录下所有子目录。返回的 JavaRuntime 来源标为"Mojang java-runtime"。</summary>
+        /// <summary>扫描托管运行时目录下所有子目录。返回的 JavaRuntime 来源标为"Mojang java-runtime"。</summary>
         public static IReadOnlyList<JavaRuntime> ScanRuntimesRoot(string runtimesRoot)
         {
             var result = new List<JavaRuntime>();

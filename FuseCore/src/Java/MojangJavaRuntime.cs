@@ -11,12 +11,12 @@ using Newtonsoft.Json.Linq;
 
 namespace Fuse.Core.Java
 {
-    /// <summary>④：Mojang 官方 java-runtime 清单里的一条运行时记录。</summary>
+    /// <summary>Mojang 官方 java-runtime 清单里的一条运行时记录。</summary>
     public sealed record JavaRuntimeEntry(string Component, string VersionName, int MajorVersion,
                                           string ManifestUrl, string ManifestSha1, string Platform);
 
     /// <summary>
-    /// ④：Mojang 官方 Java 运行时(java_runtime_t),无需外部管理器(Scoop/JDK)即可下载/运行 MC。
+    /// Mojang 官方 Java 运行时(java_runtime_t),无需外部管理器(Scoop/JDK)即可下载/运行 MC。
     /// </summary>
     public static class MojangJavaRuntime
     {
@@ -35,7 +35,7 @@ namespace Fuse.Core.Java
         {
             // The URL may be rewritten to a mirror, so the request can go to a host other than the
             // one in CatalogUrl.
-            var url = Fuse.Core.Download.UrlMirror.Rewrite(CatalogUrl);
+            var url = UrlMirror.Rewrite(CatalogUrl);
             using var response = await http.GetAsync(url, ct).ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             var json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -120,14 +120,14 @@ namespace Fuse.Core.Java
         {
             Directory.CreateDirectory(destDir);
             var manifestPath = Path.Combine(destDir, ".manifest.json");
-            var mdl = new SmallFileDownloader(http);
-            var mStep = await mdl.DownloadSetAsync(new[] {
+            var manifestDownloader = new SmallFileDownloader(http);
+            var manifestResult = await manifestDownloader.DownloadSetAsync(new[] {
                 new FileDownloadItem { Url = entry.ManifestUrl, DestPath = manifestPath,
                                        ExpectedHash = entry.ManifestSha1, Algo = HashAlgo.Sha1 },
             }, new SmallFileOptions { Parallelism = 1 }, null, cancellation).ConfigureAwait(false);
             // The manifest is hash-checked against the catalog SHA-1 before any file from it is
             // planned, so the per-file hashes come from verified data.
-            if (mStep.Failed.Count > 0) throw new IOException("Java 运行时清单下载失败:" + mStep.Failed[0]);
+            if (manifestResult.Failed.Count > 0) throw new IOException("Java 运行时清单下载失败:" + manifestResult.Failed[0]);
             var plan = PlanFiles(JObject.Parse(File.ReadAllText(manifestPath)), destDir);
             var dl = new SmallFileDownloader(http);
             var result = await dl.DownloadSetAsync(plan, new SmallFileOptions { Parallelism = 16 },
