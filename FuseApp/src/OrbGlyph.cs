@@ -32,8 +32,8 @@ namespace Fuse.App
                 for (int col = 0; col < size; col++)
                 {
                     int n = row * size + col;
-                    byte aa = mask[n];
-                    if (aa == 0)
+                    byte maskAlpha = mask[n];
+                    if (maskAlpha == 0)
                     {
                         continue;
                     }
@@ -49,7 +49,7 @@ namespace Fuse.App
                     else vig = 1 - t * t * (3 - 2 * t);
                     // The alpha is straight alpha on white, as Bgra32 expects. Pixels with alpha 0
                     // stay all zero.
-                    byte a = (byte)Math.Max(0, Math.Min(255, aa * vig));
+                    byte a = (byte)Math.Max(0, Math.Min(255, maskAlpha * vig));
                     if (a == 0)
                     {
                         continue;
@@ -183,8 +183,8 @@ namespace Fuse.App
                 {
                     int o = (y * w + x) * 4;
                     int v = (px[o + 2] + px[o + 1] + px[o]) / 3;
-                    bool b = light ? v < 160 : v >= 100;
-                    if (!b)
+                    bool isInk = light ? v < 160 : v >= 100;
+                    if (!isInk)
                     {
                         continue;
                     }
@@ -293,19 +293,19 @@ namespace Fuse.App
             double target = Math.Max(1, size / 2.0 - MaskPadding);
             // Example: max = 168 with a target of 84 gives 2 source pixels per output pixel. This
             // is nearest-neighbour sampling via Round.
-            double scale2 = max / target;
+            double scale = max / target;
             double mid = size / 2.0;
             var outMask = new byte[size * size];
             for (int j = 0; j < size; j++)
             {
-                int sy = (int)Math.Round(cy + (j - mid) * scale2);
+                int sy = (int)Math.Round(cy + (j - mid) * scale);
                 if (sy < oy || sy >= oy + ch)
                 {
                     continue;
                 }
                 for (int i = 0; i < size; i++)
                 {
-                    int sx = (int)Math.Round(cx + (i - mid) * scale2);
+                    int sx = (int)Math.Round(cx + (i - mid) * scale);
                     if (sx < ox || sx >= ox + cw)
                     {
                         continue;
