@@ -101,10 +101,9 @@ public static class AppLauncher
                             return LaunchOutcome.Failed;
                         }
                         status("正在修复模组冲突…");
-                        var modsPath = System.IO.Path.Combine(gameDirectory, "mods");
                         fixing = true;
                         var outcome = await Fuse.Core.ModConflict.ModConflictFixer.ApplyAsync(
-                            modsPath, gameVersion, loader, dlg.Selected,
+                            modsDir, gameVersion, loader, dlg.Selected,
                             AppServices.Http, new System.Progress<string>(msg => status(msg)),
                             System.Threading.CancellationToken.None);
                         // If even one fix failed, the launch is aborted after the user sees the
@@ -181,8 +180,7 @@ public static class AppLauncher
         // 设置进程优先级；进程已退出或权限不足时忽略，不影响游戏
         try
         {
-            var gameProc = result.GameProcess;
-            gameProc.PriorityClass = AppServices.Config.GamePriority switch
+            result.GameProcess.PriorityClass = AppServices.Config.GamePriority switch
             {
                 "high" => ProcessPriorityClass.High,
                 "low" => ProcessPriorityClass.BelowNormal,

@@ -28,10 +28,9 @@ internal static class ModUpdateChecker
         string loader,
         CancellationToken ct)
     {
-        var dir = modsDir;
         // "*.jar" never matches names ending ".disabled", so the filter keeps every match.
-        var paths = Directory.Exists(dir)
-            ? Directory.GetFiles(dir, "*.jar").Where(p => !p.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase)).ToList()
+        var paths = Directory.Exists(modsDir)
+            ? Directory.GetFiles(modsDir, "*.jar").Where(p => !p.EndsWith(".disabled", StringComparison.OrdinalIgnoreCase)).ToList()
             : new List<string>();
         if (paths.Count == 0) return new List<UpdateInfo>();
 

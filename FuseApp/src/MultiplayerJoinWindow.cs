@@ -307,8 +307,7 @@ namespace Fuse.App
 
         private void SelectRow(string versionId)
         {
-            var infos = FindVersion(versionId);
-            _selected = infos;
+            _selected = FindVersion(versionId);
             foreach (var child in _versionList.Children.OfType<Button>())
             {
                 if (!(child.Content is Border b)) continue;

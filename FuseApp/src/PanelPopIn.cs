@@ -24,8 +24,7 @@ namespace Fuse.App
 
         private static void Animate(Window window, Point anchorDip)
         {
-            object content = window.Content;
-            var root = content as UIElement;
+            var root = window.Content as UIElement;
             if (root == null) return;
 
             // Before layout, ActualWidth is 0, so the set Width is used instead. Width may be NaN,

@@ -52,10 +52,9 @@ namespace Fuse.App
         private static void OnAutoHideChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (!(d is ScrollBar bar)) return;
-            object value = e.NewValue;
             // Only a change to true attaches. Setting false later leaves the existing handlers and
             // timer in place.
-            if (value is bool flag && flag) Attach(bar);
+            if (e.NewValue is bool autoHide && autoHide) Attach(bar);
         }
 
         private static void Attach(ScrollBar bar)
