@@ -336,7 +336,6 @@ namespace Fuse.App
         {
             foreach (var dir in AppServices.GameDirectories)
             {
-                AppServices.IsManagedLayout(dir);
                 // The first game directory holding versions/<id> wins; if none has it, the active
                 // directory is used.
                 if (System.IO.Directory.Exists(System.IO.Path.Combine(System.IO.Path.Combine(dir, "versions"), id))) return dir;
