@@ -483,7 +483,7 @@ namespace Fuse.App
             // Numbering starts at 2 and goes up until neither a version json nor an instance
             // folder is taken: "mypack", then "mypack-2", then "mypack-3".
             while (File.Exists(Path.Combine(root, "versions", id, $"{id}.json"))
-                   || Directory.Exists(Path.Combine(new[] { InstanceDirectoryIn(root, id) })))
+                   || Directory.Exists(InstanceDirectoryIn(root, id)))
                 id = $"{safe}-{n++}";
             return id;
         }
