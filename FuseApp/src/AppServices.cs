@@ -384,7 +384,7 @@ namespace Fuse.App
             var versionsRoot = Path.Combine(root, "versions");
             var instancesRoot = Path.Combine(root, "instances");
             var librariesRoot = Path.Combine(root, "libraries");
-            var rel = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var rootPrefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             // 先探出包里的版本节点 id
             string? packVersion = null;
@@ -394,12 +394,12 @@ namespace Fuse.App
                 using (var probe = System.IO.Compression.ZipFile.OpenRead(zipPath))
                     foreach (var e in probe.Entries)
                     {
-                        var kp = e.FullName.Replace('\\', '/').Split('/');
+                        var segments = e.FullName.Replace('\\', '/').Split('/');
                         // Only a three-segment path of the form versions/<id>/<id>.json marks the
                         // pack's version; the first match wins and the rest of the archive is not
                         // checked.
-                        if (kp.Length == 3 && kp[0].Equals("versions", StringComparison.OrdinalIgnoreCase) && kp[2].Equals(kp[1] + ".json", StringComparison.OrdinalIgnoreCase))
-                        { packVersion = kp[1]; break; }
+                        if (segments.Length == 3 && segments[0].Equals("versions", StringComparison.OrdinalIgnoreCase) && segments[2].Equals(segments[1] + ".json", StringComparison.OrdinalIgnoreCase))
+                        { packVersion = segments[1]; break; }
                     }
             }
             catch (Exception ex) { error = ex.Message; return null; }
@@ -435,7 +435,7 @@ namespace Fuse.App
                     // Every target is resolved and must stay under the game root; an entry such as
                     // "libraries/../../x" resolves outside it and aborts the whole import, which
                     // then rolls back.
-                    if (!target.StartsWith(rel, StringComparison.OrdinalIgnoreCase))
+                    if (!target.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("压缩包含有非法路径:" + entry.FullName);
                     // 把导出时的版本节点 id 改写成新 id
                     if (Path.GetFileName(target).Equals(packVersion + ".json", StringComparison.OrdinalIgnoreCase)
@@ -499,7 +499,7 @@ namespace Fuse.App
             // 官方 PCL 包一般多套一级(.minecraft/mods/...),剥掉它;没有的就直接解到实例目录
             string wrapper = DetectPackWrapper(entries.Select(e => e.FullName.Replace('\\', '/')).ToList());
 
-            var rel = Path.GetFullPath(instanceDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var instancePrefix = Path.GetFullPath(instanceDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (var entry in entries)
             {
                 var key = entry.FullName.Replace('\\', '/');
@@ -514,7 +514,7 @@ namespace Fuse.App
                 var target = Path.GetFullPath(Path.Combine(instanceDir, key.Replace('/', Path.DirectorySeparatorChar)));
                 // Resolved targets must stay inside the instance folder; an entry escaping it
                 // aborts extraction of the whole pack.
-                if (!target.StartsWith(rel, StringComparison.OrdinalIgnoreCase))
+                if (!target.StartsWith(instancePrefix, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("整合包含有非法路径:" + entry.FullName);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 entry.ExtractToFile(target, overwrite: true);
