@@ -157,10 +157,10 @@ internal static class CrashAnalyzer
                 var mName = Regex.Match(txt, "displayName\\s*=\\s*\"([^\"]+)\"");
                 return (mId.Success ? mId.Groups[1].Value : "", mName.Success ? mName.Groups[1].Value : "");
             }
-            var j = zip.Entries.FirstOrDefault(e => e.FullName.Equals("mcmod.info", StringComparison.OrdinalIgnoreCase));
-            if (j != null)
+            var mcmodInfo = zip.Entries.FirstOrDefault(e => e.FullName.Equals("mcmod.info", StringComparison.OrdinalIgnoreCase));
+            if (mcmodInfo != null)
             {
-                using var sr = new StreamReader(j.Open());
+                using var sr = new StreamReader(mcmodInfo.Open());
                 var arr = Newtonsoft.Json.Linq.JArray.Parse(sr.ReadToEnd());
                 var first = arr.OfType<Newtonsoft.Json.Linq.JObject>().FirstOrDefault();
                 if (first != null)
