@@ -84,7 +84,7 @@ namespace Fuse.App
             {
                 var dir = Path.GetDirectoryName(AppServices.ConfigPath)!;
                 // 先把所有要打包的文件枚举出来
-                var packages = new List<(string path, string entry)>();
+                var files = new List<(string path, string entry)>();
                 Add(Path.Combine(dir, "crash.log"), "crash.log");
                 Add(Path.Combine(dir, "boot.log"), "boot.log");
                 Add(Path.Combine(AppServices.InstallDirectory, "data", "tasks.json"), "tasks.json");
@@ -105,7 +105,7 @@ namespace Fuse.App
                 // fails with an IOException and ends up in skipped.txt.
                 void Add(string path, string entry)
                 {
-                    if (File.Exists(path)) packages.Add((path, entry));
+                    if (File.Exists(path)) files.Add((path, entry));
                 }
 
                 using (var zip = ZipFile.Open(dlg.FileName, ZipArchiveMode.Create))
@@ -127,7 +127,7 @@ namespace Fuse.App
 
                     // 每个文件读不成功就重试：启动器和游戏随时可能在写它们
                     var skipped = new List<string>();
-                    foreach (var (path, entry) in packages)
+                    foreach (var (path, entry) in files)
                     {
                         bool ok = false;
                         string lastError = "";
