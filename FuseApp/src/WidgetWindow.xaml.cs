@@ -420,9 +420,9 @@ public partial class WidgetWindow : Window
                         var t = Math.Min(1.0, (elapsed - shrinkMs - holdMs) / growMs);
                         // Smoothstep: zero slope at both ends, so the regrowth neither jumps nor
                         // snaps.
-                        var t2 = t * t * (3 - 2 * t);
-                        ApplyOrb(0.88 + 0.12 * t2, 0);
-                        Orb.Opacity = 0.55 + 0.45 * t2;
+                        var eased = t * t * (3 - 2 * t);
+                        ApplyOrb(0.88 + 0.12 * eased, 0);
+                        Orb.Opacity = 0.55 + 0.45 * eased;
                         if (t >= 1.0) { FinishFx(); return; }
                     }
                     if (elapsed > 1200) FinishFx();
@@ -692,10 +692,10 @@ public partial class WidgetWindow : Window
         // The petal is looked up by its Tag, so each Tag must be unique among the five buttons.
         var petal = Petals().First(p => string.Equals(p.Tag as string, kind, StringComparison.Ordinal));
         // The anchor point is the petal's right edge at mid-height, in screen coordinates.
-        var rect = petal.PointToScreen(new Point(petal.ActualWidth, petal.ActualHeight / 2)
+        var anchor = petal.PointToScreen(new Point(petal.ActualWidth, petal.ActualHeight / 2)
                      );
         var center = kind is "login" or "settings";
-        PanelWindow.ShowPanel(kind, rect, center, this);
+        PanelWindow.ShowPanel(kind, anchor, center, this);
     }
 
     private void Orb_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
