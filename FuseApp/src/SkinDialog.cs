@@ -422,7 +422,7 @@ namespace Fuse.App
 
             // 经典皮肤手臂宽 4 像素，Slim 皮肤 3 像素
             bool slim = skin.PixelWidth >= 64 && IsSlim(skin);
-            double armArm = (slim ? 3 : 4) * U;
+            double armWidth = (slim ? 3 : 4) * U;
 
             // 躯干
             AddPart(skin, new System.Windows.Media.Media3D.Point3D(-0.25, 0.75, -0.125), 0.5, 0.75, 0.25, 16, 16);
@@ -433,9 +433,9 @@ namespace Fuse.App
             // 右大腿
             AddPart(skin, new System.Windows.Media.Media3D.Point3D(0.0, 0.0, -0.125), 0.25, 0.75, 0.25, 16, 48);
             // 左臂
-            AddPart(skin, new System.Windows.Media.Media3D.Point3D(-0.25 - armArm, 0.75, -0.125), armArm, 0.75, 0.25, 40, 16);
+            AddPart(skin, new System.Windows.Media.Media3D.Point3D(-0.25 - armWidth, 0.75, -0.125), armWidth, 0.75, 0.25, 40, 16);
             // 右臂
-            AddPart(skin, new System.Windows.Media.Media3D.Point3D(0.25, 0.75, -0.125), armArm, 0.75, 0.25, 32, 48);
+            AddPart(skin, new System.Windows.Media.Media3D.Point3D(0.25, 0.75, -0.125), armWidth, 0.75, 0.25, 32, 48);
 
             // 披风：身体后方的薄片，正反两面各取 10×16 区域
             if (cape != null)
