@@ -44,7 +44,7 @@ internal sealed class EmbeddedKeyTransport : ICurseForgeTransport
             request.Headers.UserAgent.ParseAdd("FuseLauncher/" + AppServices.AppVersion);
             using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
             // Rate limiting gets its own message instead of the generic status error.
-            if (response.StatusCode == (HttpStatusCode)429)
+            if (response.StatusCode == HttpStatusCode.TooManyRequests)
                 throw new InvalidOperationException("CurseForge 请求过于频繁，请稍后重试");
             response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
