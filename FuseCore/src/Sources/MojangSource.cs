@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Fuse.Core.Sources;
 
-/// <summary>v1.3 §2.2(b) Mojang 清单源 API 部分。</summary>
+/// <summary>Mojang 清单源 API 部分。</summary>
 /// <param name="Id">版本号,如 1.21.4</param>
 /// <param name="Type">release/snapshot/old_beta/old_alpha</param>
 /// <param name="ReleaseTime">ISO 8601 来自 Mojang</param>
@@ -17,7 +17,7 @@ public sealed record MojangVersionEntry(
     string Id, string Type, string ReleaseTime, string Url, string Sha1);
 
 /// <summary>
-/// v1.3 §2.2(b) Mojang 清单源 API 部分:清单解析/过滤/版本 JSON 下载。
+/// Mojang 清单源 API 部分:清单解析/过滤/版本 JSON 下载。
 /// </summary>
 public static class MojangSource
 {

@@ -22,7 +22,7 @@ public sealed record OptiFineVersion(
 }
 
 /// <summary>
-/// BMCLAPI OptiFine 查询 + 下载(v1.3 文档 §2.2(f))。
+/// BMCLAPI OptiFine 查询 + 下载。
 ///
 /// 这条路走 BMCL 镜像,不是 optifine.net 本家(optifine.net 国内连不通)。
 /// </summary>
