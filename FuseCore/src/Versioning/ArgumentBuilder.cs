@@ -42,7 +42,7 @@ public static class ArgumentBuilder
         // Version JSON paths use '/', so they are converted to the platform separator only when
         // rooted under LibrariesDirectory; with no directory the relative path is returned
         // untouched.
-        string Path3(string relative) => string.IsNullOrEmpty(profile.LibrariesDirectory)
+        string LibraryPath(string relative) => string.IsNullOrEmpty(profile.LibrariesDirectory)
             ? relative
             : System.IO.Path.Combine(profile.LibrariesDirectory, relative.Replace('/', System.IO.Path.DirectorySeparatorChar));
 
@@ -59,7 +59,7 @@ public static class ArgumentBuilder
             // Compared by artifact key, not full path, so "asm-9.5.jar" on the module path also
             // excludes an "asm-9.6.jar" library.
             if (modulePathFiles.Contains(ArtifactKey(System.IO.Path.GetFileName(lib.Artifact.Path)))) continue;
-            var full = Path3(lib.Artifact.Path);
+            var full = LibraryPath(lib.Artifact.Path);
             // First occurrence wins; later duplicates keep the earlier position, preserving
             // library order.
             if (seen.Add(full)) result.Add(full);
@@ -71,7 +71,7 @@ public static class ArgumentBuilder
         {
             // Jar overrides Id, so an inheriting version reuses its parent's client jar name.
             var name = string.IsNullOrEmpty(version.Jar) ? version.Id : version.Jar;
-            var mcOfficial = Path3("net/minecraft/client/" + name + "/client-" + name + "-official.jar");
+            var mcOfficial = LibraryPath("net/minecraft/client/" + name + "/client-" + name + "-official.jar");
             if (System.IO.File.Exists(mcOfficial) && seen.Add(mcOfficial)) result.Add(mcOfficial);
         }
         // 非 bootstraplauncher：版本自己的 jar 追加在 classpath 末尾
