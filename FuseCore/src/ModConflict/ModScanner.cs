@@ -26,10 +26,10 @@ namespace Fuse.Core.ModConflict
             // checked again below.
             foreach (var file in Directory.EnumerateFiles(modsDir, "*.jar*", SearchOption.TopDirectoryOnly))
             {
-                var ext = Path.GetFileName(file);
+                var name = Path.GetFileName(file);
                 // Disabled jars are scanned too, so a conflict check sees them as installed.
-                if (!(ext.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)
-                      || ext.EndsWith(".jar.disabled", StringComparison.OrdinalIgnoreCase))) continue;
+                if (!(name.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)
+                      || name.EndsWith(".jar.disabled", StringComparison.OrdinalIgnoreCase))) continue;
 
                 var mod = Read(file);
                 if (mod != null) list.Add(mod);
@@ -87,11 +87,11 @@ namespace Fuse.Core.ModConflict
                         var ne = nz.GetEntry("fabric.mod.json");
                         if (ne == null) continue;
                         using var nj = new StreamReader(ne.Open());
-                        var nested1 = JObject.Parse(nj.ReadToEnd());
-                        var nd = nested1.Value<string>("id");
-                        if (!string.IsNullOrWhiteSpace(nd)) provides.Add(nd);
-                        if (nested1["provides"] is JArray ma)
-                            provides.AddRange(ma.Values<string>().Where(v => !string.IsNullOrWhiteSpace(v)));
+                        var nestedJson = JObject.Parse(nj.ReadToEnd());
+                        var nestedId = nestedJson.Value<string>("id");
+                        if (!string.IsNullOrWhiteSpace(nestedId)) provides.Add(nestedId);
+                        if (nestedJson["provides"] is JArray nestedProvides)
+                            provides.AddRange(nestedProvides.Values<string>().Where(v => !string.IsNullOrWhiteSpace(v)));
                     }
                     catch (Exception) { /* 内嵌解析失败不影响顶层 */ }
                 }
