@@ -129,8 +129,8 @@ namespace Fuse.Core.ModConflict
 
             // Missing or non-numeric minor and patch parts default to 0, so "1" and "1.x" both
             // give minor 0.
-            int minor = parts.Length > 1 && int.TryParse(parts[1], out var miN) ? miN : 0;
-            int patch = parts.Length > 2 && int.TryParse(parts[2], out var paT) ? paT : 0;
+            int minor = parts.Length > 1 && int.TryParse(parts[1], out var minorPart) ? minorPart : 0;
+            int patch = parts.Length > 2 && int.TryParse(parts[2], out var patchPart) ? patchPart : 0;
 
             return new Version { Major = major, Minor = minor, Patch = patch, PreRelease = preRel, Normalized = s };
         }
