@@ -111,14 +111,14 @@ namespace Fuse.Core.Installer {
                     DestPath = LibraryDest(librariesRoot, p),
                 });
             }
-            foreach (var Arr in new[] { launchMeta["libraries"]?["common"] as JArray, launchMeta["libraries"]?["client"] as JArray }) {
-                if (Arr == null) continue;
-                foreach (var JObj in Arr.Cast<JObject>()) {
-                    var name = JObj.Value<string>("name");
+            foreach (var section in new[] { launchMeta["libraries"]?["common"] as JArray, launchMeta["libraries"]?["client"] as JArray }) {
+                if (section == null) continue;
+                foreach (var lib in section.Cast<JObject>()) {
+                    var name = lib.Value<string>("name");
                     // A duplicate name is skipped before any library or file entry is added, so
                     // the two lists stay aligned.
                     if (!seenNames.Add(name)) continue;
-                    var baseUrl = JObj.Value<string>("url") ?? "https://maven.fabricmc.net/";
+                    var baseUrl = lib.Value<string>("url") ?? "https://maven.fabricmc.net/";
                     var path = MavenPath(name, baseUrl);
                     libraries.Add(new JObject {
                         ["name"] = name, ["url"] = baseUrl,
