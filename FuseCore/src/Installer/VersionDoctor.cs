@@ -214,10 +214,10 @@ namespace Fuse.Core.Installer
             }
             // The folder name only counts as a vanilla game version if it starts with a digit or
             // "v"; otherwise the game version is left empty.
-            var game2 = versionId.Length > 0 && (char.IsDigit(versionId[0]) || versionId.StartsWith("v", StringComparison.OrdinalIgnoreCase))
+            var vanillaGame = versionId.Length > 0 && (char.IsDigit(versionId[0]) || versionId.StartsWith("v", StringComparison.OrdinalIgnoreCase))
                 ? versionId
                 : "";
-            return new InferredLoader("vanilla", game2, null);
+            return new InferredLoader("vanilla", vanillaGame, null);
         }
 
         /// <summary>
