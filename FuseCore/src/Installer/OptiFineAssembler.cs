@@ -45,9 +45,9 @@ public static class OptiFineAssembler
         // Fabric instance behind.
         var sourceJar = FindOptiFineJar(librariesRoot, mcVersion) ??
                         throw new FileNotFoundException("找不到 OptiFine 本体 jar(请先安装 OptiFine)");
-        var decJar = Path.Combine(modsDir, Path.GetFileName(sourceJar));
+        var destJar = Path.Combine(modsDir, Path.GetFileName(sourceJar));
         // An existing jar of the same name is kept, which makes repeated runs skip the copy.
-        if (!File.Exists(decJar)) File.Copy(sourceJar, decJar); // 拷贝而不是移动 — 保留 libraries 里的原始文件
+        if (!File.Exists(destJar)) File.Copy(sourceJar, destJar); // 拷贝而不是移动 — 保留 libraries 里的原始文件
         progress?.Report(0.95);
 
         progress?.Report(1);
