@@ -26,7 +26,7 @@ public static class ModpackInstaller
         // Only the first non-minecraft dependency is taken as the loader; with none, LoaderType
         // and LoaderVersion stay null.
         var root = JObject.Parse(File.ReadAllText(indexPath));
-        var deps = root["dependencies"]?.Value<string>("minecraft") ??
+        var gameVersion = root["dependencies"]?.Value<string>("minecraft") ??
                    throw new InvalidOperationException("整合包索引缺少 minecraft 版本依赖");
 
         string? loaderType = null, loaderVersion = null;
@@ -67,7 +67,7 @@ public static class ModpackInstaller
             files.Add(new ModpackFile(NormalizePath(rawPath), dl, sha1));
         }
 
-        return new ModpackIndex(deps, loaderType, loaderVersion, files);
+        return new ModpackIndex(gameVersion, loaderType, loaderVersion, files);
     }
 
     /// 把整合包的 overrides/ 和 client-overrides/ 覆盖到实例目录。
