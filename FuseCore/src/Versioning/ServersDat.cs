@@ -41,15 +41,15 @@ public static class ServersDat
             foreach (var item in servers)
             {
                 if (item is not Dictionary<string, object?> row) continue;
-                var name = row.TryGetValue("name", out var n1) ? n1 as string ?? "" : "";
-                var ip = row.TryGetValue("ip", out var i1) ? i1 as string ?? "" : "";
+                var name = row.TryGetValue("name", out var nameTag) ? nameTag as string ?? "" : "";
+                var ip = row.TryGetValue("ip", out var ipTag) ? ipTag as string ?? "" : "";
                 // Rows without an ip are dropped, and such rows are lost if the list is written
                 // back.
                 if (ip.Length == 0) continue;
                 // hidden counts only when stored as a byte tag; other tag types read as not
                 // hidden.
-                var hidden = row.TryGetValue("hidden", out var h1) && h1 is sbyte hb && hb != 0;
-                var icon = row.TryGetValue("icon", out var ic) ? ic as string : null;
+                var hidden = row.TryGetValue("hidden", out var hiddenTag) && hiddenTag is sbyte hb && hb != 0;
+                var icon = row.TryGetValue("icon", out var iconTag) ? iconTag as string : null;
                 list.Add(new ServerEntry(name, ip, hidden, icon));
             }
         }
