@@ -15,7 +15,7 @@ namespace Fuse.Core.Multiplayer.FuseLink
     /// </summary>
     public sealed class FuseLinkPipe : IDisposable
     {
-        public const int PunchMagic1 = 0x464C504B; // "FLPK"
+        public const int PunchMagic = 0x464C504B; // "FLPK"
 
         private readonly UdpClient _udp;
         private readonly byte[] _tokenPrefix;   // 8 字节：token SHA256 的前 8 字节
