@@ -302,7 +302,7 @@ namespace Fuse.Core.Multiplayer.FuseLink
                         double interval = Math.Min(250 * Math.Pow(1.4, retries), 1200);
                         if (now - lastSend < interval) continue;
                         RawSend(pkt);
-                        _inFlight[entry.Key] = (pkt, entry.Value.Item2, now, retries + 1);
+                        _inFlight[entry.Key] = (pkt, entry.Value.SentAt, now, retries + 1);
                         if (retries + 1 > 25) { _dead = true; Dead?.Invoke(); return; }
                     }
                 }
