@@ -98,8 +98,8 @@ namespace Fuse.Core.Multiplayer.FuseLink
         /// </summary>
         public void SendSegment(byte[] payload)
         {
-            if (!_established || payload.Length > 1000)
-                throw new InvalidOperationException(payload.Length > 1000 ? "fuse-link 帧过大" : "通道未建立");
+            if (!_established || payload.Length > LinkFrame.MaxPayload)
+                throw new InvalidOperationException(payload.Length > LinkFrame.MaxPayload ? "fuse-link 帧过大" : "通道未建立");
             uint seq;
             lock (_txGate) seq = ++_txSeq;
             var packet = BuildPacket(1, seq, payload);
