@@ -45,7 +45,7 @@ namespace Fuse.Core.Sources
             {
                 try
                 {
-                    using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.modrinth.com/v2/tag/game_version");
+                    using var request = new HttpRequestMessage(HttpMethod.Get, ApiBase + "/tag/game_version");
                     request.Headers.UserAgent.ParseAdd("FuseLauncher/1.0.0 Java/17.0.15 (Windows 10; x64; minecraft launcher)");
                     using var response = await http.SendAsync(request, ct).ConfigureAwait(false);
                     response.EnsureSuccessStatusCode();
