@@ -15,7 +15,7 @@ namespace Fuse.Core.Multiplayer.FuseLink
     /// </summary>
     public sealed class FuseLinkPipe : IDisposable
     {
-        public const int PunchMagic1 = 0x464C504B; // "FLPK"
+        public const int PunchMagic = 0x464C504B; // "FLPK"
 
         private readonly UdpClient _udp;
         private readonly byte[] _tokenPrefix;   // 8 字节：token SHA256 的前 8 字节
@@ -98,8 +98,8 @@ namespace Fuse.Core.Multiplayer.FuseLink
         /// </summary>
         public void SendSegment(byte[] payload)
         {
-            if (!_established || payload.Length > 1000)
-                throw new InvalidOperationException(payload.Length > 1000 ? "fuse-link 帧过大" : "通道未建立");
+            if (!_established || payload.Length > LinkFrame.MaxPayload)
+                throw new InvalidOperationException(payload.Length > LinkFrame.MaxPayload ? "fuse-link 帧过大" : "通道未建立");
             uint seq;
             lock (_txGate) seq = ++_txSeq;
             var packet = BuildPacket(1, seq, payload);
@@ -302,7 +302,7 @@ namespace Fuse.Core.Multiplayer.FuseLink
                         double interval = Math.Min(250 * Math.Pow(1.4, retries), 1200);
                         if (now - lastSend < interval) continue;
                         RawSend(pkt);
-                        _inFlight[entry.Key] = (pkt, entry.Value.Item2, now, retries + 1);
+                        _inFlight[entry.Key] = (pkt, entry.Value.SentAt, now, retries + 1);
                         if (retries + 1 > 25) { _dead = true; Dead?.Invoke(); return; }
                     }
                 }
