@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using Fuse.Core.Sources;
 using Newtonsoft.Json.Linq;
 
 namespace Fuse.App;
@@ -157,7 +158,7 @@ internal static class ModIconCache
         var body = new JObject { ["algorithm"] = "sha1", ["hashes"] = new JArray(hashes) };
 
         using var content = new StringContent(body.ToString(Newtonsoft.Json.Formatting.None), Encoding.UTF8, "application/json");
-        using var response = await AppServices.Http.PostAsync("https://api.modrinth.com/v2/version_files", content).ConfigureAwait(false);
+        using var response = await AppServices.Http.PostAsync(ModrinthSource.ApiBase + "/version_files", content).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
 
         var json = JObject.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false));
@@ -176,7 +177,7 @@ internal static class ModIconCache
         {
             // The projects endpoint takes a JSON array of ids, escaped into the query string.
             var idsArray = "[" + string.Join(",", projectIds.Select(id => "\"" + id + "\"")) + "]";
-            var projectsUrl = "https://api.modrinth.com/v2/projects?ids=" + Uri.EscapeDataString(idsArray);
+            var projectsUrl = ModrinthSource.ApiBase + "/projects?ids=" + Uri.EscapeDataString(idsArray);
             foreach (var project in JArray.Parse(await AppServices.Http.GetStringAsync(projectsUrl).ConfigureAwait(false)))
             {
                 var id = (string?)project["id"];

@@ -13,7 +13,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Fuse.Core.Installer {
     /// <summary>
-    /// Ставит Fabric в игровую папку.
+    /// 把 Fabric 装进游戏目录。
     /// profile 只装 common+client（不装 server jar）。
     /// </summary>
     public static class FabricInstaller {
