@@ -156,7 +156,7 @@ namespace Fuse.App.Panels
                 }
                 // Once a loader is detected, the pending flag is cleared so a later visit shows
                 // the install button again rather than the waiting text.
-                _shaderPrePending = false;
+                _shaderPrerequisitePending = false;
             }
             else if (HasShaderLoader())
             {
@@ -467,7 +467,7 @@ namespace Fuse.App.Panels
             // While an install is pending, the install button is swapped for a waiting note so it
             // is not queued twice; only "recheck" redraws and clears the state once a loader shows
             // up.
-            if (_shaderPrePending)
+            if (_shaderPrerequisitePending)
             {
                 sp.Children.Add(new TextBlock { Text = "前置下载中…完成后点「重新检测」。", FontSize = 12,
                     Foreground = T2, Margin = new Thickness(0, 0, 0, 8) });
@@ -478,7 +478,7 @@ namespace Fuse.App.Panels
                     HorizontalAlignment = HorizontalAlignment.Left, Height = 42 };
                 AutomationProperties.SetName(install, "一键安装配套前置");
                 // The flag is set before redrawing so the redrawn card shows the waiting note.
-                install.Click += delegate { _shaderPrePending = true; _ = ResolveAndEnqueueShaderPrerequisitesAsync(); RenderTab(); };
+                install.Click += delegate { _shaderPrerequisitePending = true; _ = ResolveAndEnqueueShaderPrerequisitesAsync(); RenderTab(); };
                 sp.Children.Add(install);
             }
             Button recheck = new Button { Content = "重新检测", Style = (Style)Application.Current.Resources["ChipButton"],

@@ -315,13 +315,13 @@ public partial class VersionDetailPanel : UserControl
         Toast("该版本暂无适配的光影前置，建议改用 Fabric / Forge 实例", null);
         // Clears the pending flag before re-rendering so the tab stops showing the prerequisite as
         // in progress.
-        _shaderPrePending = false;
+        _shaderPrerequisitePending = false;
         RenderTab();
     }
 
     private void OnShaderPrerequisiteFailed(Exception ex)
     {
-        _shaderPrePending = false;
+        _shaderPrerequisitePending = false;
         Toast("前置下载失败:" + ex.Message, null);
         RenderTab();
     }

@@ -81,7 +81,7 @@ namespace Fuse.App.Panels
         private FrameworkElement _playtimeCard; // 游玩时长 / 统计卡
         private FrameworkElement _jvmCard;      // 自定义 JVM 参数卡
         private FrameworkElement _backupCard;   // 存档备份卡
-        private bool _shaderPrePending;
+        private bool _shaderPrerequisitePending;
         private bool _isOptiFine;
 
         // ── 整合包 ──────────────────────────
